@@ -131,5 +131,14 @@ namespace SelriTo.SmartFifth
             // A sender of -1 means the package has no sending player.
             SmartFifthConex.Receive(this, ConnectionManager.Instance.IsServer, Sender == null ? -1 : Sender.entityId);
         }
+
+        // op(1)+five ints(20)+two bools(2)+pos(12)+rotation(1)+count(4), plus two bytes a character
+        // for the three strings and each name.
+        public override int GetLength()
+        {
+            int length = 40 + 2 * ((Id ?? string.Empty).Length + (Text ?? string.Empty).Length + (Extra ?? string.Empty).Length);
+            foreach (string name in Names) length += 2 * (name ?? string.Empty).Length;
+            return length;
+        }
     }
 }

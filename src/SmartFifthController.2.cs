@@ -352,7 +352,7 @@ namespace SelriTo.SmartFifth
         internal static bool InRigOrHitching(EntitySmartFifthTractor tractor)
         {
             SmartFifthController controller = instance;
-            return controller != null && tractor != null && (controller.rigs.ContainsKey(tractor.entityId) || (controller.transition != HitchTransition.Idle && controller.transitionTractor == tractor));
+            return controller != null && tractor != null && (controller.rigs.ContainsKey(tractor.entityId) || (controller.transition != HitchTransition.None && controller.transitionTractor == tractor));
         }
         internal static bool CanReleaseFromEntityMenu(EntitySmartFifthTractor tractor, Entity player)
         {
@@ -365,7 +365,7 @@ namespace SelriTo.SmartFifth
         internal static bool CanReleaseFromMenu(EntitySmartFifthTractor tractor)
         {
             SmartFifthController controller = instance;
-            if (controller == null || tractor == null || controller.transition != HitchTransition.Idle)
+            if (controller == null || tractor == null || controller.transition != HitchTransition.None)
                 return false;
             CoupledRig rig;
             if (!controller.rigs.TryGetValue(tractor.entityId, out rig) || !rig.AuthorityOwned)

@@ -1,0 +1,50 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using Xunit;
+
+// Runs the example host on typed commands, in a fresh working and save folder, and returns all it printed.
+internal static class Host
+{
+    private static readonly string Root = FindRoot();
+
+    private static string FindRoot()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+        {
+            if (File.Exists(Path.Combine(dir.FullName, "SmartFifth.sln"))) return dir.FullName;
+        }
+        throw new DirectoryNotFoundException("SmartFifth.sln");
+    }
+
+    internal static string Run(params string[] commands)
+    {
+        string work = Directory.CreateTempSubdirectory("smartfifth").FullName;
+        File.WriteAllLines(Path.Combine(work, "commands.txt"), commands);
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--mods", Path.Combine(Root, "Mods"), "commands.txt" }) start.ArgumentList.Add(arg);
+        using Process process = Process.Start(start);
+        Task<string> error = process.StandardError.ReadToEndAsync();
+        string output = process.StandardOutput.ReadToEnd();
+        Assert.True(process.WaitForExit(120000), "the host did not finish");
+        Directory.Delete(work, true);
+        return output + error.Result;
+    }
+
+    // The text an entity's state shows after "state <id>", up to the next command.
+    internal static string State(string output, int id, int nth = 1)
+    {
+        int at = -1;
+        for (int i = 0; i < nth; i++) at = output.IndexOf("> state " + id, at + 1, StringComparison.Ordinal);
+        Assert.True(at >= 0, "no state " + id);
+        int end = output.IndexOf("\n> ", at + 1, StringComparison.Ordinal);
+        return end < 0 ? output.Substring(at) : output.Substring(at, end - at);
+    }
+
+    // The position "at (x, y, z)" an entity's state shows.
+    internal static float[] Position(string state)
+    {
+        Match m = Regex.Match(state, @" at \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
+        Assert.True(m.Success, state);
+        return new[] { float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value), float.Parse(m.Groups[3].Value) };
+    }
+}
