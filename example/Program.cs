@@ -8,9 +8,10 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using UnityEngine;
 
-internal static class Program
+internal static partial class Program
 {
     private static World world;
     private static EntityPlayerLocal player;
@@ -18,14 +19,18 @@ internal static class Program
     private static int Main(string[] args)
     {
         string mods = null, script = null;
+        bool multiplayer = false;
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--mods") mods = args[++i];
             else if (args[i] == "--save") GameIO.SaveDir = args[++i];
+            else if (args[i] == "--mp") multiplayer = true;
             else script = args[i];
         }
-        Start(mods ?? FindMods());
         TextReader input = script == null ? Console.In : File.OpenText(script);
+        if (multiplayer) return Multiplayer(mods ?? FindMods(), input);
+        Start(mods ?? FindMods());
+        SpawnPlayer(-1);
         for (string line; (line = input.ReadLine()) != null;)
         {
             line = line.Trim();
@@ -72,7 +77,9 @@ internal static class Program
             Console.WriteLine("Loading mod " + mod.Name);
             foreach (string dll in Directory.GetFiles(folder, "*.dll"))
             {
-                foreach (Type type in Assembly.LoadFrom(dll).GetTypes().Where(t => typeof(IModApi).IsAssignableFrom(t) && !t.IsAbstract))
+                // Into this host's own load context: a multiplayer host and client each have theirs.
+                Assembly assembly = AssemblyLoadContext.GetLoadContext(typeof(Program).Assembly).LoadFromAssemblyPath(Path.GetFullPath(dll));
+                foreach (Type type in assembly.GetTypes().Where(t => typeof(IModApi).IsAssignableFrom(t) && !t.IsAbstract))
                 {
                     ((IModApi)Activator.CreateInstance(type)).InitMod(mod);
                 }
@@ -80,7 +87,11 @@ internal static class Program
         }
         foreach (Mod mod in mods) GameData.LoadConfig(Path.Combine(mod.Path, "Config"), mod.Path);
         Physics.GroundHeight = p => world.TerrainHeight;
-        player = (EntityPlayerLocal)world.SpawnEntity("playerLocal", new Vector3(0f, world.TerrainHeight, 0f), 0f);
+    }
+
+    private static void SpawnPlayer(int id)
+    {
+        player = (EntityPlayerLocal)world.SpawnEntity("playerLocal", new Vector3(0f, world.TerrainHeight, 0f), 0f, id);
         world.PrimaryPlayer = player;
     }
 

@@ -16,12 +16,18 @@ internal static class Host
         throw new DirectoryNotFoundException("SmartFifth.sln");
     }
 
-    internal static string Run(params string[] commands)
+    internal static string Run(params string[] commands) { return Run(false, commands); }
+
+    // A host and a client (the example's --mp): each command starts with "host", "client" or "both".
+    internal static string RunMultiplayer(params string[] commands) { return Run(true, commands); }
+
+    private static string Run(bool multiplayer, string[] commands)
     {
         string work = Directory.CreateTempSubdirectory("smartfifth").FullName;
         File.WriteAllLines(Path.Combine(work, "commands.txt"), commands);
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--mods", Path.Combine(Root, "Mods"), "commands.txt" }) start.ArgumentList.Add(arg);
+        if (multiplayer) start.ArgumentList.Add("--mp");
         using Process process = Process.Start(start);
         Task<string> error = process.StandardError.ReadToEndAsync();
         string output = process.StandardOutput.ReadToEnd();
@@ -31,10 +37,10 @@ internal static class Host
     }
 
     // The text an entity's state shows after "state <id>", up to the next command.
-    internal static string State(string output, int id, int nth = 1)
+    internal static string State(string output, int id, int nth = 1, string side = "")
     {
         int at = -1;
-        for (int i = 0; i < nth; i++) at = output.IndexOf("> state " + id, at + 1, StringComparison.Ordinal);
+        for (int i = 0; i < nth; i++) at = output.IndexOf("> " + side + "state " + id, at + 1, StringComparison.Ordinal);
         Assert.True(at >= 0, "no state " + id);
         int end = output.IndexOf("\n> ", at + 1, StringComparison.Ordinal);
         return end < 0 ? output.Substring(at) : output.Substring(at, end - at);

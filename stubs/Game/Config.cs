@@ -54,13 +54,13 @@ public static class GameData
         }
     }
 
-    // A type by its name ("Namespace.Type, Assembly" or a plain name) in the stand-in or a loaded mod.
+    // A type by its name ("Namespace.Type, Assembly" or a plain name) in the stand-in or a mod of its load context.
     public static Type FindType(string _name)
     {
         Type type = Type.GetType(_name);
         if (type != null) return type;
         string plain = _name.Split(',')[0].Trim();
-        foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+        foreach (System.Reflection.Assembly assembly in System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(GameData).Assembly).Assemblies)
         {
             type = assembly.GetType(plain);
             if (type != null) return type;

@@ -150,7 +150,29 @@ public partial class EntityAlive : Entity
 
 public partial class EntityPlayer : EntityAlive
 {
-    public Party Party { get; set; }
+    public Party Party { get; set; } = new Party();
+    public PlatformUserIdentifierAbs Identity;
+
+    // The game seats a player in a vehicle's slot; a client tells the server, which seats its copy of the player.
+    public void AttachToEntity(EntityVehicle _vehicle, int _slot)
+    {
+        _vehicle.attached[_slot] = this;
+        AttachedToEntity = _vehicle;
+        Debug.Log("Player " + entityId + " seated in " + _vehicle.EntityName + " " + _vehicle.entityId + " slot " + _slot);
+        NetPackageEntityAttach.Tell(this, _vehicle, _slot);
+    }
+
+    internal void Unseat()
+    {
+        EntityVehicle vehicle = AttachedToEntity as EntityVehicle;
+        if (vehicle == null) return;
+        int slot = vehicle.FindAttachSlot(this);
+        if (slot >= 0) vehicle.attached[slot] = null;
+        AttachedToEntity = null;
+        SetPosition(vehicle.position + vehicle.transform.right * -2f, true);
+        Debug.Log("Player " + entityId + " left " + vehicle.EntityName + " " + vehicle.entityId);
+        NetPackageEntityAttach.Tell(this, vehicle, -1);
+    }
 }
 
 public partial class Party
@@ -168,13 +190,10 @@ public partial class EntityPlayerLocal : EntityPlayer
     public EModelBase emodel;
     public GUIWindowManager windowManager;
     public PlayerActionsLocal playerInput;
-    public PlatformUserIdentifierAbs Identity;
 
-    internal void Setup(string userId)
+    internal void Setup()
     {
-        Identity = new UserIdentifierLocal(userId);
         bag = new Bag(45);
-        Party = new Party();
         var body = new GameObject("PlayerBody");
         body.transform.SetParent(transform, false);
         var head = new GameObject("Head");
@@ -193,25 +212,8 @@ public partial class EntityPlayerLocal : EntityPlayer
         gameObject.AddComponent<PlayerMoveController>();
     }
 
-    // The game seats a player in a vehicle's slot.
-    public void AttachToEntity(EntityVehicle _vehicle, int _slot)
-    {
-        _vehicle.attached[_slot] = this;
-        AttachedToEntity = _vehicle;
-        Debug.Log("Player " + entityId + " seated in " + _vehicle.EntityName + " " + _vehicle.entityId + " slot " + _slot);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Detach()
-    {
-        EntityVehicle vehicle = AttachedToEntity as EntityVehicle;
-        if (vehicle == null) return;
-        int slot = vehicle.FindAttachSlot(this);
-        if (slot >= 0) vehicle.attached[slot] = null;
-        AttachedToEntity = null;
-        SetPosition(vehicle.position + vehicle.transform.right * -2f, true);
-        Debug.Log("Player " + entityId + " left " + vehicle.EntityName + " " + vehicle.entityId);
-    }
+    public void Detach() { Unseat(); }
 
     // While seated the camera sits where the vehicle's camera offset puts it, as the game's camera does each frame.
     public override void Update()

@@ -26,6 +26,9 @@ public partial class ConnectionManager : SingletonMonoBehaviour<ConnectionManage
     public readonly List<ClientInfo> Clients = new List<ClientInfo>();
     public INetLink Link;
 
+    // The mod's packages are printed; the stand-in's own entity traffic is not.
+    private static bool Logged(NetPackage _package) { return _package.GetType().Assembly != typeof(NetPackage).Assembly; }
+
     private static byte[] Pack(NetPackage _package)
     {
         var stream = new MemoryStream();
@@ -44,14 +47,14 @@ public partial class ConnectionManager : SingletonMonoBehaviour<ConnectionManage
         NetPackage package = NetPackageManager.Create(reader.ReadString());
         package.read(reader);
         package.Sender = _sender;
-        Debug.Log("NET received " + package.GetType().Name + (_sender == null ? " from the server" : " from player " + _sender.entityId));
+        if (Logged(package)) Debug.Log("NET received " + package.GetType().Name + (IsServer ? " from player " + _sender.entityId : " from the server"));
         package.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
     }
 
     public void SendToServer(NetPackage _package, bool _flush = false)
     {
         byte[] bytes = Pack(_package);
-        Debug.Log("NET sent " + _package.GetType().Name + " to the server (" + bytes.Length + " bytes)");
+        if (Logged(_package)) Debug.Log("NET sent " + _package.GetType().Name + " to the server (" + bytes.Length + " bytes)");
         if (IsServer)
         {
             EntityPlayerLocal local = GameManager.Instance.World.GetPrimaryPlayer();
@@ -71,7 +74,7 @@ public partial class ConnectionManager : SingletonMonoBehaviour<ConnectionManage
         {
             if (_attachedToEntityId >= 0 && client.entityId != _attachedToEntityId) continue;
             if (_allButAttachedToEntityId >= 0 && client.entityId == _allButAttachedToEntityId) continue;
-            Debug.Log("NET sent " + _package.GetType().Name + " to player " + client.entityId + " (" + bytes.Length + " bytes)");
+            if (Logged(_package)) Debug.Log("NET sent " + _package.GetType().Name + " to player " + client.entityId + " (" + bytes.Length + " bytes)");
             Link?.Send(client.entityId, bytes);
         }
     }
@@ -100,10 +103,10 @@ public abstract partial class NetPackage
     public abstract void ProcessPackage(World _world, GameManager _callbacks);
     public abstract int GetLength();
 
-    // A client may only speak for its own player (or, when allowed, what that player rides).
+    // On the server a client may only speak for its own player (or, when allowed, what that player rides).
     protected bool ValidEntityIdForSender(int _entityId, bool _allowAttachedToEntity = false)
     {
-        if (Sender == null) return true;
+        if (Sender == null || !ConnectionManager.Instance.IsServer) return true;
         if (Sender.entityId == _entityId) return true;
         Entity player = GameManager.Instance.World.GetEntity(Sender.entityId);
         return _allowAttachedToEntity && player != null && player.AttachedToEntity != null && player.AttachedToEntity.entityId == _entityId;

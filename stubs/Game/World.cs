@@ -30,12 +30,18 @@ public partial class World : WorldBase
         Entity entity = GetEntity(_entityId);
         if (entity == null) return;
         entity.IsDespawned = true;
-        if (entity.AttachedToEntity is EntityVehicle && entity is EntityPlayerLocal player) player.Detach();
+        if (entity is EntityPlayerLocal player) player.Detach();
+        else (entity as EntityPlayer)?.Unseat();
         if (entity is EntityVehicle vehicle)
         {
-            foreach (Entity rider in vehicle.attached) if (rider is EntityPlayerLocal seated) seated.Detach();
+            foreach (Entity rider in vehicle.attached)
+            {
+                if (rider is EntityPlayerLocal seated) seated.Detach();
+                else (rider as EntityPlayer)?.Unseat();
+            }
         }
         Entities.Remove(_entityId);
+        NetPackageEntity.Removed(entity);
         UnityEngine.Object.Destroy(entity.gameObject);
     }
 
@@ -69,10 +75,11 @@ public partial class World : WorldBase
         NextEntityId = Math.Max(NextEntityId, entity.entityId + 1);
         entity.world = this;
         if (entity is EntityVehicle vehicle) vehicle.Build(entityClass);
-        if (entity is EntityPlayerLocal player)
+        if (entity is EntityPlayer player)
         {
-            player.Setup("Local_player" + entity.entityId);
+            player.Identity = new UserIdentifierLocal("Local_player" + entity.entityId);
             GameManager.Instance.persistentPlayers.Add(player.Identity, entity.entityId);
+            (player as EntityPlayerLocal)?.Setup();
         }
         entity.SetPosition(_pos, true);
         entity.SetRotation(new Vector3(0f, _yaw, 0f));
@@ -80,6 +87,7 @@ public partial class World : WorldBase
         Entities[entity.entityId] = entity;
         _beforeInit?.Invoke(entity);
         entity.PostInit();
+        NetPackageEntity.Spawned(entity);
         return entity;
     }
 

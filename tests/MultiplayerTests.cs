@@ -1,0 +1,25 @@
+using Xunit;
+
+// A host and a client, each with its own world and its own copy of the mod, linked by the mod's packages.
+public class MultiplayerTests
+{
+    [Fact]
+    public void ClientWinchesOnAndOffAndALateClientSeesTheCarriedVehicle()
+    {
+        string log = Host.RunMultiplayer(
+            "host spawn vehicleSmartFifthCarHauler 0 60 0", "host spawn vehiclePlainTruck 0 60 -11",
+            "host spawn vehiclePlainTruck 3 60 -11", "host frames 2",
+            "host player 3 60 -8", "host activate 2 selrefen_winch_vehicle", "host frames 210",
+            "client join", "both frames 3", "client commands 3",
+            "client player 3 60 -8", "both frames 2", "client activate 2 selrefen_winch_vehicle", "both frames 210",
+            "client state 4", "client activate 2 selrefen_unload_vehicle", "both frames 210", "client state 4");
+        Assert.Contains("[client] LOG NET sent NetPackageSelrefenRoadmasterCargo to the server", log);
+        Assert.Contains("[host] LOG [SELREFEN Roadmaster] Trailer 2 winching vehicle 4 up onto bay 1.", log);
+        // Joined after the first winch: its query brought the carried vehicle, which it may unload.
+        Assert.Contains("[client]   selrefen_unload_off", log);
+        string up = Host.State(log, 4, 1, "client ");
+        Assert.Contains("at (0.00, 61.50, -3.25)", up);
+        Assert.Contains("[host] LOG [SELREFEN Roadmaster] Trailer 2 winching vehicle 4 down off bay 1.", log);
+        Assert.Contains("at (0.00, 60.00, -10.50)", Host.State(log, 4, 2, "client "));
+    }
+}
