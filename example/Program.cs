@@ -157,6 +157,22 @@ internal static class Program
                 Bag bag = a.Length > 3 ? ((EntityAlive)E(a[3])).bag : player.bag;
                 Console.WriteLine(bag.AddItem(new ItemStack(ItemClass.GetItem(a[1], false), int.Parse(a[2]))) ? "added" : "not added");
                 break;
+            case "block": // block <x> <y> <z> [name]: places a block there (air digs), then shows the cell
+                Vector3i cell = new Vector3i(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]));
+                if (a.Length > 4) world.SetBlockRPC(cell, new BlockValue { type = Block.GetBlockByName(a[4], false).blockID });
+                Console.WriteLine("block " + cell + ": " + world.GetBlock(cell));
+                break;
+            case "water": // water <x> <y> <z> [mass]: sets a cell's water mass, then shows it
+                Vector3i wet = new Vector3i(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3]));
+                if (a.Length > 4) world.SetWater(wet, int.Parse(a[4]));
+                Console.WriteLine("water " + wet + ": " + world.GetWater(wet).GetMass());
+                break;
+            case "trader": // trader <x1> <y1> <z1> <x2> <y2> <z2>: a trader area between the corners
+                world.AddTraderArea(new Vector3i(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3])), new Vector3i(int.Parse(a[4]), int.Parse(a[5]), int.Parse(a[6])));
+                break;
+            case "claim": // claim <x> <y> <z> <player>: that player's land claim block there
+                world.AddLandClaim(new Vector3i(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3])), new UserIdentifierLocal(a[4]));
+                break;
             case "remove": // remove <id>
                 world.RemoveEntity(int.Parse(a[1]), EnumRemoveEntityReason.Despawned);
                 break;
@@ -196,6 +212,10 @@ internal static class Program
         {
             Console.WriteLine("  speed " + v.vehicleRB.velocity.magnitude.ToString("0.00", CultureInfo.InvariantCulture) + " m/s, kinematic " + v.vehicleRB.isKinematic
                 + ", driver " + (v.AttachedMainEntity == null ? "none" : v.AttachedMainEntity.entityId.ToString()));
+            Console.WriteLine("  fuel " + v.vehicle.GetFuelLevel().ToString("0.00", CultureInfo.InvariantCulture) + " of " + v.vehicle.GetMaxFuelLevel().ToString("0.00", CultureInfo.InvariantCulture));
+            string tanks = Path.Combine(GameIO.GetSaveGameDir(), "SELREFENRoadmasterTanks.txt");
+            string level = File.Exists(tanks) ? File.ReadLines(tanks).FirstOrDefault(l => l.StartsWith(e.entityId + ";")) : null;
+            if (level != null) Console.WriteLine("  tank level " + level.Substring(level.IndexOf(';') + 1) + " L (SELREFENRoadmasterTanks.txt)");
         }
         if (e is EntityAlive alive && alive.bag != null)
         {

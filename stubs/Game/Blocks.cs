@@ -286,7 +286,7 @@ public class Block
             }
         }
         all.ForEach(b => b.Init());
-        ItemClass.Register(new ItemClass(), "ammoGasCan").ItemTags = FastTags<TagGroup.Global>.Parse("fuel,gas");
+        ItemClass.Register(new ItemClass { Stacknumber = 1000 }, "ammoGasCan").ItemTags = FastTags<TagGroup.Global>.Parse("fuel,gas");
         ItemClass.Register(new ItemClass(), "drinkJarEmpty").ItemTags = FastTags<TagGroup.Global>.Parse("jar");
         ItemClass.Register(new ItemClass(), "drinkJarRiverWater").ItemTags = FastTags<TagGroup.Global>.Parse("jar,water");
         ItemClass.Register(new ItemClass { Stacknumber = 1000 }, "resourceWood").ItemTags = FastTags<TagGroup.Global>.Parse("wood");

@@ -103,7 +103,12 @@ public partial class XUiC_Radial : XUiController
         context = _context;
     }
 
+    // Lays the buttons out; the menu is shown (printed) once it is open.
     public void updateRadialButtonPositions()
+    {
+    }
+
+    internal void Show()
     {
         for (int i = 0; i < Entries.Count; i++) Debug.Log("RADIAL " + Entries[i].CommandIndex + " " + Entries[i].Text);
     }
@@ -190,6 +195,7 @@ public partial class LocalPlayerUI : MonoBehaviour
         Radial = new XUiC_Radial { xui = xui };
         Radial.SetupMenuData();
         Radial.updateRadialButtonPositions();
+        Radial.Show();
         return Radial;
     }
 }
