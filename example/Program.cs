@@ -191,7 +191,7 @@ internal static partial class Program
                 world.Save();
                 break;
             case "reload":
-                world.Reload();
+                world = world.Reload();
                 break;
             case "state": // state <id>|me
                 PrintState(a[1] == "me" ? player : E(a[1]), a.Skip(2).ToArray());

@@ -119,32 +119,41 @@ public partial class World : WorldBase
         Debug.Log("World saved: " + Entities.Count + " entities.");
     }
 
-    // Unloads every entity but the players, then reads the saved ones back.
-    public void Reload()
+    // Unloads every entity but the players, then loads the save into a new world, as the game loads a world; the
+    // players move over.
+    public World Reload()
     {
         foreach (Entity entity in new List<Entity>(Entities.Values))
         {
             if (entity != null && !(entity is EntityPlayer)) RemoveEntity(entity.entityId, EnumRemoveEntityReason.Unloaded);
         }
         Engine.Frame();
+        var world = new World { PrimaryPlayer = PrimaryPlayer };
+        foreach (Entity player in Entities.Values)
+        {
+            player.world = world;
+            world.Entities[player.entityId] = player;
+        }
+        GameManager.Instance.World = world;
         using (var r = new BinaryReader(File.OpenRead(SaveFile)))
         {
-            NextEntityId = r.ReadInt32();
+            world.NextEntityId = r.ReadInt32();
             for (int count = r.ReadInt32(); count > 0; count--)
             {
                 string className = r.ReadString();
                 int id = r.ReadInt32();
                 byte[] data = r.ReadBytes(r.ReadInt32());
-                SpawnEntity(className, Vector3.zero, 0f, id, entity =>
+                world.SpawnEntity(className, Vector3.zero, 0f, id, entity =>
                 {
                     PooledBinaryReader reader = MemoryPools.poolBinaryReader.AllocSync(true);
                     reader.SetBaseStream(new MemoryStream(data));
                     entity.Read(1, reader, StreamModeRead.Persistency);
                 });
             }
-            ReadBlocks(r);
+            world.ReadBlocks(r);
         }
-        Debug.Log("World reloaded: " + Entities.Count + " entities.");
+        Debug.Log("World reloaded: " + world.Entities.Count + " entities.");
+        return world;
     }
 }
 
