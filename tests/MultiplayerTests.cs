@@ -22,4 +22,19 @@ public class MultiplayerTests
         Assert.Contains("[host] LOG [SELREFEN Roadmaster] Trailer 2 winching vehicle 4 down off bay 1.", log);
         Assert.Contains("at (0.00, 60.00, -10.50)", Host.State(log, 4, 2, "client "));
     }
+
+    [Fact]
+    public void ClientTankCommandIsDoneByTheHostAndFillsTheClientsJars()
+    {
+        string log = Host.RunMultiplayer(
+            "host spawn vehicleSmartFifthWaterTanker 0 60 0", "host water 0 60 -9 19500", "host water 1 60 -9 19500",
+            "host frames 2", "client join", "client player 3 60 -8", "both frames 3",
+            "client activate 2 selrefen_tank_pump_in", "both frames 30",
+            "client give drinkJarEmpty 3", "client activate 2 selrefen_tank_fill_jars", "both frames 3", "client state me");
+        Assert.Contains("[client] LOG NET sent NetPackageSelrefenRoadmasterTank to the server", log);
+        Assert.Contains("[host] LOG [SELREFEN Roadmaster] Water tanker 2 pumped in 2000 L.", log);
+        Assert.Contains("[client] LOG TOOLTIP Pumped in 2000 liters; 2000 of 2000 liters in the tank.", log);
+        Assert.Contains("[client] LOG TOOLTIP Filled 3 jars; 1997 liters left.", log);
+        Assert.Contains("bag: drinkJarRiverWater x3", log.Substring(log.IndexOf("> client state me")));
+    }
 }
