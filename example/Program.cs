@@ -14,6 +14,9 @@ internal static class Program
 {
     private static World world;
     private static EntityPlayerLocal player;
+    // The block the player last looked at, and its menu as it was shown then.
+    private static Vector3i lookAt;
+    private static BlockActivationCommand[] menu;
 
     private static int Main(string[] args)
     {
@@ -80,6 +83,7 @@ internal static class Program
         }
         foreach (Mod mod in mods) GameData.LoadConfig(Path.Combine(mod.Path, "Config"), mod.Path);
         Physics.GroundHeight = p => world.TerrainHeight;
+        Physics.WorldRaycast = (ray, range) => world.Raycast(ray, range);
         player = (EntityPlayerLocal)world.SpawnEntity("playerLocal", new Vector3(0f, world.TerrainHeight, 0f), 0f);
         world.PrimaryPlayer = player;
     }
@@ -87,6 +91,10 @@ internal static class Program
     private static float F(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
 
     private static Entity E(string id) { return world.GetEntity(int.Parse(id)) ?? throw new ArgumentException("no entity " + id); }
+
+    private static Vector3i Cell(string[] a, int i) { return new Vector3i(int.Parse(a[i]), int.Parse(a[i + 1]), int.Parse(a[i + 2])); }
+
+    private static PlatformUserIdentifierAbs Id(string playerId) { return ((EntityPlayerLocal)E(playerId)).Identity; }
 
     private static EntityVehicle Driven()
     {
@@ -164,7 +172,64 @@ internal static class Program
                 world.Save();
                 break;
             case "reload":
-                world.Reload();
+                world = world.Reload();
+                break;
+            case "aim": // aim <x> <y> <z>: the player's camera looks at that place
+                Transform eye = player.playerCamera.transform;
+                eye.rotation = Quaternion.LookRotation(new Vector3(F(a[1]), F(a[2]), F(a[3])) - Origin.position - eye.position);
+                break;
+            case "press": // press activate|reload|secondary: the player's action during the next frame
+                PlayerActionsLocal actions = player.playerInput;
+                (a[1] == "activate" ? actions.Activate : a[1] == "reload" ? actions.Reload : a[1] == "secondary" ? actions.Secondary
+                    : throw new ArgumentException("no action " + a[1])).Press();
+                break;
+            case "crate": // crate <x> <y> <z> [<item> <count>|lock <id>|user <id>|open <id> ...]: a writable crate, placed if none
+                Vector3i cell = Cell(a, 1);
+                if (!(world.GetTileEntity(cell) is TileEntityComposite crate))
+                {
+                    world.SetBlockRPC(cell, new BlockValue { type = Block.GetBlockByName("cntWoodWritableCrate", false).blockID });
+                    crate = (TileEntityComposite)world.GetTileEntity(cell);
+                }
+                for (int i = 4; i + 1 < a.Length; i += 2)
+                {
+                    ItemStack[] grid = crate.GetFeature<TEFeatureStorage>().ItemGrid;
+                    if (a[i] == "lock") (crate.Owner, crate.GetFeature<TEFeatureLockable>().locked) = (Id(a[i + 1]), true);
+                    else if (a[i] == "user") crate.GetFeature<TEFeatureLockable>().users.Add(Id(a[i + 1]));
+                    else if (a[i] == "open") LockManager.Instance.Open(crate, int.Parse(a[i + 1]));
+                    else grid[Array.FindIndex(grid, stack => stack.IsEmpty())] = new ItemStack(ItemClass.GetItem(a[i], false), int.Parse(a[i + 1]));
+                }
+                break;
+            case "look": // look <x> <y> <z> [part ...]: the player looks at a block: its text, its menu (kept for pick), crate, parts
+                BlockValue bv = world.GetBlock(lookAt = Cell(a, 1));
+                if (bv.ischild) bv = world.GetBlock(lookAt += bv.parent);
+                Console.WriteLine(bv.Block.GetBlockName() + " at " + lookAt + " rotation " + bv.rotation + ": "
+                    + string.Format(bv.Block.GetActivationText(world, bv, 0, lookAt, player), XUiUtils.GetBindingXuiMarkupString(player.playerInput.Activate)));
+                menu = bv.Block.GetBlockActivationCommands(bv, lookAt, player);
+                foreach (BlockActivationCommand c in menu) Console.WriteLine("  " + c.text + (c.enabled ? string.Empty : " (disabled)"));
+                if (world.GetTileEntity(lookAt) is TileEntityComposite box)
+                {
+                    TEFeatureLockable keyed = box.GetFeature<TEFeatureLockable>();
+                    Console.WriteLine("  owner " + (box.Owner?.CombinedString ?? "none") + (keyed.locked ? ", locked" : ", unlocked") + ", users "
+                        + (keyed.users.Count == 0 ? "none" : string.Join(" ", keyed.users)) + ", items " + string.Join(", ", box.GetFeature<TEFeatureStorage>().ItemGrid.Where(st => !st.IsEmpty())));
+                }
+                Transform model = world.GetBlockEntity(lookAt)?.transform;
+                foreach (string part in a.Skip(4))
+                {
+                    Transform found = model?.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part);
+                    Console.WriteLine("  " + part + (found == null ? " missing" : " yaw " + found.localEulerAngles.y.ToString("0", CultureInfo.InvariantCulture)));
+                }
+                break;
+            case "pick": // pick <command>: from the menu of the block looked at, as it was shown
+                BlockActivationCommand pick = menu?.FirstOrDefault(c => c.text == a[1]);
+                BlockValue there = world.GetBlock(lookAt);
+                if (pick == null || !pick.enabled) Console.WriteLine("not available: " + a[1]);
+                else there.Block.OnBlockActivated(a[1], world, lookAt, there, player);
+                break;
+            case "owner": // owner <vehicle id> <player id>: the vehicle becomes that player's
+                ((EntityVehicle)E(a[1])).vehicle.OwnerId = Id(a[2]);
+                break;
+            case "join": // join <player id>: that player plays from a client, so the game is no longer single-player
+                ConnectionManager.Instance.Clients.Add(new ClientInfo { entityId = int.Parse(a[1]) });
                 break;
             case "state": // state <id>|me
                 PrintState(a[1] == "me" ? player : E(a[1]), a.Skip(2).ToArray());

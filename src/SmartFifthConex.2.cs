@@ -23,12 +23,41 @@ namespace SelriTo.SmartFifth
         // command as handled. Every other command name goes on to the original.
         internal static bool Prefix(string _commandName, Vector3i _blockPos, EntityPlayerLocal _player, ref bool __result)
         {
-            // This string must match the command name that WithPack adds, or the pack command will
-            // never reach here.
-            if (_commandName != "selrefenConexPack") return true;
-            SmartFifthConex.Pack(_blockPos, _player);
+            // These strings must match the command names that WithPack adds, or the pack commands
+            // will never reach here.
+            if (_commandName == "selrefenConexPack") SmartFifthConex.Pack(_blockPos, _player);
+            else if (_commandName == "selrefenConexPackAll") SmartFifthConex.PackAll(_blockPos, _player);
+            else return true;
             __result = true;
             return false;
+        }
+    }
+
+    // The conex blocks (blocks.xml names this class): the game asks the block for its text, its
+    // menu, its activation and its model made, and each is handed on to the conex on the ground
+    // at the block's parent cell.
+    public class BlockSelrefenConex : Block
+    {
+        public override string GetActivationText(WorldBase _world, BlockValue _blockValue, int _clrIdx, Vector3i _blockPos, EntityAlive _entityFocusing)
+        {
+            return SmartFifthConex.GroundPrompt(_blockPos, _blockValue);
+        }
+
+        public override BlockActivationCommand[] GetBlockActivationCommands(BlockValue _blockValue, Vector3i _blockPos, EntityAlive _entityFocusing)
+        {
+            return SmartFifthConex.GroundCommands(_blockPos, _entityFocusing);
+        }
+
+        public override bool OnBlockActivated(string _commandName, WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player)
+        {
+            SmartFifthConex.GroundActivated(_commandName, _blockPos, _player);
+            return true;
+        }
+
+        public override void OnBlockEntityTransformAfterActivated(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, BlockEntityData _ebcd)
+        {
+            base.OnBlockEntityTransformAfterActivated(_world, _blockPos, _blockValue, _ebcd);
+            SmartFifthConex.GroundModel(_blockPos, _ebcd);
         }
     }
 

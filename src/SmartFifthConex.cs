@@ -915,8 +915,8 @@ namespace SelriTo.SmartFifth
                 UnpackAll(c, player);
                 return;
             }
-            if (command != LoadCommand
-                || NearestFlatbed(c, TheWorld, player) == null)
+            // With no flatbed in reach the host refuses and tells the player so.
+            if (command != LoadCommand)
             {
                 return;
             }

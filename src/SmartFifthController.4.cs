@@ -254,6 +254,7 @@ namespace SelriTo.SmartFifth
             UpdateHoseRigs();
             SmartFifthCargo.UpdateVisuals();
             SmartFifthLoads.Tick();
+            SmartFifthConex.Tick();
             UpdateTrailerLamps();
             UpdateTrailerDamageStates();
             UpdateLiveries();

@@ -569,6 +569,7 @@ namespace SelriTo.SmartFifth
             if (bag == null || stack == null || stack.IsEmpty()) return false;
             if (SmartFifthNoStorage.RefusesInto(bag)) return true;
             if (SmartFifthTankOnly.Refuses(bag, stack)) return true;
+            if (SmartFifthConex.RefusesInto(bag)) return true;
             if (loads.Count == 0) return false;
             foreach (TrailerLoad load in loads.Values)
             {

@@ -36,7 +36,7 @@ public static partial class Constants
     public static VersionInformation cVersionInformation = new VersionInformation("Stand-in 1.0 (b1)");
 }
 
-// The game's own shared assets; the stand-in's are blank, named after their path.
+// The game's own shared assets (the stand-in's are blank, named after their path) and the mods' ("#@modfolder:").
 public static partial class DataLoader
 {
     private static readonly Dictionary<string, UnityEngine.Object> assets = new Dictionary<string, UnityEngine.Object>();
@@ -46,7 +46,12 @@ public static partial class DataLoader
         if (!assets.TryGetValue(_uri, out UnityEngine.Object asset))
         {
             string name = System.IO.Path.GetFileNameWithoutExtension(_uri.Substring(_uri.LastIndexOf('?') + 1));
-            if (typeof(T) == typeof(GameObject))
+            if (_uri.StartsWith("#@modfolder:", StringComparison.Ordinal))
+            {
+                // A mod's own asset, from the first loaded mod whose bundle holds it.
+                foreach (Mod mod in ModManager.GetLoadedMods()) asset = asset ?? ModAssets.Load<T>(_uri, mod.Path);
+            }
+            else if (typeof(T) == typeof(GameObject))
             {
                 GameObject go = ModAssets.Load<GameObject>("Resources/Game.unity3d?" + name, ModAssets.StandInFolder);
                 asset = go ?? new GameObject(name, true);

@@ -218,14 +218,22 @@ public partial class PlayerActionsPermanent
     public InControl.PlayerAction Reload = new InControl.PlayerAction("PermanentReload");
 }
 
-// The player's interaction with what they look at.
+// The player's interaction with what they look at: each frame, with whether Activate was pressed.
 public partial class PlayerMoveController : MonoBehaviour
 {
     public int Interactions;
 
+    private void Update()
+    {
+        EntityPlayerLocal player = GetComponent<EntityPlayerLocal>();
+        HandleInteraction(player.playerInput.Activate.WasPressed || player.playerInput.PermanentActions.Activate.WasPressed);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleInteraction(bool _activate)
     {
-        if (_activate) Interactions++;
+        if (!_activate) return;
+        Interactions++;
+        Debug.Log("Player " + GetComponent<EntityPlayerLocal>().entityId + " interacts with what they look at");
     }
 }

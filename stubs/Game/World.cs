@@ -111,32 +111,42 @@ public partial class World : WorldBase
         Debug.Log("World saved: " + Entities.Count + " entities.");
     }
 
-    // Unloads every entity but the players, then reads the saved ones back.
-    public void Reload()
+    // Unloads every entity but the players and the blocks' models, then reads the save into a new World that
+    // becomes the game's (as the game loads a save afresh); the players move over to it.
+    public World Reload()
     {
         foreach (Entity entity in new List<Entity>(Entities.Values))
         {
             if (entity != null && !(entity is EntityPlayer)) RemoveEntity(entity.entityId, EnumRemoveEntityReason.Unloaded);
         }
+        foreach (Vector3i pos in new List<Vector3i>(models.Keys)) Clear(pos);
+        var fresh = new World { PrimaryPlayer = PrimaryPlayer };
+        foreach (Entity player in Entities.Values)
+        {
+            player.world = fresh;
+            fresh.Entities[player.entityId] = player;
+        }
+        GameManager.Instance.World = fresh;
         Engine.Frame();
         using (var r = new BinaryReader(File.OpenRead(SaveFile)))
         {
-            NextEntityId = r.ReadInt32();
+            fresh.NextEntityId = r.ReadInt32();
             for (int count = r.ReadInt32(); count > 0; count--)
             {
                 string className = r.ReadString();
                 int id = r.ReadInt32();
                 byte[] data = r.ReadBytes(r.ReadInt32());
-                SpawnEntity(className, Vector3.zero, 0f, id, entity =>
+                fresh.SpawnEntity(className, Vector3.zero, 0f, id, entity =>
                 {
                     PooledBinaryReader reader = MemoryPools.poolBinaryReader.AllocSync(true);
                     reader.SetBaseStream(new MemoryStream(data));
                     entity.Read(1, reader, StreamModeRead.Persistency);
                 });
             }
-            ReadBlocks(r);
+            fresh.ReadBlocks(r);
         }
-        Debug.Log("World reloaded: " + Entities.Count + " entities.");
+        Debug.Log("World reloaded: " + fresh.Entities.Count + " entities.");
+        return fresh;
     }
 }
 

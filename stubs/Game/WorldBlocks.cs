@@ -19,6 +19,7 @@ public partial class World
     public readonly List<KeyValuePair<Vector3i, Vector3i>> TraderAreas = new List<KeyValuePair<Vector3i, Vector3i>>();
     public readonly List<KeyValuePair<Vector3i, PlatformUserIdentifierAbs>> LandClaims = new List<KeyValuePair<Vector3i, PlatformUserIdentifierAbs>>();
     private ChunkCluster chunkCache;
+    private Collider blocksCollider;
 
     public ChunkCluster ChunkCache { get { return chunkCache ?? (chunkCache = new ChunkCluster(this)); } }
 
@@ -145,6 +146,43 @@ public partial class World
     {
         bool inside = Math.Abs(_blockPos.x) < HalfSize && Math.Abs(_blockPos.z) < HalfSize && _blockPos.y >= 0 && _blockPos.y < Height;
         return inside ? (object)new Vector2i(_blockPos.x >> 4, _blockPos.z >> 4) : null;
+    }
+
+    // The first cell a ray meets that holds a block (not the one it starts in), as a hit on the blocks' own
+    // collider; the example host hands it to Physics.RaycastAll.
+    public List<RaycastHit> Raycast(Ray _ray, float _maxDistance)
+    {
+        var hits = new List<RaycastHit>();
+        Vector3 o = _ray.origin + Origin.position, d = _ray.direction.normalized;
+        int[] cell = { (int)Math.Floor(o.x), (int)Math.Floor(o.y), (int)Math.Floor(o.z) };
+        float[] next = new float[3], step = new float[3];
+        for (int i = 0; i < 3; i++)
+        {
+            step[i] = d[i] == 0f ? float.PositiveInfinity : Math.Abs(1f / d[i]);
+            next[i] = d[i] == 0f ? float.PositiveInfinity : (cell[i] + (d[i] > 0f ? 1 : 0) - o[i]) / d[i];
+        }
+        while (true)
+        {
+            int axis = next[0] <= next[1] && next[0] <= next[2] ? 0 : next[1] <= next[2] ? 1 : 2;
+            float t = next[axis];
+            if (t > _maxDistance)
+            {
+                return hits;
+            }
+            cell[axis] += d[axis] > 0f ? 1 : -1;
+            next[axis] += step[axis];
+            if (!GetBlock(new Vector3i(cell[0], cell[1], cell[2])).isair)
+            {
+                Vector3 normal = Vector3.zero;
+                normal[axis] = d[axis] > 0f ? -1f : 1f;
+                if (blocksCollider == null)
+                {
+                    blocksCollider = new GameObject("Blocks").AddComponent<Collider>();
+                }
+                hits.Add(new RaycastHit(blocksCollider, t, _ray.GetPoint(t), normal));
+                return hits;
+            }
+        }
     }
 
     public void AddTraderArea(Vector3i min, Vector3i max) { TraderAreas.Add(new KeyValuePair<Vector3i, Vector3i>(min, max)); }
