@@ -157,6 +157,17 @@ internal static class Program
                 Bag bag = a.Length > 3 ? ((EntityAlive)E(a[3])).bag : player.bag;
                 Console.WriteLine(bag.AddItem(new ItemStack(ItemClass.GetItem(a[1], false), int.Parse(a[2]))) ? "added" : "not added");
                 break;
+            case "put": // put <id> <slot> <item> <count>: sets a bag slot directly, unnoticed by its owner (as a save restores it)
+                ((EntityAlive)E(a[1])).bag.SetSlot(int.Parse(a[2]), new ItemStack(ItemClass.GetItem(a[3], false), int.Parse(a[4])), false);
+                break;
+            case "fits": // fits <item> <count> <id>: asks an entity's bag if it can take and stack the items, then stacks them on
+                Bag into = ((EntityAlive)E(a[3])).bag;
+                var stack = new ItemStack(ItemClass.GetItem(a[1], false), int.Parse(a[2]));
+                Console.WriteLine("can take " + into.CanTakeItem(stack) + ", can stack " + into.CanStack(stack) + ", stacked " + into.TryStackItem(0, stack));
+                break;
+            case "sync": // sync <id> <flags>: which of these sync flags the vehicle replicates
+                Console.WriteLine("replicates flags " + ((EntityVehicle)E(a[1])).GetSyncFlagsReplicated(ushort.Parse(a[2])));
+                break;
             case "remove": // remove <id>
                 world.RemoveEntity(int.Parse(a[1]), EnumRemoveEntityReason.Despawned);
                 break;
@@ -206,7 +217,17 @@ internal static class Program
         {
             Transform found = e.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part)
                 ?? (e is EntityVehicle body ? body.PhysicsTransform.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part) : null);
-            Console.WriteLine("  " + part + (found == null ? " missing" : (found.gameObject.activeSelf ? " shown" : " hidden") + " at " + found.position));
+            Console.WriteLine("  " + part + (found == null ? " missing" : (found.gameObject.activeSelf ? " shown" : " hidden") + " at " + found.position + Parts(found)));
         }
+    }
+
+    // A part's turn about its own up axis, its light and its collider.
+    private static string Parts(Transform t)
+    {
+        string text = " turned " + t.localEulerAngles.y.ToString("0.0", CultureInfo.InvariantCulture);
+        Light light = t.GetComponent<Light>();
+        if (light != null) text += ", light " + (light.enabled ? "on " + light.intensity.ToString("0.00", CultureInfo.InvariantCulture) : "off");
+        Collider collider = t.GetComponent<Collider>();
+        return collider == null ? text : text + ", collider " + (collider.enabled ? "on" : "off");
     }
 }

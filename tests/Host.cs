@@ -5,7 +5,7 @@ using Xunit;
 // Runs the example host on typed commands, in a fresh working and save folder, and returns all it printed.
 internal static class Host
 {
-    private static readonly string Root = FindRoot();
+    internal static readonly string Root = FindRoot();
 
     private static string FindRoot()
     {
@@ -16,12 +16,15 @@ internal static class Host
         throw new DirectoryNotFoundException("SmartFifth.sln");
     }
 
-    internal static string Run(params string[] commands)
+    internal static string Run(params string[] commands) { return RunWithMods(Path.Combine(Root, "Mods"), commands); }
+
+    // The same, loading every mod in the given Mods folder.
+    internal static string RunWithMods(string mods, params string[] commands)
     {
         string work = Directory.CreateTempSubdirectory("smartfifth").FullName;
         File.WriteAllLines(Path.Combine(work, "commands.txt"), commands);
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--mods", Path.Combine(Root, "Mods"), "commands.txt" }) start.ArgumentList.Add(arg);
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--mods", mods, "commands.txt" }) start.ArgumentList.Add(arg);
         using Process process = Process.Start(start);
         Task<string> error = process.StandardError.ReadToEndAsync();
         string output = process.StandardOutput.ReadToEnd();
