@@ -192,6 +192,26 @@ internal static partial class Program
             case "claim": // claim <x> <y> <z> <player>: that player's land claim block there
                 world.AddLandClaim(new Vector3i(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3])), new UserIdentifierLocal(a[4]));
                 break;
+            case "put": // put <id> <slot> <item> <count>: sets a bag slot directly, unnoticed by its owner (as a save restores it)
+                ((EntityAlive)E(a[1])).bag.SetSlot(int.Parse(a[2]), new ItemStack(ItemClass.GetItem(a[3], false), int.Parse(a[4])), false);
+                break;
+            case "fits": // fits <item> <count> <id>: asks an entity's bag if it can take and stack the items, then stacks them on
+                Bag into = ((EntityAlive)E(a[3])).bag;
+                var stack = new ItemStack(ItemClass.GetItem(a[1], false), int.Parse(a[2]));
+                Console.WriteLine("can take " + into.CanTakeItem(stack) + ", can stack " + into.CanStack(stack) + ", stacked " + into.TryStackItem(0, stack));
+                break;
+            case "sync": // sync <id> <flags>: which of these sync flags the vehicle replicates
+                Console.WriteLine("replicates flags " + ((EntityVehicle)E(a[1])).GetSyncFlagsReplicated(ushort.Parse(a[2])));
+                break;
+            case "camera": // camera <x> <y> <z>: places the player's camera
+                player.playerCamera.transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3])) - Origin.position;
+                break;
+            case "net": // net <player id> <package class> <Setup args...>: that player's client sends the host a package
+                var package = (NetPackage)Activator.CreateInstance(GameData.FindType(a[2]));
+                MethodInfo setup = package.GetType().GetMethod("Setup");
+                setup.Invoke(package, setup.GetParameters().Select((p, i) => Convert.ChangeType(a[3 + i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray());
+                ConnectionManager.Instance.ReceiveFromClient(package, int.Parse(a[1]));
+                break;
             case "remove": // remove <id>
                 world.RemoveEntity(int.Parse(a[1]), EnumRemoveEntityReason.Despawned);
                 break;
@@ -302,7 +322,17 @@ internal static partial class Program
         {
             Transform found = e.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part)
                 ?? (e is EntityVehicle body ? body.PhysicsTransform.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part) : null);
-            Console.WriteLine("  " + part + (found == null ? " missing" : (found.gameObject.activeSelf ? " shown" : " hidden") + " at " + found.position));
+            Console.WriteLine("  " + part + (found == null ? " missing" : (found.gameObject.activeSelf ? " shown" : " hidden") + " at " + found.position + Parts(found)));
         }
+    }
+
+    // A part's turn about its own up axis, its light and its collider.
+    private static string Parts(Transform t)
+    {
+        string text = " turned " + t.localEulerAngles.y.ToString("0.0", CultureInfo.InvariantCulture);
+        Light light = t.GetComponent<Light>();
+        if (light != null) text += ", light " + (light.enabled ? "on " + light.intensity.ToString("0.00", CultureInfo.InvariantCulture) : "off");
+        Collider collider = t.GetComponent<Collider>();
+        return collider == null ? text : text + ", collider " + (collider.enabled ? "on" : "off");
     }
 }

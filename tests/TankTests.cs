@@ -95,9 +95,9 @@ public class TankTests
     public void LoggerStopsWhenTheLoadIsFull()
     {
         string log = Run("vehicleSmartFifthLogTrailer",
-            "give resourceWood 1950 2", "block 5 60 5 treePlain", "block -8 60 -8 treePlain", "block 8 60 -8 treePlain",
+            "give resourceWood 950 2", "block 5 60 5 treePlain", "block -8 60 -8 treePlain", "block 8 60 -8 treePlain",
             "activate 2 selrefen_log_cut", "frames 400", "block 8 60 -8", "frames 30", "activate 2 selrefen_log_cut");
-        Assert.Contains("TOOLTIP The load is full: 2 trees felled, 50 wood loaded, 2000 on board.", log);
+        Assert.Contains("TOOLTIP The load is full: 2 trees felled, 50 wood loaded, 1000 on board.", log);
         Assert.Contains("block 8, 60, -8: treePlain", log);
         Assert.Contains("TOOLTIP The load is already full. (sound ui_denied)", log);
     }
