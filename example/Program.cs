@@ -105,8 +105,8 @@ internal static class Program
             case "player": // player <x> <y> <z>
                 player.SetPosition(new Vector3(F(a[1]), F(a[2]), F(a[3])), true);
                 break;
-            case "move": // move <id> <x> <y> <z> [yaw]
-                ((EntityVehicle)E(a[1])).Teleport(new Vector3(F(a[2]), F(a[3]), F(a[4])), a.Length > 5 ? F(a[5]) : 0f);
+            case "move": // move <id> <x> <y> <z> [yaw] [roll]
+                ((EntityVehicle)E(a[1])).Teleport(new Vector3(F(a[2]), F(a[3]), F(a[4])), a.Length > 5 ? F(a[5]) : 0f, a.Length > 6 ? F(a[6]) : 0f);
                 break;
             case "frames": // frames <n>
                 Engine.Frames(int.Parse(a[1]));
@@ -196,6 +196,8 @@ internal static class Program
         {
             Console.WriteLine("  speed " + v.vehicleRB.velocity.magnitude.ToString("0.00", CultureInfo.InvariantCulture) + " m/s, kinematic " + v.vehicleRB.isKinematic
                 + ", driver " + (v.AttachedMainEntity == null ? "none" : v.AttachedMainEntity.entityId.ToString()));
+            float roll = (v.PhysicsTransform.eulerAngles.z + 180f) % 360f - 180f, brake = v.wheels.Select(w => w.wheelC.brakeTorque).DefaultIfEmpty(0f).Max();
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  roll {0:0.00}, wheel brake {1:0}, steer max {2:0.0}", roll, brake, v.vehicle.steerAngleMax));
         }
         if (e is EntityAlive alive && alive.bag != null)
         {

@@ -582,7 +582,7 @@ namespace SelriTo.SmartFifth
             if (transition == HitchTransition.None) return;
             if (transitionTractor == null || transitionTrailer == null
                 || transitionTractor.IsDead() || transitionTrailer.IsDead()
-                || !transitionTractor.HasDriver)
+                || (transition == HitchTransition.Securing && !transitionTractor.HasDriver))
             {
                 CancelHitchTransition("driver_or_entity_lost");
                 return;

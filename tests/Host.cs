@@ -16,12 +16,32 @@ internal static class Host
         throw new DirectoryNotFoundException("SmartFifth.sln");
     }
 
-    internal static string Run(params string[] commands)
+    internal static string Run(params string[] commands) { return RunOn(Path.Combine(Root, "Mods"), commands); }
+
+    // Runs the host on a copy of the Mods folder in which one file of the mod (a path under Mods/SmartFifth) has a text
+    // replaced, as a modder's edit would.
+    internal static string RunEdited(string file, string text, string replacement, params string[] commands)
+    {
+        string mods = Directory.CreateTempSubdirectory("smartfifthmods").FullName, from = Path.Combine(Root, "Mods");
+        foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string to = Path.Combine(mods, Path.GetRelativePath(from, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(f, to);
+        }
+        string edited = Path.Combine(mods, "SmartFifth", file), content = File.ReadAllText(edited);
+        Assert.Contains(text, content);
+        File.WriteAllText(edited, content.Replace(text, replacement));
+        try { return RunOn(mods, commands); }
+        finally { Directory.Delete(mods, true); }
+    }
+
+    private static string RunOn(string mods, string[] commands)
     {
         string work = Directory.CreateTempSubdirectory("smartfifth").FullName;
         File.WriteAllLines(Path.Combine(work, "commands.txt"), commands);
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--mods", Path.Combine(Root, "Mods"), "commands.txt" }) start.ArgumentList.Add(arg);
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--mods", mods, "commands.txt" }) start.ArgumentList.Add(arg);
         using Process process = Process.Start(start);
         Task<string> error = process.StandardError.ReadToEndAsync();
         string output = process.StandardOutput.ReadToEnd();
@@ -36,6 +56,16 @@ internal static class Host
         int at = -1;
         for (int i = 0; i < nth; i++) at = output.IndexOf("> state " + id, at + 1, StringComparison.Ordinal);
         Assert.True(at >= 0, "no state " + id);
+        int end = output.IndexOf("\n> ", at + 1, StringComparison.Ordinal);
+        return end < 0 ? output.Substring(at) : output.Substring(at, end - at);
+    }
+
+    // The text a command printed, up to the next command (its nth run).
+    internal static string After(string output, string command, int nth = 1)
+    {
+        int at = -1;
+        for (int i = 0; i < nth; i++) at = output.IndexOf("> " + command + "\n", at + 1, StringComparison.Ordinal);
+        Assert.True(at >= 0, "no " + command);
         int end = output.IndexOf("\n> ", at + 1, StringComparison.Ordinal);
         return end < 0 ? output.Substring(at) : output.Substring(at, end - at);
     }

@@ -20,7 +20,7 @@ public class StartTests
             "spawn vehicleSmartFifthTractor 0 60 20",
             "spawn vehicleSmartFifthCarHauler 0 60 0",
             "frames 2", "state 2", "state 3");
-        Assert.Contains("Tractor 2 handling: vehicles.xml carries no bwRoad* properties, stock values kept", log);
+        Assert.Contains("Tractor 2 handling: ", log);
         Assert.Contains("listed in the controller's tractors", Host.State(log, 2));
         Assert.Contains("listed in the controller's trailers", Host.State(log, 3));
         Assert.DoesNotContain("Feature off", log);

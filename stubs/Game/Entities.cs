@@ -208,6 +208,7 @@ public partial class EntityPlayerLocal : EntityPlayer
         if (vehicle == null) return;
         int slot = vehicle.FindAttachSlot(this);
         if (slot >= 0) vehicle.attached[slot] = null;
+        if (slot == 0) vehicle.movementInput = new MovementInput(); // the driver's input leaves with the driver
         AttachedToEntity = null;
         SetPosition(vehicle.position + vehicle.transform.right * -2f, true);
         Debug.Log("Player " + entityId + " left " + vehicle.EntityName + " " + vehicle.entityId);

@@ -71,6 +71,7 @@ public partial class XUiC_Radial : XUiController
     {
         public int CommandIndex;
         public string Icon, Text;
+        public float Angle;
     }
 
     private const int Slots = 12;
@@ -88,6 +89,7 @@ public partial class XUiC_Radial : XUiController
         {
             CreateRadialEntry(0, "ui_game_symbol_light", "UIAtlas", string.Empty, "Headlights", false);
         }
+        updateRadialButtonPositions();
     }
 
     public int currentEnabledEntriesCount() { return Entries.Count; }
@@ -103,9 +105,10 @@ public partial class XUiC_Radial : XUiController
         context = _context;
     }
 
+    // Spreads the entries evenly around the circle.
     public void updateRadialButtonPositions()
     {
-        for (int i = 0; i < Entries.Count; i++) Debug.Log("RADIAL " + Entries[i].CommandIndex + " " + Entries[i].Text);
+        for (int i = 0; i < Entries.Count; i++) Entries[i].Angle = 360f * i / Entries.Count;
     }
 
     public void Pick(int _commandIndex) { handler(this, _commandIndex, context); }
@@ -189,7 +192,7 @@ public partial class LocalPlayerUI : MonoBehaviour
     {
         Radial = new XUiC_Radial { xui = xui };
         Radial.SetupMenuData();
-        Radial.updateRadialButtonPositions();
+        foreach (XUiC_Radial.Entry entry in Radial.Entries) Debug.Log("RADIAL " + entry.CommandIndex + " " + entry.Text);
         return Radial;
     }
 }

@@ -137,7 +137,7 @@ public partial class EntityVehicle : EntityAlive
     public partial class Wheel
     {
         public WheelCollider wheelC;
-        public Transform steerT;
+        public Transform steerT; // the two front wheels' own (they steer), null on the rest
         public float sideStiffnessBase;
         public float forwardStiffnessBase;
         public WheelFrictionCurve sideFriction;
@@ -191,7 +191,7 @@ public partial class EntityVehicle : EntityAlive
         var list = new List<Wheel>();
         foreach (WheelCollider collider in physics.GetComponentsInChildren<WheelCollider>(true))
         {
-            list.Add(new Wheel { wheelC = collider, steerT = collider.transform, sideFriction = collider.sidewaysFriction, forwardFriction = collider.forwardFriction, sideStiffnessBase = collider.sidewaysFriction.stiffness, forwardStiffnessBase = collider.forwardFriction.stiffness });
+            list.Add(new Wheel { wheelC = collider, steerT = list.Count < 2 ? collider.transform : null, sideFriction = collider.sidewaysFriction, forwardFriction = collider.forwardFriction, sideStiffnessBase = collider.sidewaysFriction.stiffness, forwardStiffnessBase = collider.forwardFriction.stiffness });
         }
         wheels = list.ToArray();
         if (wheels.Length >= 3)
@@ -210,10 +210,10 @@ public partial class EntityVehicle : EntityAlive
     }
 
     // Places the vehicle, its body with it.
-    public void Teleport(Vector3 _pos, float _yaw)
+    public void Teleport(Vector3 _pos, float _yaw, float _roll = 0f)
     {
         SetPosition(_pos, true);
-        SetRotation(new Vector3(0f, _yaw, 0f));
+        SetRotation(new Vector3(0f, _yaw, _roll));
         PhysicsTransform.rotation = qrotation;
         vehicleRB.velocity = Vector3.zero;
         vehicleRB.angularVelocity = Vector3.zero;
@@ -232,7 +232,8 @@ public partial class EntityVehicle : EntityAlive
     }
 
     // The game's own driving, plainly: throttle and steer become torque on the driven wheels, and the wheels'
-    // torque becomes speed along the body's heading; a vehicle without a driver brakes.
+    // torque becomes speed along the body's heading and the steer its yaw (its roll spin is kept); a
+    // vehicle without a driver brakes.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PhysicsFixedUpdate()
     {
@@ -275,7 +276,8 @@ public partial class EntityVehicle : EntityAlive
         if (velocityMax > 0f) speed = Mathf.Clamp(speed, -velocityMax, velocityMax);
         speed = Mathf.MoveTowards(speed, 0f, (brake / vehicleRB.mass + 0.2f) * dt);
         vehicleRB.velocity = forward * speed + Vector3.up * velocity.y;
-        vehicleRB.angularVelocity = Vector3.up * (speed * (float)Math.Tan(steer / Mathf.Rad2Deg) / wheelBase);
+        vehicleRB.angularVelocity = forward * Vector3.Dot(vehicleRB.angularVelocity, forward)
+            + Vector3.up * (speed * (float)Math.Tan(steer / Mathf.Rad2Deg) / wheelBase);
         vehicle.CurrentForwardVelocity = speed;
         vehicle.CurrentMotorTorquePercent = Mathf.Abs(throttle);
         if (IsEngineRunning) vehicle.Fuel = Mathf.Max(0f, vehicle.Fuel - Mathf.Abs(throttle) * 0.01f * dt);
