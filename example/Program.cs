@@ -157,6 +157,16 @@ internal static class Program
                 Bag bag = a.Length > 3 ? ((EntityAlive)E(a[3])).bag : player.bag;
                 Console.WriteLine(bag.AddItem(new ItemStack(ItemClass.GetItem(a[1], false), int.Parse(a[2]))) ? "added" : "not added");
                 break;
+            case "scroll": // scroll <scale>: the seated camera's distance scale
+                EntityVehicle.cameraDistScale = F(a[1]);
+                break;
+            case "damage": // damage <id> <points>: takes health off a vehicle
+                Vehicle hurt = ((EntityVehicle)E(a[1])).vehicle;
+                hurt.Health = Mathf.Max(0f, hurt.Health - F(a[2]));
+                break;
+            case "install": // install <id> <item>|none: puts an item modification on a vehicle, or takes them all off
+                ((EntityVehicle)E(a[1])).vehicle.Modify(a[2] == "none" ? null : ItemClass.GetItem(a[2], false));
+                break;
             case "remove": // remove <id>
                 world.RemoveEntity(int.Parse(a[1]), EnumRemoveEntityReason.Despawned);
                 break;
@@ -172,6 +182,26 @@ internal static class Program
             default:
                 Console.WriteLine("unknown command " + a[0]);
                 break;
+        }
+    }
+
+    // A part's turn and scale, and its renderer's materials (texture, emission, gloss), light and particles.
+    private static void PrintPart(Transform t)
+    {
+        CultureInfo c = CultureInfo.InvariantCulture;
+        Console.WriteLine(string.Format(c, "    rot {0}, scale {1}", t.localEulerAngles, t.lossyScale));
+        foreach (Renderer r in t.GetComponents<Renderer>())
+        {
+            foreach (Material m in r.sharedMaterials)
+            {
+                Console.WriteLine(string.Format(c, "    {0}material {1}: {2}, emission {3}{4}, gloss {5:0.00}", r.enabled ? "" : "hidden ", m.name,
+                    m.GetTexture("_MainTex")?.name, m.GetColor("_EmissionColor"), m.IsKeywordEnabled("_EMISSION") ? " _EMISSION" : "", m.GetFloat("_Glossiness")));
+            }
+        }
+        foreach (Light l in t.GetComponents<Light>()) Console.WriteLine(string.Format(c, "    light {0} {1}, intensity {2:0.00}", l.type, l.enabled ? "on" : "off", l.intensity));
+        foreach (ParticleSystem p in t.GetComponents<ParticleSystem>())
+        {
+            Console.WriteLine(string.Format(c, "    particles {0}, rate {1:0.0}, colour {2}", p.isPlaying ? "playing" : "stopped", p.emission.rateOverTime.constant, p.main.startColor.color));
         }
     }
 
@@ -199,6 +229,11 @@ internal static class Program
             float roll = (v.PhysicsTransform.eulerAngles.z + 180f) % 360f - 180f, brake = v.wheels.Select(w => w.wheelC.brakeTorque).DefaultIfEmpty(0f).Max();
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  roll {0:0.00}, wheel brake {1:0}, steer max {2:0.0}", roll, brake, v.vehicle.steerAngleMax));
         }
+        if (e is EntityPlayerLocal me)
+        {
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  camera at {0}, near clip {1:0.00}, driving position {2}, body {3}, distance scale {4:0.00}",
+                me.playerCamera.transform.position, me.playerCamera.nearClipPlane, me.vp_FPCamera.DrivingPosition, me.emodel.visible ? "shown" : "hidden", EntityVehicle.cameraDistScale));
+        }
         if (e is EntityAlive alive && alive.bag != null)
         {
             var items = alive.bag.GetSlots().Where(s => s != null && !s.IsEmpty()).Select(s => s.itemValue.ItemClass.GetItemName() + " x" + s.count);
@@ -209,6 +244,7 @@ internal static class Program
             Transform found = e.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part)
                 ?? (e is EntityVehicle body ? body.PhysicsTransform.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part) : null);
             Console.WriteLine("  " + part + (found == null ? " missing" : (found.gameObject.activeSelf ? " shown" : " hidden") + " at " + found.position));
+            if (found != null) PrintPart(found);
         }
     }
 }

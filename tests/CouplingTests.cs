@@ -6,7 +6,7 @@ using Xunit;
 public class CouplingTests
 {
     // The fifth wheel 0.1 m in front of the kingpin: the automatic secure cycle starts once the driver sits.
-    private static readonly string[] Coupled =
+    internal static readonly string[] Coupled =
     {
         "spawn vehicleSmartFifthTractor 0 60 6.7", "spawn vehicleSmartFifthCarHauler 0 60 0", "frames 2", "activate 2 drive", "frames 205",
     };
@@ -112,8 +112,8 @@ public class CouplingTests
     {
         string[] drive = { "spawn vehicleSmartFifthTractor 0 60 20", "move 2 0 60 20 0 6", "activate 2 drive", "drive 1 0.5", "frames 15", "state 2", "frames 135", "state 2" };
         string log = Host.Run(drive);
-        string edited = Host.RunEdited("Config/vehicles.xml", "\"bwRoadAntiRoll\" value=\"8000\" />\n    <property name=\"bwRoadSteerAtSpeed\" value=\"10:35,30:18,55:8\"",
-            "\"bwRoadSteerAtSpeed\" value=\"30:18,10:35\"", drive);
+        string edited = Host.RunEdited(new[] { ("SmartFifth/Config/vehicles.xml", "\"bwRoadAntiRoll\" value=\"8000\" />\n    <property name=\"bwRoadSteerAtSpeed\" value=\"10:35,30:18,55:8\"",
+            "\"bwRoadSteerAtSpeed\" value=\"30:18,10:35\"") }, drive);
         Assert.Contains("Tractor 2 handling: steer side 1.50, drive side 1.20, forward 1.50, COM y 0.60, substeps 5/12/15, anti-roll 8000 on 3 axles", log);
         Assert.Equal(1, Count(log, "Standalone Roadmaster profile armed"));
         Assert.Matches(@"Bobtail Telemetry\] profile=standalone, tractor=[1-9][\d.]* m/s, throttle=1.00", log);

@@ -18,9 +18,9 @@ internal static class Host
 
     internal static string Run(params string[] commands) { return RunOn(Path.Combine(Root, "Mods"), commands); }
 
-    // Runs the host on a copy of the Mods folder in which one file of the mod (a path under Mods/SmartFifth) has a text
-    // replaced, as a modder's edit would.
-    internal static string RunEdited(string file, string text, string replacement, params string[] commands)
+    // Runs the host on a copy of the Mods folder with files edited as a modder would: each edit names a file under
+    // Mods/ and replaces a text in it; with no text it writes a new file, with no replacement it deletes the file.
+    internal static string RunEdited((string File, string Text, string Replacement)[] edits, params string[] commands)
     {
         string mods = Directory.CreateTempSubdirectory("smartfifthmods").FullName, from = Path.Combine(Root, "Mods");
         foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
@@ -29,9 +29,19 @@ internal static class Host
             Directory.CreateDirectory(Path.GetDirectoryName(to));
             File.Copy(f, to);
         }
-        string edited = Path.Combine(mods, "SmartFifth", file), content = File.ReadAllText(edited);
-        Assert.Contains(text, content);
-        File.WriteAllText(edited, content.Replace(text, replacement));
+        foreach ((string file, string text, string replacement) in edits)
+        {
+            string path = Path.Combine(mods, file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            if (replacement == null) File.Delete(path);
+            else if (text == null) File.WriteAllText(path, replacement);
+            else
+            {
+                string content = File.ReadAllText(path);
+                Assert.Contains(text, content);
+                File.WriteAllText(path, content.Replace(text, replacement));
+            }
+        }
         try { return RunOn(mods, commands); }
         finally { Directory.Delete(mods, true); }
     }

@@ -175,12 +175,18 @@ public partial class EntityPlayerLocal : EntityPlayer
         Identity = new UserIdentifierLocal(userId);
         bag = new Bag(45);
         Party = new Party();
-        var body = new GameObject("PlayerBody");
+        // The body is the class's placeholder model (its bones), or a bare one with a head.
+        GameObject prefab = ModAssets.LoadPrefab(EntityClass.list[entityClass].Properties.GetString("Prefab"), ModAssets.StandInFolder);
+        var body = prefab != null ? UnityEngine.Object.Instantiate(prefab) : new GameObject("PlayerBody");
         body.transform.SetParent(transform, false);
-        var head = new GameObject("Head");
-        head.transform.SetParent(body.transform, false);
-        head.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-        emodel = new EModelBase { model = body.transform, head = head.transform };
+        Transform head = Array.Find(body.GetComponentsInChildren<Transform>(true), t => t.name == "Head");
+        if (head == null)
+        {
+            head = new GameObject("Head").transform;
+            head.SetParent(body.transform, false);
+            head.localPosition = new Vector3(0f, 1.6f, 0f);
+        }
+        emodel = new EModelBase { model = body.transform, head = head };
         var eye = new GameObject("Camera");
         eye.tag = "MainCamera";
         eye.transform.SetParent(transform, false);
@@ -214,14 +220,16 @@ public partial class EntityPlayerLocal : EntityPlayer
         Debug.Log("Player " + entityId + " left " + vehicle.EntityName + " " + vehicle.entityId);
     }
 
-    // While seated the camera sits where the vehicle's camera offset puts it, as the game's camera does each frame.
+    // While seated the camera sits at the vehicle's camera offset from its driving position (the vehicle's pivot
+    // unless the offset's caller moves it), as the game's camera does each frame.
     public override void Update()
     {
         EntityVehicle vehicle = AttachedToEntity as EntityVehicle;
         if (vehicle == null || vehicle.PhysicsTransform == null) return;
         SetPosition(vehicle.position, false);
+        vp_FPCamera.DrivingPosition = vehicle.PhysicsTransform.position;
         Vector3 offset = vehicle.GetCameraOffset(this);
-        playerCamera.transform.position = vehicle.PhysicsTransform.TransformPoint(offset);
+        playerCamera.transform.position = vp_FPCamera.DrivingPosition + vehicle.PhysicsTransform.rotation * offset;
     }
 }
 

@@ -72,7 +72,7 @@ public partial class Vehicle
         Fuel = Floats("FuelStart", 1, 0f)[0];
         Health = HealthMax;
         string item = _properties.GetString("Item");
-        itemValue = item.Length > 0 ? ItemClass.GetItem(item, false) : ItemValue.None;
+        itemValue = item.Length > 0 ? ItemClass.GetItem(item, false) : ItemValue.None.Clone();
     }
 
     internal float[] Floats(string _name, int _count, float _default)
@@ -96,6 +96,16 @@ public partial class Vehicle
     // The game paints a vehicle with its colours.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetColors() { }
+
+    // The player installs an item modification on the vehicle, or takes them all off (null); the game repaints it.
+    public void Modify(ItemValue _mod)
+    {
+        var mods = new List<ItemValue>(itemValue.Modifications);
+        if (_mod == null) mods.Clear();
+        else mods.Add(_mod);
+        itemValue.Modifications = mods.ToArray();
+        SetColors();
+    }
 
     // The IK targets of a seat: the model's nodes named "IK_<seat>_<name>".
     public List<IKController.Target> GetIKTargets(int _slot)

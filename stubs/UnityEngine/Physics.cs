@@ -284,8 +284,9 @@ namespace UnityEngine
         public SoftJointLimit angularZLimit { get; set; }
         public JointProjectionMode projectionMode { get; set; }
 
-        // Linear motion locked on all three axes: the connected body is moved so the two anchors meet, and its
-        // velocity at the anchor becomes this body's. A kinematic connected body pulls this body instead.
+        // Linear motion locked on all three axes: the connected body turns about the vertical through its centre of
+        // mass to face the pull and is moved so the two anchors meet, and its velocity at the anchor becomes this
+        // body's (turning it as that anchor moves sideways). A kinematic connected body pulls this body instead.
         // Nothing else (angular limits, breaking) is solved.
         internal void Solve()
         {
@@ -303,9 +304,20 @@ namespace UnityEngine
             Vector3 pb = b.transform.TransformPoint(connectedAnchor);
             if (!b.isKinematic)
             {
+                Vector3 com = b.worldCenterOfMass, from = Vector3.ProjectOnPlane(pb - com, Vector3.up), to = Vector3.ProjectOnPlane(pa - com, Vector3.up);
+                if (from.sqrMagnitude > 1e-4f && to.sqrMagnitude > 1e-4f)
+                {
+                    Quaternion turn = Quaternion.AngleAxis(Vector3.SignedAngle(from, to, Vector3.up), Vector3.up);
+                    b.transform.rotation = turn * b.transform.rotation;
+                    b.transform.position = com + turn * (b.transform.position - com);
+                    pb = b.transform.TransformPoint(connectedAnchor);
+                }
                 b.transform.position += pa - pb;
-                Vector3 va = a != null ? a.GetPointVelocity(pa) : Vector3.zero;
-                b.velocity = va - Vector3.Cross(b.angularVelocity, pa - b.worldCenterOfMass);
+                // The anchor's sideways speed turns the body about that vertical; the rest carries it along.
+                Vector3 va = a != null ? a.GetPointVelocity(pa) : Vector3.zero, w = b.angularVelocity;
+                Vector3 side = to.sqrMagnitude > 1e-4f ? Vector3.ProjectOnPlane(Vector3.ProjectOnPlane(va, Vector3.up), to.normalized) : Vector3.zero;
+                b.angularVelocity = to.sqrMagnitude > 1e-4f ? w - Vector3.up * w.y + Vector3.Cross(to, side) / to.sqrMagnitude : w;
+                b.velocity = va - side;
             }
             else if (a != null && !a.isKinematic)
             {
