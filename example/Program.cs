@@ -124,8 +124,8 @@ internal static partial class Program
             case "player": // player <x> <y> <z>
                 player.SetPosition(new Vector3(F(a[1]), F(a[2]), F(a[3])), true);
                 break;
-            case "move": // move <id> <x> <y> <z> [yaw]
-                ((EntityVehicle)E(a[1])).Teleport(new Vector3(F(a[2]), F(a[3]), F(a[4])), a.Length > 5 ? F(a[5]) : 0f);
+            case "move": // move <id> <x> <y> <z> [yaw] [roll]
+                ((EntityVehicle)E(a[1])).Teleport(new Vector3(F(a[2]), F(a[3]), F(a[4])), a.Length > 5 ? F(a[5]) : 0f, a.Length > 6 ? F(a[6]) : 0f);
                 break;
             case "frames": // frames <n>
                 Engine.Frames(int.Parse(a[1]));
@@ -212,6 +212,16 @@ internal static partial class Program
                 setup.Invoke(package, setup.GetParameters().Select((p, i) => Convert.ChangeType(a[3 + i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray());
                 ConnectionManager.Instance.ReceiveFromClient(package, int.Parse(a[1]));
                 break;
+            case "scroll": // scroll <scale>: the seated camera's distance scale
+                EntityVehicle.cameraDistScale = F(a[1]);
+                break;
+            case "damage": // damage <id> <points>: takes health off a vehicle
+                Vehicle hurt = ((EntityVehicle)E(a[1])).vehicle;
+                hurt.Health = Mathf.Max(0f, hurt.Health - F(a[2]));
+                break;
+            case "install": // install <id> <item>|none: puts an item modification on a vehicle, or takes them all off
+                ((EntityVehicle)E(a[1])).vehicle.Modify(a[2] == "none" ? null : ItemClass.GetItem(a[2], false));
+                break;
             case "remove": // remove <id>
                 world.RemoveEntity(int.Parse(a[1]), EnumRemoveEntityReason.Despawned);
                 break;
@@ -287,6 +297,26 @@ internal static partial class Program
         }
     }
 
+    // A part's turn and scale, and its renderer's materials (texture, emission, gloss), light and particles.
+    private static void PrintPart(Transform t)
+    {
+        CultureInfo c = CultureInfo.InvariantCulture;
+        Console.WriteLine(string.Format(c, "    rot {0}, scale {1}", t.localEulerAngles, t.lossyScale));
+        foreach (Renderer r in t.GetComponents<Renderer>())
+        {
+            foreach (Material m in r.sharedMaterials)
+            {
+                Console.WriteLine(string.Format(c, "    {0}material {1}: {2}, emission {3}{4}, gloss {5:0.00}", r.enabled ? "" : "hidden ", m.name,
+                    m.GetTexture("_MainTex")?.name, m.GetColor("_EmissionColor"), m.IsKeywordEnabled("_EMISSION") ? " _EMISSION" : "", m.GetFloat("_Glossiness")));
+            }
+        }
+        foreach (Light l in t.GetComponents<Light>()) Console.WriteLine(string.Format(c, "    light {0} {1}, intensity {2:0.00}", l.type, l.enabled ? "on" : "off", l.intensity));
+        foreach (ParticleSystem p in t.GetComponents<ParticleSystem>())
+        {
+            Console.WriteLine(string.Format(c, "    particles {0}, rate {1:0.0}, colour {2}", p.isPlaying ? "playing" : "stopped", p.emission.rateOverTime.constant, p.main.startColor.color));
+        }
+    }
+
     // An entity's state: place, heading, speed, the mod's own public fields, where the mod lists it, riders, bag,
     // and any named parts asked for.
     private static void PrintState(Entity e, string[] parts)
@@ -312,6 +342,13 @@ internal static partial class Program
             string tanks = Path.Combine(GameIO.GetSaveGameDir(), "SELREFENRoadmasterTanks.txt");
             string level = File.Exists(tanks) ? File.ReadLines(tanks).FirstOrDefault(l => l.StartsWith(e.entityId + ";")) : null;
             if (level != null) Console.WriteLine("  tank level " + level.Substring(level.IndexOf(';') + 1) + " L (SELREFENRoadmasterTanks.txt)");
+            float roll = (v.PhysicsTransform.eulerAngles.z + 180f) % 360f - 180f, brake = v.wheels.Select(w => w.wheelC.brakeTorque).DefaultIfEmpty(0f).Max();
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  roll {0:0.00}, wheel brake {1:0}, steer max {2:0.0}", roll, brake, v.vehicle.steerAngleMax));
+        }
+        if (e is EntityPlayerLocal me)
+        {
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  camera at {0}, near clip {1:0.00}, driving position {2}, body {3}, distance scale {4:0.00}",
+                me.playerCamera.transform.position, me.playerCamera.nearClipPlane, me.vp_FPCamera.DrivingPosition, me.emodel.visible ? "shown" : "hidden", EntityVehicle.cameraDistScale));
         }
         if (e is EntityAlive alive && alive.bag != null)
         {
@@ -323,6 +360,7 @@ internal static partial class Program
             Transform found = e.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part)
                 ?? (e is EntityVehicle body ? body.PhysicsTransform.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == part) : null);
             Console.WriteLine("  " + part + (found == null ? " missing" : (found.gameObject.activeSelf ? " shown" : " hidden") + " at " + found.position + Parts(found)));
+            if (found != null) PrintPart(found);
         }
     }
 

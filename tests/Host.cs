@@ -16,13 +16,40 @@ internal static class Host
         throw new DirectoryNotFoundException("SmartFifth.sln");
     }
 
-    internal static string Run(params string[] commands) { return Run(false, Path.Combine(Root, "Mods"), commands); }
-
-    // The same, loading every mod in the given Mods folder.
-    internal static string RunWithMods(string mods, params string[] commands) { return Run(false, mods, commands); }
+    internal static string Run(params string[] commands) { return RunOn(Path.Combine(Root, "Mods"), commands); }
 
     // A host and a client (the example's --mp): each command starts with "host", "client" or "both".
     internal static string RunMultiplayer(params string[] commands) { return Run(true, Path.Combine(Root, "Mods"), commands); }
+
+    // Runs the host on a copy of the Mods folder with files edited as a modder would: each edit names a file under
+    // Mods/ and replaces a text in it; with no text it writes a new file, with no replacement it deletes the file.
+    internal static string RunEdited((string File, string Text, string Replacement)[] edits, params string[] commands)
+    {
+        string mods = Directory.CreateTempSubdirectory("smartfifthmods").FullName, from = Path.Combine(Root, "Mods");
+        foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string to = Path.Combine(mods, Path.GetRelativePath(from, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(f, to);
+        }
+        foreach ((string file, string text, string replacement) in edits)
+        {
+            string path = Path.Combine(mods, file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            if (replacement == null) File.Delete(path);
+            else if (text == null) File.WriteAllText(path, replacement);
+            else
+            {
+                string content = File.ReadAllText(path);
+                Assert.Contains(text, content);
+                File.WriteAllText(path, content.Replace(text, replacement));
+            }
+        }
+        try { return RunOn(mods, commands); }
+        finally { Directory.Delete(mods, true); }
+    }
+
+    private static string RunOn(string mods, string[] commands) { return Run(false, mods, commands); }
 
     private static string Run(bool multiplayer, string mods, string[] commands)
     {
@@ -45,6 +72,16 @@ internal static class Host
         int at = -1;
         for (int i = 0; i < nth; i++) at = output.IndexOf("> " + side + "state " + id, at + 1, StringComparison.Ordinal);
         Assert.True(at >= 0, "no state " + id);
+        int end = output.IndexOf("\n> ", at + 1, StringComparison.Ordinal);
+        return end < 0 ? output.Substring(at) : output.Substring(at, end - at);
+    }
+
+    // The text a command printed, up to the next command (its nth run).
+    internal static string After(string output, string command, int nth = 1)
+    {
+        int at = -1;
+        for (int i = 0; i < nth; i++) at = output.IndexOf("> " + command + "\n", at + 1, StringComparison.Ordinal);
+        Assert.True(at >= 0, "no " + command);
         int end = output.IndexOf("\n> ", at + 1, StringComparison.Ordinal);
         return end < 0 ? output.Substring(at) : output.Substring(at, end - at);
     }

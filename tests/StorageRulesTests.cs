@@ -37,9 +37,11 @@ public class StorageRulesTests
             "storage 2", "drop 0 0", "frames 26", "state 2 Stage_1 Stage_50 SelrefenLoadBox_50",
             "sync 2 12", "sync 3 12");
         Assert.Contains("Load bundle SmartFifthLogLoads.unity3d read from SmartFifth: 5 stages, the first log included", log);
-        Assert.Contains("Stage_1 hidden at (0.00, 60.00, 0.00) turned 0.0\n  SelrefenLoadBox_1 shown at (0.00, 60.00, 0.00) turned 0.0, collider off", Host.State(log, 2, 1));
+        Assert.Contains("Stage_1 hidden at (0.00, 60.00, 0.00) turned 0.0", Host.State(log, 2, 1));
+        Assert.Contains("SelrefenLoadBox_1 shown at (0.00, 60.00, 0.00) turned 0.0, collider off", Host.State(log, 2, 1));
         Assert.Contains("Load on trailer 2: 1 on board -> stage 1 (from 1).", log);
-        Assert.Contains("Stage_1 shown at (0.00, 60.00, 0.00) turned 0.0\n  SelrefenLoadBox_1 shown at (0.00, 60.00, 0.00) turned 0.0, collider on", Host.State(log, 2, 2));
+        Assert.Contains("Stage_1 shown at (0.00, 60.00, 0.00) turned 0.0", Host.State(log, 2, 2));
+        Assert.Contains("SelrefenLoadBox_1 shown at (0.00, 60.00, 0.00) turned 0.0, collider on", Host.State(log, 2, 2));
         Assert.Contains("Load on trailer 2: 601 on board -> stage 50 (from 500).", log);
         string full = Host.State(log, 2, 3);
         Assert.Contains("Stage_1 hidden", full);
@@ -99,24 +101,21 @@ public class StorageRulesTests
     [Fact]
     public void RulesAreAskedInOrderNoStorageTankConexLoad()
     {
-        string mods = Directory.CreateTempSubdirectory("smartfifthmods").FullName;
-        Directory.CreateSymbolicLink(Path.Combine(mods, "SmartFifth"), Path.Combine(Host.Root, "Mods", "SmartFifth"));
-        string config = Directory.CreateDirectory(Path.Combine(mods, "RuleOrder", "Config")).FullName;
-        File.WriteAllText(Path.Combine(mods, "RuleOrder", "ModInfo.xml"), "<xml><Name value=\"RuleOrder\" /></xml>");
         string rules = "<property name=\"StorageSlots\" value=\"4\" /><property name=\"selrefenTankOnly\" value=\"ammoGasCan\" />"
             + "<property name=\"selrefenConexSize\" value=\"20\" /><property name=\"selrefenLoadBundle\" value=\"SmartFifthLogLoads\" />"
             + "<property name=\"selrefenLoadItems\" value=\"resourceWood:1\" /><property name=\"selrefenLoadStages\" value=\"25,50,75,100\" />"
             + "<property name=\"selrefenLoadOnly\" value=\"true\" />";
-        File.WriteAllText(Path.Combine(config, "vehicles.xml"), "<vehicles><vehicle name=\"allRules\"><property name=\"selrefenNoStorage\" value=\"true\" />"
-            + rules + "</vehicle><vehicle name=\"noNoStorage\">" + rules + "</vehicle></vehicles>");
         string trailer = "<property name=\"Class\" value=\"SelriTo.SmartFifth.EntitySmartFifthTrailer, SmartFifth\" /></entity_class>";
-        File.WriteAllText(Path.Combine(config, "entityclasses.xml"), "<entity_classes><entity_class name=\"allRules\">" + trailer
-            + "<entity_class name=\"noNoStorage\">" + trailer + "</entity_classes>");
-        string log = Host.RunWithMods(mods,
+        string log = Host.RunEdited(new (string, string, string)[]
+            {
+                ("RuleOrder/ModInfo.xml", null, "<xml><Name value=\"RuleOrder\" /></xml>"),
+                ("RuleOrder/Config/vehicles.xml", null, "<vehicles><vehicle name=\"allRules\"><property name=\"selrefenNoStorage\" value=\"true\" />"
+                    + rules + "</vehicle><vehicle name=\"noNoStorage\">" + rules + "</vehicle></vehicles>"),
+                ("RuleOrder/Config/entityclasses.xml", null, "<entity_classes><entity_class name=\"allRules\">" + trailer
+                    + "<entity_class name=\"noNoStorage\">" + trailer + "</entity_classes>"),
+            },
             "spawn allRules 0 60 0", "spawn noNoStorage 10 60 0", "give resourceWood 5", "give ammoGasCan 5", "frames 2",
             "storage 2", "drop 0 0", "storage 3", "drop 0 0", "drop 0 1");
-        Directory.Delete(Path.Combine(mods, "SmartFifth"));
-        Directory.Delete(mods, true);
         Assert.Contains("> drop 0 0\nLOG TOOLTIP This trailer has no storage. (sound ui_denied)\nrefused", log);
         Assert.Contains("> drop 0 0\nLOG TOOLTIP This tanker does not take that. (sound ui_denied)\nrefused", log);
         Assert.Contains("> drop 0 1\nLOG TOOLTIP A conex flatbed carries its conex and no storage. (sound ui_denied)\nrefused", log);
