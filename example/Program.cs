@@ -206,12 +206,6 @@ internal static partial class Program
             case "camera": // camera <x> <y> <z>: places the player's camera
                 player.playerCamera.transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3])) - Origin.position;
                 break;
-            case "net": // net <player id> <package class> <Setup args...>: that player's client sends the host a package
-                var package = (NetPackage)Activator.CreateInstance(GameData.FindType(a[2]));
-                MethodInfo setup = package.GetType().GetMethod("Setup");
-                setup.Invoke(package, setup.GetParameters().Select((p, i) => Convert.ChangeType(a[3 + i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray());
-                ConnectionManager.Instance.ReceiveFromClient(package, int.Parse(a[1]));
-                break;
             case "scroll": // scroll <scale>: the seated camera's distance scale
                 EntityVehicle.cameraDistScale = F(a[1]);
                 break;

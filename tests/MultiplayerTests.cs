@@ -37,4 +37,17 @@ public class MultiplayerTests
         Assert.Contains("[client] LOG TOOLTIP Filled 3 jars; 1997 liters left.", log);
         Assert.Contains("bag: drinkJarRiverWater x3", log.Substring(log.IndexOf("> client state me")));
     }
+
+    [Fact]
+    public void EveryMachinesVanDoorsFollowWhoHasTheStorageOpenAndALateClientAsks()
+    {
+        string log = Host.RunMultiplayer(
+            "host spawn vehicleSmartFifthDryVan 0 60 0", "host player 5 60 0", "host frames 2", "host storage 2", "host frames 10",
+            "client join", "both frames 80", "client state 2 SelrefenVanDoorHinge_L", "host storage close", "both frames 250",
+            "client player 5 60 -1", "client storage 2", "both frames 80", "host state 2 SelrefenVanDoorHinge_L");
+        Assert.Contains("[client] LOG NET sent NetPackageSelrefenRoadmasterDoors to the server", log);
+        Assert.Contains("turned 270.0", Host.State(log, 2, 1, "client "));
+        Assert.Contains("[host] LOG NET received NetPackageSelrefenRoadmasterDoors from player 3", log);
+        Assert.Contains("turned 270.0", Host.State(log, 2, 1, "host "));
+    }
 }

@@ -33,15 +33,14 @@ public class VanDoorsTests
     [Fact]
     public void OnTheHostAGonePlayerNoLongerHoldsTheDoorsOpen()
     {
-        string log = Host.Run(
-            "spawn vehicleSmartFifthDryVan 0 60 0", "spawn playerRemote 5 60 3", "player 5 60 0", "frames 2",
-            "net 3 SelriTo.SmartFifth.NetPackageSelrefenRoadmasterDoors 1 2 true", "storage 2", "frames 80", "storage close",
-            "frames 250", "state 2 SelrefenVanDoorHinge_L", "remove 3", "frames 50", "state 2 SelrefenVanDoorHinge_L",
-            "frames 210", "state 2 SelrefenVanDoorHinge_L");
-        Assert.Contains("NET received NetPackageSelrefenRoadmasterDoors from player 3\nLOG NET sent NetPackageSelrefenRoadmasterDoors to player 3", log);
-        Assert.Contains("turned 270.0", Host.State(log, 2, 1));
-        Assert.Contains("> frames 50\nLOG NET sent NetPackageSelrefenRoadmasterDoors to player 3", log);
-        Assert.Contains("turned 270.0", Host.State(log, 2, 2));
-        Assert.Contains("turned 0.0", Host.State(log, 2, 3));
+        string log = Host.RunMultiplayer(
+            "host spawn vehicleSmartFifthDryVan 0 60 0", "host frames 2", "client join", "client player 5 60 0", "both frames 3",
+            "client storage 2", "both frames 250", "host state 2 SelrefenVanDoorHinge_L",
+            "host remove 3", "both frames 30", "host state 2 SelrefenVanDoorHinge_L", "both frames 210", "host state 2 SelrefenVanDoorHinge_L");
+        Assert.Contains("[host] LOG NET received NetPackageSelrefenRoadmasterDoors from player 3", log);
+        Assert.Contains("turned 270.0", Host.State(log, 2, 1, "host "));
+        Assert.Contains("> host remove 3\n> both frames 30\n[host] LOG NET sent NetPackageSelrefenRoadmasterDoors to player 3", log);
+        Assert.Contains("turned 270.0", Host.State(log, 2, 2, "host "));
+        Assert.Contains("turned 0.0", Host.State(log, 2, 3, "host "));
     }
 }

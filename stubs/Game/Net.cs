@@ -51,14 +51,6 @@ public partial class ConnectionManager : SingletonMonoBehaviour<ConnectionManage
         package.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
     }
 
-    // A connected client's package arrives: its player joins the clients if new, and it crosses as its bytes.
-    public void ReceiveFromClient(NetPackage _package, int _entityId)
-    {
-        ClientInfo client = Clients.Find(c => c.entityId == _entityId);
-        if (client == null) Clients.Add(client = new ClientInfo { entityId = _entityId });
-        Receive(Pack(_package), client);
-    }
-
     public void SendToServer(NetPackage _package, bool _flush = false)
     {
         byte[] bytes = Pack(_package);
