@@ -121,12 +121,14 @@ namespace SelriTo.SmartFifth
         }
 
         // Owner-authored trailer path: the pose of the trailer's rigid body is
-        // shipped to the host ~20 Hz.
+        // shipped to the host at 20 Hz.
         private void StreamClaimedPoses()
         {
             if (IsHost || localClaims.Count == 0) return;
             if (Time.realtimeSinceStartup < nextPoseSendAt) return;
-            nextPoseSendAt = Time.realtimeSinceStartup + 0.05f; // 20 Hz
+            // 20 Hz: due a period after the last send was due, not after it ran.
+            if (Time.realtimeSinceStartup - nextPoseSendAt > 0.05f) nextPoseSendAt = Time.realtimeSinceStartup;
+            nextPoseSendAt += 0.05f;
             foreach (KeyValuePair<int, int> kv in localClaims)
             {
                 EntitySmartFifthTrailer trailer =

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 // A host and a client, each with its own world and its own copy of the mod, linked by the mod's packages.
@@ -36,5 +37,43 @@ public class MultiplayerTests
         Assert.Contains("[client] LOG TOOLTIP Pumped in 2000 liters; 2000 of 2000 liters in the tank.", log);
         Assert.Contains("[client] LOG TOOLTIP Filled 3 jars; 1997 liters left.", log);
         Assert.Contains("bag: drinkJarRiverWater x3", log.Substring(log.IndexOf("> client state me")));
+    }
+
+    // The client (player 4) backs its tractor 2 onto the host's trailer 3, drives the rig turning, leaves the seat
+    // while coupled, takes it again and releases.
+    [Fact]
+    public void ClientCouplesStreamsTheTrailerHandsItBackAndReleases()
+    {
+        string log = Host.RunMultiplayer(
+            "host spawn vehicleSmartFifthTractor 0 60 6.7", "host spawn vehicleSmartFifthCarHauler 0 60 0", "host frames 2",
+            "client join", "both frames 3", "client activate 2 drive", "both frames 205", "client drive 0.5 0.5", "both frames 100",
+            "client state 3", "host state 3 Headboard", "host move 3 0 60 -20", "both frames 1", "client state 3",
+            "client drive 0 0 brake", "both frames 60", "client exit", "both frames 3", "client activate 2 drive", "both frames 3",
+            "client key H", "both frames 205", "client state 2", "client state 3", "host state 2", "host state 3");
+        Assert.Contains("[client] LOG [SELREFEN Roadmaster] MP: claimed trailer 3 for tractor 2;", log);
+        Assert.Contains("[host] LOG [SELREFEN Roadmaster] MP: player 4 claimed trailer 3 for tractor 2.", log);
+        string guid = Regex.Match(log, @"\[client\] LOG \[SELREFEN Roadmaster\] Captured pair (\w+) \(tractor 2, trailer 3\)").Groups[1].Value;
+        Assert.Contains("[host] LOG [SELREFEN Roadmaster] MP: player 4 coupled tractor 2 to trailer 3 (pair " + guid + "); recorded and relayed.", log);
+        // 20 Hz for 2 s, each applied on the host, where the trailer is drawn with its kingpin on the turning tractor.
+        string driving = Host.After(log, "both frames 100");
+        Assert.Equal(40, Regex.Matches(driving, @"\[client\] LOG NET sent NetPackageSelrefenRoadmasterPose").Count);
+        Assert.Equal(40, Regex.Matches(driving, @"\[host\] LOG NET received NetPackageSelrefenRoadmasterPose").Count);
+        Assert.Contains("[host] LOG [SELREFEN Roadmaster] MP: trailer 3 held to tractor 2 on this screen", log);
+        float[] trailer = Host.Position(Host.State(log, 3, 1, "client "));
+        string host = Host.State(log, 3, 1, "host ");
+        float[] drawn = Host.Position(host.Substring(host.IndexOf("Headboard shown")));
+        Assert.True(trailer[0] > 0.3f && Math.Abs(trailer[0] - drawn[0]) + Math.Abs(trailer[2] - drawn[2]) < 0.3f, string.Join(",", drawn));
+        // The host's own move of the claimed trailer does not reach the claiming client.
+        string kept = Host.State(log, 3, 2, "client ");
+        Assert.True(Host.Position(kept)[2] > trailer[2], kept);
+        Assert.Contains("SmartFifthPairedEntityId = 2", kept);
+        Assert.Contains("[client] LOG [SELREFEN Roadmaster] MP: trailer 3 handed back to the host (still coupled).", log);
+        Assert.Contains("[host] LOG [SELREFEN Roadmaster] MP: trailer 3 is the host's again (still coupled; the host holds the joint).", log);
+        Assert.Equal(2, Regex.Matches(log, @"\[host\] LOG \[SELREFEN Roadmaster\] MP: player 4 claimed trailer 3").Count);
+        Assert.Contains("[host] LOG [SELREFEN Roadmaster] Pair released: released by player 4.", log);
+        Assert.Contains("SmartFifthPairedEntityId = -1", Host.State(log, 2, 1, "client "));
+        Assert.Contains("SmartFifthPairedEntityId = -1", Host.State(log, 3, 3, "client "));
+        Assert.Contains("SmartFifthPairedEntityId = -1", Host.State(log, 2, 1, "host "));
+        Assert.Contains("SmartFifthPairedEntityId = -1", Host.State(log, 3, 2, "host "));
     }
 }

@@ -44,22 +44,28 @@ public partial class Entity : MonoBehaviour
     public void SetPosAndQRotFromNetwork(Vector3 _pos, Quaternion _rot, int _steps)
     {
         SetPosition(_pos, true);
-        qrotation = _rot;
-        transform.rotation = _rot;
+        TurnTo(_rot);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPosAndRotFromNetwork(Vector3 _pos, Vector3 _rot, int _steps)
     {
         SetPosition(_pos, true);
-        SetRotation(_rot);
+        TurnTo(Quaternion.Euler(_rot.x, _rot.y, _rot.z));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetRotFromNetwork(Vector3 _rot, int _steps) { SetRotation(_rot); }
+    public void SetRotFromNetwork(Vector3 _rot, int _steps) { TurnTo(Quaternion.Euler(_rot.x, _rot.y, _rot.z)); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetQRotFromNetwork(Quaternion _rot, int _steps) { qrotation = _rot; transform.rotation = _rot; }
+    public void SetQRotFromNetwork(Quaternion _rot, int _steps) { TurnTo(_rot); }
+
+    // A turn from the network; a vehicle's body turns with it.
+    internal virtual void TurnTo(Quaternion _rot)
+    {
+        qrotation = _rot;
+        transform.rotation = _rot;
+    }
 
     // Runs once the entity is in the world.
     public virtual void PostInit() { }

@@ -219,6 +219,12 @@ public partial class EntityVehicle : EntityAlive
         if (_bUpdatePhysics && PhysicsTransform != null) PhysicsTransform.position = _pos - Origin.position;
     }
 
+    internal override void TurnTo(Quaternion _rot)
+    {
+        base.TurnTo(_rot);
+        if (PhysicsTransform != null) PhysicsTransform.rotation = _rot;
+    }
+
     // Places the vehicle, its body with it.
     public void Teleport(Vector3 _pos, float _yaw, float _roll = 0f)
     {
