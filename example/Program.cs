@@ -105,7 +105,7 @@ internal static partial class Program
 
     private static Vector3i Cell(string[] a, int i) { return new Vector3i(int.Parse(a[i]), int.Parse(a[i + 1]), int.Parse(a[i + 2])); }
 
-    private static PlatformUserIdentifierAbs Id(string playerId) { return ((EntityPlayerLocal)E(playerId)).Identity; }
+    private static PlatformUserIdentifierAbs Id(string playerId) { return ((EntityPlayer)E(playerId)).Identity; }
 
     private static EntityVehicle Driven()
     {
@@ -255,6 +255,7 @@ internal static partial class Program
                     else if (a[i] == "open") LockManager.Instance.Open(crate, int.Parse(a[i + 1]));
                     else grid[Array.FindIndex(grid, stack => stack.IsEmpty())] = new ItemStack(ItemClass.GetItem(a[i], false), int.Parse(a[i + 1]));
                 }
+                crate.SetModified();
                 break;
             case "look": // look <x> <y> <z> [part ...]: the player looks at a block: its text, its menu (kept for pick), crate, parts
                 BlockValue bv = world.GetBlock(lookAt = Cell(a, 1));
@@ -284,9 +285,6 @@ internal static partial class Program
                 break;
             case "owner": // owner <vehicle id> <player id>: the vehicle becomes that player's
                 ((EntityVehicle)E(a[1])).vehicle.OwnerId = Id(a[2]);
-                break;
-            case "join": // join <player id>: that player plays from a client, so the game is no longer single-player
-                ConnectionManager.Instance.Clients.Add(new ClientInfo { entityId = int.Parse(a[1]) });
                 break;
             case "state": // state <id>|me
                 PrintState(a[1] == "me" ? player : E(a[1]), a.Skip(2).ToArray());

@@ -12,6 +12,12 @@ public class ConexTests
 
     private static string Run(params string[] commands) { return Host.Run(Rig.Concat(commands).ToArray()); }
 
+    // The host runs these in single player, then the lines that follow (host, client or both), without the sides' prefixes.
+    private static string RunJoined(IEnumerable<string> host, params string[] lines)
+    {
+        return Regex.Replace(Host.RunMultiplayer(host.Select(c => "host " + c).Concat(lines).ToArray()), @"^\[(host|client)\] ", "", RegexOptions.Multiline);
+    }
+
     // What the nth "> <command>" printed, up to the next command (its last line ending).
     private static string Cut(string log, string command, int nth = 1)
     {
@@ -89,13 +95,14 @@ public class ConexTests
         Assert.Contains("TOOLTIP No conex nearby has room. (sound ui_denied)", log);
     }
 
+    // The host's player picks from a menu shown while the game was single-player, after a client joined.
     [Fact]
     public void PackIntoAnotherPlayersConexIsRefused()
     {
-        string log = Host.Run(TheirRig.Concat(new[] { "crate 4 60 3", "look 4 60 3", "join 3", "pick selrefenConexPack", "look 4 60 3" }).ToArray());
+        string log = RunJoined(TheirRig.Concat(new[] { "crate 4 60 3", "look 4 60 3" }), "client join", "host pick selrefenConexPack", "host look 4 60 3");
         Assert.Contains("'s pack refused (the conex is Local_player3's;", log);
         Assert.Contains("TOOLTIP This conex isn't yours. (sound ui_denied)", log);
-        Assert.DoesNotContain("selrefenConexPack", Cut(log, "look 4 60 3", 2));
+        Assert.DoesNotContain("selrefenConexPack", Cut(log, "host look 4 60 3", 2));
     }
 
     [Fact]
@@ -136,19 +143,22 @@ public class ConexTests
         Assert.Contains("  DoorL yaw 255\n  DoorR yaw 105", Cut(log, "look 9 60 -2 DoorL DoorR", 3));
     }
 
+    // As above; the client that joined asks for every conex and is offered only the doors.
     [Fact]
     public void TheBlocksPromptAndMenuFollowTheRulesAndAnotherPlayersConexIsNotTheirs()
     {
-        string log = Host.Run(TheirRig.Concat(SetDown).Concat(new[] { "look 9 60 -2", "crate 6 60 2", "crate 6 60 3", "look 6 60 2",
-            "pick selrefenConexPackAll", "look 9 60 -2", "join 3", "pick selrefenConexUnpack", "look 9 60 -2", "pick selrefenConexDoors" }).ToArray());
+        string log = RunJoined(TheirRig.Concat(SetDown).Concat(new[] { "look 9 60 -2", "crate 6 60 2", "crate 6 60 3", "look 6 60 2",
+            "pick selrefenConexPackAll", "look 9 60 -2" }), "client join", "host pick selrefenConexUnpack", "host look 9 60 -2",
+            "host pick selrefenConexDoors", "client player 8 60 -4", "both frames 30", "client look 9 60 -2");
         Assert.Contains("(20') comes with trailer 2, Local_player3's.", log);
         Assert.Contains(": [Activate] 20' conex: 0 of 20 crates\n  selrefenConexDoors\n  selrefenConexUnpack (disabled)\n"
-            + "  selrefenConexUnpackAll (disabled)\n  selrefenConexLoad\n", Cut(log, "look 9 60 -2", 1));
+            + "  selrefenConexUnpackAll (disabled)\n  selrefenConexLoad\n", Cut(log, "host look 9 60 -2", 1));
         Assert.Contains(": [Activate] 20' conex: 2 of 20 crates\n  selrefenConexDoors\n  selrefenConexUnpack\n"
-            + "  selrefenConexUnpackAll\n  selrefenConexLoad\n", Cut(log, "look 9 60 -2", 2));
-        Assert.Contains("TOOLTIP This conex isn't yours. (sound ui_denied)", Cut(log, "pick selrefenConexUnpack"));
-        Assert.Contains("  selrefenConexDoors\n  selrefenConexUnpack (disabled)\n  selrefenConexUnpackAll (disabled)\n"
-            + "  selrefenConexLoad (disabled)", Cut(log, "look 9 60 -2", 3));
+            + "  selrefenConexUnpackAll\n  selrefenConexLoad\n", Cut(log, "host look 9 60 -2", 2));
+        Assert.Contains("TOOLTIP This conex isn't yours. (sound ui_denied)", Cut(log, "host pick selrefenConexUnpack"));
+        string others = "  selrefenConexDoors\n  selrefenConexUnpack (disabled)\n  selrefenConexUnpackAll (disabled)\n  selrefenConexLoad (disabled)";
+        Assert.Contains(others, Cut(log, "host look 9 60 -2", 3));
+        Assert.Contains(": [Activate] 20' conex: 2 of 20 crates\n" + others, Cut(log, "client look 9 60 -2"));
         Assert.DoesNotContain("not available", log);
     }
 

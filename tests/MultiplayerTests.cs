@@ -37,4 +37,25 @@ public class MultiplayerTests
         Assert.Contains("[client] LOG TOOLTIP Filled 3 jars; 1997 liters left.", log);
         Assert.Contains("bag: drinkJarRiverWater x3", log.Substring(log.IndexOf("> client state me")));
     }
+
+    [Fact]
+    public void ClientSetsAConexDownPacksUnpacksAndLoadsItBackAsTheHostDecides()
+    {
+        string log = Host.RunMultiplayer(
+            "host spawn vehicleSmartFifthFlatbed20 0 60 0", "client join", "host owner 2 3", "client player 4 60 -2", "both frames 30",
+            "client activate 2 selrefen_conex_down", "client aim 9.5 60 -1.5", "client press activate", "both frames 30",
+            "host crate 4 60 3 resourceWood 10", "both frames 2", "client look 4 60 3", "client pick selrefenConexPack", "both frames 3",
+            "client look 9 60 -2", "client pick selrefenConexUnpack", "both frames 3", "client aim 6.5 60 -2.5", "client press activate",
+            "both frames 30", "client look 6 60 -3", "client look 9 60 -2", "client pick selrefenConexLoad", "both frames 3", "client look 9 60 -2");
+        Assert.Matches(@"\[host\] .* set down off trailer 2 at 9, 60, -2, rotation 2", log);
+        Assert.Contains("[client] selrefenConex20 at 9, 60, -2 rotation 2: [Activate] 20' conex: 0 of 20 crates", log);
+        Assert.Matches(@"\[host\] .*: packed cntWoodWritableCrate from 4, 60, 3", log);
+        Assert.Contains("[client] LOG TOOLTIP Packed: 1 of 20 crates in the conex.", log);
+        Assert.Contains("1 of 20 crates\n[client]   selrefenConexDoors\n[client]   selrefenConexUnpack\n", Host.After(log, "client look 9 60 -2", 1));
+        Assert.Matches(@"\[host\] .* set at 6, 60, -3 by player 3\.", log);
+        Assert.Contains("[client]   owner none, unlocked, users none, items 10 resourceWood", Host.After(log, "client look 6 60 -3"));
+        Assert.Matches(@"\[host\] .* loaded onto trailer 2\.", log);
+        Assert.Contains("[client] air at 9, 60, -2", Host.After(log, "client look 9 60 -2", 3));
+        Assert.DoesNotContain("[host] LOG TOOLTIP", log);
+    }
 }

@@ -558,7 +558,11 @@ public class TileEntity
         _bw.Write(changes);
     }
 
-    public void SetModified() { changes++; }
+    public void SetModified()
+    {
+        changes++;
+        NetPackageBlock.Modified(this);
+    }
 
     public bool IsUserAccessing() { return UserAccessing; }
 }

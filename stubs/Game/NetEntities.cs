@@ -45,6 +45,7 @@ public sealed class NetPackageEntity : NetPackage
         var client = new ClientInfo { entityId = world.NextEntityId };
         Net.Clients.Add(client);
         world.SpawnEntity("playerRemote", Vector3.zero, 0f, client.entityId, e => e.isEntityRemote = true);
+        world.SendBlocks(client.entityId);
         foreach (Entity entity in GameManager.Instance.World.Entities.Values)
         {
             if (entity != null && entity.entityId != client.entityId) Net.SendPackage(Make(OpSpawn, entity), false, client.entityId);

@@ -87,6 +87,7 @@ public partial class World
             tileEntities[_blockPos] = te;
         }
         MakeModel(_blockPos, _blockValue);
+        NetPackageBlock.Set(_blockPos, _blockValue, _density);
     }
 
     // Removes the block whose parent is at _pos: its children, tile entity and model.
