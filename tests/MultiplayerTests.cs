@@ -72,7 +72,8 @@ public class MultiplayerTests
         string driving = Host.After(log, "both frames 100");
         int sent = Regex.Matches(driving, @"\[client\] LOG NET sent NetPackageSelrefenRoadmasterPose").Count;
         Assert.InRange(sent, 30, 40);
-        Assert.Equal(sent, Regex.Matches(driving, @"\[host\] LOG NET received NetPackageSelrefenRoadmasterPose").Count);
+        // A send of the step before arrives on the host's first step here.
+        Assert.InRange(Regex.Matches(driving, @"\[host\] LOG NET received NetPackageSelrefenRoadmasterPose").Count, sent, sent + 1);
         Assert.Contains("[host] LOG [SELREFEN Roadmaster] MP: trailer 3 held to tractor 2 on this screen", log);
         float[] trailer = Host.Position(Host.State(log, 3, 1, "client "));
         string host = Host.State(log, 3, 1, "host ");
@@ -90,5 +91,26 @@ public class MultiplayerTests
         Assert.Contains("SmartFifthPairedEntityId = -1", Host.State(log, 3, 3, "client "));
         Assert.Contains("SmartFifthPairedEntityId = -1", Host.State(log, 2, 1, "host "));
         Assert.Contains("SmartFifthPairedEntityId = -1", Host.State(log, 3, 2, "host "));
+    }
+
+    [Fact]
+    public void ClientSetsAConexDownPacksUnpacksAndLoadsItBackAsTheHostDecides()
+    {
+        string log = Host.RunMultiplayer(
+            "host spawn vehicleSmartFifthFlatbed20 0 60 0", "client join", "host owner 2 3", "client player 4 60 -2", "both frames 30",
+            "client activate 2 selrefen_conex_down", "client aim 9.5 60 -1.5", "client press activate", "both frames 30",
+            "host crate 4 60 3 resourceWood 10", "both frames 2", "client look 4 60 3", "client pick selrefenConexPack", "both frames 3",
+            "client look 9 60 -2", "client pick selrefenConexUnpack", "both frames 3", "client aim 6.5 60 -2.5", "client press activate",
+            "both frames 30", "client look 6 60 -3", "client look 9 60 -2", "client pick selrefenConexLoad", "both frames 3", "client look 9 60 -2");
+        Assert.Matches(@"\[host\] .* set down off trailer 2 at 9, 60, -2, rotation 2", log);
+        Assert.Contains("[client] selrefenConex20 at 9, 60, -2 rotation 2: [Activate] 20' conex: 0 of 20 crates", log);
+        Assert.Matches(@"\[host\] .*: packed cntWoodWritableCrate from 4, 60, 3", log);
+        Assert.Contains("[client] LOG TOOLTIP Packed: 1 of 20 crates in the conex.", log);
+        Assert.Contains("1 of 20 crates\n[client]   selrefenConexDoors\n[client]   selrefenConexUnpack\n", Host.After(log, "client look 9 60 -2", 1));
+        Assert.Matches(@"\[host\] .* set at 6, 60, -3 by player 3\.", log);
+        Assert.Contains("[client]   owner none, unlocked, users none, items 10 resourceWood", Host.After(log, "client look 6 60 -3"));
+        Assert.Matches(@"\[host\] .* loaded onto trailer 2\.", log);
+        Assert.Contains("[client] air at 9, 60, -2", Host.After(log, "client look 9 60 -2", 3));
+        Assert.DoesNotContain("[host] LOG TOOLTIP", log);
     }
 }
