@@ -24,7 +24,8 @@ public partial class Entity : MonoBehaviour
 
     public bool IsDead() { return IsDespawned; }
     public Vector3 GetPosition() { return position; }
-    public bool IsQRotationUsed() { return true; }
+    // Vehicles turn by quaternion; other entities by their Euler angles.
+    public bool IsQRotationUsed() { return this is EntityVehicle; }
     public string EntityName { get { return EntityClass.list.TryGetValue(entityClass, out EntityClass c) ? c.entityClassName : GetType().Name; } }
 
     // The pose as the game keeps it: position includes Origin.position, the transform does not.
