@@ -53,8 +53,7 @@ public static partial class DataLoader
             }
             else if (typeof(T) == typeof(GameObject))
             {
-                GameObject go = ModAssets.Load<GameObject>("Resources/Game.unity3d?" + name, ModAssets.StandInFolder);
-                asset = go ?? new GameObject(name, true);
+                asset = new GameObject(name, true);
             }
             else
             {
