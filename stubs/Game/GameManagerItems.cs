@@ -6,14 +6,11 @@ using UnityEngine;
 public partial class GameManager
 {
     public PersistentPlayerList persistentPlayers = new PersistentPlayerList();
-    // Every stack dropped into the world, in order.
-    public readonly List<ItemStack> DroppedItems = new List<ItemStack>();
 
     public void ItemDropServer(ItemStack _itemStack, Vector3 _dropPos, Vector3 _randomPosAdd, int _entityId, float _lifetime, bool _bDropPosIsRelativeToHead)
     {
         Entity by = World != null && _bDropPosIsRelativeToHead ? World.GetEntity(_entityId) : null;
         Vector3 at = by != null ? by.GetPosition() + _dropPos : _dropPos;
-        DroppedItems.Add(_itemStack.Clone());
         Debug.Log("Dropped " + _itemStack.count + " " + _itemStack.itemValue + " at " + at);
     }
 

@@ -224,8 +224,6 @@ public partial class PlayerActionsPermanent
 // The player's interaction with what they look at: each frame, with whether Activate was pressed.
 public partial class PlayerMoveController : MonoBehaviour
 {
-    public int Interactions;
-
     private void Update()
     {
         EntityPlayerLocal player = GetComponent<EntityPlayerLocal>();
@@ -236,7 +234,6 @@ public partial class PlayerMoveController : MonoBehaviour
     public void HandleInteraction(bool _activate)
     {
         if (!_activate) return;
-        Interactions++;
         Debug.Log("Player " + GetComponent<EntityPlayerLocal>().entityId + " interacts with what they look at");
     }
 }

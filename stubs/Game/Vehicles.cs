@@ -54,7 +54,6 @@ public partial class Vehicle
     public float CurrentForwardVelocity;
     public float CurrentMotorTorquePercent;
     public float Fuel, FuelMax, Health, HealthMax;
-    public Color[] Colors = new Color[0];
 
     public Vehicle(EntityVehicle _entity, DynamicProperties _properties)
     {

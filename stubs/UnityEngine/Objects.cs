@@ -301,7 +301,6 @@ namespace UnityEngine
             Vector3 v = (object)parentT == null ? position : parentT.InverseTransformPoint(position);
             return Div(Quaternion.Inverse(lr) * (v - lp), ls);
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public bool IsChildOf(Transform parent)
         {
