@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using UnityEngine;
@@ -199,24 +198,6 @@ public class Block
         return _block;
     }
 
-    private static Type ClassOf(string _class)
-    {
-        if (string.IsNullOrEmpty(_class))
-        {
-            return typeof(Block);
-        }
-        string typeName = _class.Split(',')[0].Trim();
-        foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-        {
-            Type t = assembly.GetType("Block" + typeName) ?? assembly.GetType(typeName);
-            if (t != null && typeof(Block).IsAssignableFrom(t))
-            {
-                return t;
-            }
-        }
-        throw new InvalidDataException("no block class " + _class);
-    }
-
     // <blocks><block name="x"><property name="Class" value=".."/>..<drop event="Fall" name="item"
     // count="min,max" prob="1"/></block></blocks>
     internal static void LoadXml(XElement blocksRoot, string _modFolder = null)
@@ -226,7 +207,8 @@ public class Block
         {
             DynamicProperties props = new DynamicProperties();
             props.Load(e);
-            Block block = (Block)Activator.CreateInstance(ClassOf(props.GetString("Class")));
+            string name = props.GetString("Class");
+            Block block = (Block)Activator.CreateInstance(name.Length == 0 ? typeof(Block) : GameData.FindType(name));
             block.Properties = props;
             block.ModFolder = _modFolder;
             foreach (XElement d in e.Elements("drop"))

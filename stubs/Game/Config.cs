@@ -27,7 +27,7 @@ public static class GameData
         foreach (XElement element in classes == null ? new XElement[0] : classes.Elements("entity_class"))
         {
             var entityClass = new EntityClass { entityClassName = (string)element.Attribute("name"), modFolder = _modFolder };
-            ReadProperties(element, entityClass.Properties);
+            entityClass.Properties.Load(element);
             entityClass.classType = FindType(entityClass.Properties.GetString("Class"));
             EntityClass.list[EntityClass.FromString(entityClass.entityClassName)] = entityClass;
         }
@@ -35,7 +35,7 @@ public static class GameData
         foreach (XElement element in vehicleList == null ? new XElement[0] : vehicleList.Elements("vehicle"))
         {
             var properties = new DynamicProperties();
-            ReadProperties(element, properties);
+            properties.Load(element);
             vehicles[(string)element.Attribute("name")] = properties;
         }
     }
@@ -44,14 +44,6 @@ public static class GameData
     {
         string path = Path.Combine(_folder, _file);
         return File.Exists(path) ? XDocument.Load(path).Root : null;
-    }
-
-    internal static void ReadProperties(XElement _element, DynamicProperties _properties)
-    {
-        foreach (XElement property in _element.Elements("property"))
-        {
-            _properties.Values[(string)property.Attribute("name")] = (string)property.Attribute("value") ?? string.Empty;
-        }
     }
 
     // A type by its name ("Namespace.Type, Assembly" or a plain name) in the stand-in or a mod of its load context.
