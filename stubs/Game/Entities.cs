@@ -129,14 +129,8 @@ public partial class EntityAlive : Entity
     public override void Write(PooledBinaryWriter _bw, StreamModeWrite _streamMode)
     {
         base.Write(_bw, _streamMode);
-        ItemStack[] slots = bag == null ? new ItemStack[0] : bag.GetSlots();
-        _bw.Write(slots.Length);
-        foreach (ItemStack stack in slots)
-        {
-            bool empty = stack == null || stack.IsEmpty();
-            _bw.Write(empty ? string.Empty : stack.itemValue.ItemClass.GetItemName());
-            _bw.Write(empty ? 0 : stack.count);
-        }
+        if (bag == null) _bw.Write(0);
+        else bag.Write(_bw);
     }
 
     public override void Read(byte _version, PooledBinaryReader _br, StreamModeRead _streamMode)
@@ -145,12 +139,8 @@ public partial class EntityAlive : Entity
         int count = _br.ReadInt32();
         for (int i = 0; i < count; i++)
         {
-            string name = _br.ReadString();
-            int amount = _br.ReadInt32();
-            if (bag != null && i < bag.GetSlots().Length)
-            {
-                bag.SetSlot(i, name.Length == 0 ? ItemStack.Empty.Clone() : new ItemStack(ItemClass.GetItem(name, false), amount), false);
-            }
+            ItemStack stack = ItemStack.Read(_br);
+            if (bag != null && i < bag.GetSlots().Length) bag.SetSlot(i, stack, false);
         }
     }
 }

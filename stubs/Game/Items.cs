@@ -396,15 +396,6 @@ public class Bag
         }
     }
 
-    internal void Read(BinaryReader _br)
-    {
-        items = new ItemStack[_br.ReadInt32()];
-        for (int i = 0; i < items.Length; i++)
-        {
-            items[i] = ItemStack.Read(_br);
-        }
-    }
-
     public override string ToString()
     {
         List<string> parts = new List<string>();
