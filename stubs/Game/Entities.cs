@@ -86,6 +86,11 @@ public partial class Entity : MonoBehaviour
         SetRotation(new Vector3(_br.ReadSingle(), _br.ReadSingle(), _br.ReadSingle()));
     }
 
+    // The entity's saved state as bytes (for a save, or a spawn sent to a client), and read back.
+    internal byte[] SavedState() { return PooledBinaryWriter.Bytes(w => Write(w, StreamModeWrite.Persistency)); }
+
+    internal void ReadState(byte[] _state) { Read(1, PooledBinaryReader.Over(_state), StreamModeRead.Persistency); }
+
     public virtual void InitLocalActivationCommands(Action<EntityActivationCommand> _addCallback) { }
 
     public virtual void ReorderActivationCommands(List<EntityActivationCommand> _commands) { }

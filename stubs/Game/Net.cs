@@ -29,21 +29,10 @@ public partial class ConnectionManager : SingletonMonoBehaviour<ConnectionManage
     // The mod's packages are printed; the stand-in's own entity traffic is not.
     private static bool Logged(NetPackage _package) { return _package.GetType().Assembly != typeof(NetPackage).Assembly; }
 
-    private static byte[] Pack(NetPackage _package)
-    {
-        var stream = new MemoryStream();
-        PooledBinaryWriter writer = MemoryPools.poolBinaryWriter.AllocSync(true);
-        writer.SetBaseStream(stream);
-        _package.write(writer);
-        writer.Flush();
-        return stream.ToArray();
-    }
-
     // Reads a package from its bytes (its type name first, as the base write puts it) and processes it.
     public void Receive(byte[] _bytes, ClientInfo _sender)
     {
-        PooledBinaryReader reader = MemoryPools.poolBinaryReader.AllocSync(true);
-        reader.SetBaseStream(new MemoryStream(_bytes));
+        PooledBinaryReader reader = PooledBinaryReader.Over(_bytes);
         NetPackage package = NetPackageManager.Create(reader.ReadString());
         package.read(reader);
         package.Sender = _sender;
@@ -53,7 +42,7 @@ public partial class ConnectionManager : SingletonMonoBehaviour<ConnectionManage
 
     public void SendToServer(NetPackage _package, bool _flush = false)
     {
-        byte[] bytes = Pack(_package);
+        byte[] bytes = PooledBinaryWriter.Bytes(_package.write);
         if (Logged(_package)) Debug.Log("NET sent " + _package.GetType().Name + " to the server (" + bytes.Length + " bytes)");
         if (IsServer)
         {
@@ -69,7 +58,7 @@ public partial class ConnectionManager : SingletonMonoBehaviour<ConnectionManage
     // To every client, or to the one whose player is _attachedToEntityId, or to all but _allButAttachedToEntityId.
     public void SendPackage(NetPackage _package, bool _onlyClientsAttachedToAnEntity = false, int _attachedToEntityId = -1, int _allButAttachedToEntityId = -1, int _entitiesInRangeOfEntity = -1, object _unknownAlwaysNull = null, int _range = 192, bool _onlyClientsNotAttachedToAnEntity = false)
     {
-        byte[] bytes = Pack(_package);
+        byte[] bytes = PooledBinaryWriter.Bytes(_package.write);
         foreach (ClientInfo client in Clients)
         {
             if (_attachedToEntityId >= 0 && client.entityId != _attachedToEntityId) continue;
@@ -162,6 +151,15 @@ public partial class PooledBinaryReader : BinaryReader
     private BinaryReader inner = new BinaryReader(new MemoryStream());
 
     public PooledBinaryReader() : base(new MemoryStream()) { }
+
+    // A reader over the bytes.
+    internal static PooledBinaryReader Over(byte[] _bytes)
+    {
+        PooledBinaryReader reader = MemoryPools.poolBinaryReader.AllocSync(true);
+        reader.SetBaseStream(new MemoryStream(_bytes));
+        return reader;
+    }
+
     public void SetBaseStream(Stream _stream) { inner = new BinaryReader(_stream, System.Text.Encoding.UTF8, true); }
     public override Stream BaseStream { get { return inner.BaseStream; } }
     public override int Read() { return inner.Read(); }
@@ -185,6 +183,17 @@ public partial class PooledBinaryWriter : BinaryWriter
 {
     public PooledBinaryWriter() : base(new MemoryStream()) { }
     public void SetBaseStream(Stream _stream) { OutStream = _stream; }
+
+    // The bytes that _write puts out.
+    internal static byte[] Bytes(Action<PooledBinaryWriter> _write)
+    {
+        var stream = new MemoryStream();
+        PooledBinaryWriter writer = MemoryPools.poolBinaryWriter.AllocSync(true);
+        writer.SetBaseStream(stream);
+        _write(writer);
+        writer.Flush();
+        return stream.ToArray();
+    }
 }
 
 public static partial class MemoryPools

@@ -3,7 +3,6 @@
 // simulates (the server: its own entities; a client: its player and the vehicle it drives), applied through
 // SetPosAndQRotFromNetwork; seats travel both ways.
 using System.Collections.Generic;
-using System.IO;
 using UnityEngine;
 
 public sealed class NetPackageEntity : NetPackage
@@ -26,15 +25,7 @@ public sealed class NetPackageEntity : NetPackage
         p.ClassName = _entity.EntityName;
         p.Pos = _entity.position;
         p.Rot = _entity.qrotation;
-        if (_op == OpSpawn)
-        {
-            var stream = new MemoryStream();
-            PooledBinaryWriter writer = MemoryPools.poolBinaryWriter.AllocSync(true);
-            writer.SetBaseStream(stream);
-            _entity.Write(writer, StreamModeWrite.Persistency);
-            writer.Flush();
-            p.State = stream.ToArray();
-        }
+        if (_op == OpSpawn) p.State = _entity.SavedState();
         return p;
     }
 
@@ -46,7 +37,7 @@ public sealed class NetPackageEntity : NetPackage
         Net.Clients.Add(client);
         world.SpawnEntity("playerRemote", Vector3.zero, 0f, client.entityId, e => e.isEntityRemote = true);
         world.SendBlocks(client.entityId);
-        foreach (Entity entity in GameManager.Instance.World.Entities.Values)
+        foreach (Entity entity in world.Entities.Values)
         {
             if (entity != null && entity.entityId != client.entityId) Net.SendPackage(Make(OpSpawn, entity), false, client.entityId);
         }
@@ -118,9 +109,7 @@ public sealed class NetPackageEntity : NetPackage
             _world.SpawnEntity(ClassName, Pos, 0f, EntityId, e =>
             {
                 e.isEntityRemote = true;
-                PooledBinaryReader reader = MemoryPools.poolBinaryReader.AllocSync(true);
-                reader.SetBaseStream(new MemoryStream(State));
-                e.Read(1, reader, StreamModeRead.Persistency);
+                e.ReadState(State);
             });
         }
         else if (Op == OpRemove && entity != null)

@@ -104,15 +104,11 @@ public partial class World : WorldBase
             w.Write(saved.Count);
             foreach (Entity entity in saved)
             {
-                var stream = new MemoryStream();
-                PooledBinaryWriter writer = MemoryPools.poolBinaryWriter.AllocSync(true);
-                writer.SetBaseStream(stream);
-                entity.Write(writer, StreamModeWrite.Persistency);
-                writer.Flush();
+                byte[] state = entity.SavedState();
                 w.Write(entity.EntityName);
                 w.Write(entity.entityId);
-                w.Write((int)stream.Length);
-                w.Write(stream.ToArray());
+                w.Write(state.Length);
+                w.Write(state);
             }
             WriteBlocks(w);
         }
@@ -144,12 +140,7 @@ public partial class World : WorldBase
                 string className = r.ReadString();
                 int id = r.ReadInt32();
                 byte[] data = r.ReadBytes(r.ReadInt32());
-                fresh.SpawnEntity(className, Vector3.zero, 0f, id, entity =>
-                {
-                    PooledBinaryReader reader = MemoryPools.poolBinaryReader.AllocSync(true);
-                    reader.SetBaseStream(new MemoryStream(data));
-                    entity.Read(1, reader, StreamModeRead.Persistency);
-                });
+                fresh.SpawnEntity(className, Vector3.zero, 0f, id, entity => entity.ReadState(data));
             }
             fresh.ReadBlocks(r);
         }
