@@ -289,18 +289,9 @@ public partial class World
         LandClaims.ForEach(c => { WritePos(w, c.Key); w.Write(c.Value.CombinedString); });
     }
 
+    // Into the fresh world a reload makes.
     internal void ReadBlocks(BinaryReader r)
     {
-        foreach (Vector3i pos in new List<Vector3i>(models.Keys))
-        {
-            Clear(pos);
-        }
-        blocks.Clear();
-        densities.Clear();
-        water.Clear();
-        tileEntities.Clear();
-        TraderAreas.Clear();
-        LandClaims.Clear();
         TerrainHeight = r.ReadInt32();
         for (int n = r.ReadInt32(); n > 0; n--)
         {
