@@ -58,7 +58,6 @@ internal static partial class Program
 
     private sealed class Side : AssemblyLoadContext
     {
-        internal readonly string Role;
         internal readonly Queue<byte[]> Inbox = new Queue<byte[]>();
         internal Side Peer;
         internal int PlayerId = 1;
@@ -67,7 +66,6 @@ internal static partial class Program
 
         internal Side(string role, TextWriter console) : base(role)
         {
-            Role = role;
             output = new PrefixWriter("[" + role + "] ", console);
             program = LoadFromAssemblyPath(typeof(Program).Assembly.Location).GetType("Program");
         }

@@ -187,10 +187,10 @@ internal static partial class Program
                 Console.WriteLine("water " + wet + ": " + world.GetWater(wet).GetMass());
                 break;
             case "trader": // trader <x1> <y1> <z1> <x2> <y2> <z2>: a trader area between the corners
-                world.AddTraderArea(new Vector3i(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3])), new Vector3i(int.Parse(a[4]), int.Parse(a[5]), int.Parse(a[6])));
+                world.AddTraderArea(Cell(a, 1), Cell(a, 4));
                 break;
             case "claim": // claim <x> <y> <z> <player>: that player's land claim block there
-                world.AddLandClaim(new Vector3i(int.Parse(a[1]), int.Parse(a[2]), int.Parse(a[3])), new UserIdentifierLocal(a[4]));
+                world.AddLandClaim(Cell(a, 1), new UserIdentifierLocal(a[4]));
                 break;
             case "put": // put <id> <slot> <item> <count>: sets a bag slot directly, unnoticed by its owner (as a save restores it)
                 ((EntityAlive)E(a[1])).bag.SetSlot(int.Parse(a[2]), new ItemStack(ItemClass.GetItem(a[3], false), int.Parse(a[4])), false);
