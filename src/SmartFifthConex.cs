@@ -915,13 +915,12 @@ namespace SelriTo.SmartFifth
                 UnpackAll(c, player);
                 return;
             }
-            // With no flatbed in reach the host refuses and tells the player so.
             if (command != LoadCommand)
             {
                 return;
             }
             // A client sends op 5 with the box id; the host's own player goes straight to
-            // LoadOnHost.
+            // LoadOnHost. The host finds the flatbed, or tells the player there is none.
             if (!IsServer)
             {
                 NetPackageSelrefenRoadmasterConex p = NetPackageManager

@@ -128,6 +128,7 @@ public partial class XUiC_ProgressWindow : XUiController
     public static void Open(LocalPlayerUI _playerUi, string _text, object _unknownAlwaysNull, bool _p4, bool _p5, bool _p6, bool _p7)
     {
         _playerUi.ProgressText = _text;
+        _playerUi.entityPlayer.windowManager.ModalWindow = true;
         Debug.Log("PROGRESS open: " + _text);
     }
 
@@ -140,6 +141,7 @@ public partial class XUiC_ProgressWindow : XUiController
     public static void Close(LocalPlayerUI _playerUi)
     {
         _playerUi.ProgressText = null;
+        _playerUi.entityPlayer.windowManager.ModalWindow = false;
         Debug.Log("PROGRESS closed");
     }
 }
