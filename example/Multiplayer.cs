@@ -22,9 +22,9 @@ internal static partial class Program
     private static int peerId;
 
     // Called in a side's own context.
-    public static void SideStart(string role, string mods, Action<byte[]> send)
+    public static void SideStart(string role, string mods, string save, Action<byte[]> send)
     {
-        Start(mods);
+        Start(mods, save);
         ConnectionManager.Instance.Link = new Link { Out = send };
         if (role == "host")
         {
@@ -122,15 +122,16 @@ internal static partial class Program
         }
     }
 
-    private static int Multiplayer(string mods, TextReader input)
+    // Each side saves in its own folder under the save folder.
+    private static int Multiplayer(string mods, string save, TextReader input)
     {
         TextWriter console = Console.Out;
         var host = new Side("host", console);
         var client = new Side("client", console);
         host.Peer = client;
         client.Peer = host;
-        host.Call("SideStart", "host", mods, (Action<byte[]>)(bytes => client.Inbox.Enqueue(bytes)));
-        client.Call("SideStart", "client", mods, (Action<byte[]>)(bytes => host.Inbox.Enqueue(bytes)));
+        host.Call("SideStart", "host", mods, Path.Combine(save, "host"), (Action<byte[]>)(bytes => client.Inbox.Enqueue(bytes)));
+        client.Call("SideStart", "client", mods, Path.Combine(save, "client"), (Action<byte[]>)(bytes => host.Inbox.Enqueue(bytes)));
         for (string line; (line = input.ReadLine()) != null;)
         {
             string[] a = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);

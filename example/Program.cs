@@ -21,18 +21,18 @@ internal static partial class Program
 
     private static int Main(string[] args)
     {
-        string mods = null, script = null;
+        string mods = null, script = null, save = GameIO.SaveDir;
         bool multiplayer = false;
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--mods") mods = args[++i];
-            else if (args[i] == "--save") GameIO.SaveDir = args[++i];
+            else if (args[i] == "--save") save = args[++i];
             else if (args[i] == "--mp") multiplayer = true;
             else script = args[i];
         }
         TextReader input = script == null ? Console.In : File.OpenText(script);
-        if (multiplayer) return Multiplayer(mods ?? FindMods(), input);
-        Start(mods ?? FindMods());
+        if (multiplayer) return Multiplayer(mods ?? FindMods(), save, input);
+        Start(mods ?? FindMods(), save);
         SpawnPlayer(-1);
         for (string line; (line = input.ReadLine()) != null;)
         {
@@ -64,8 +64,11 @@ internal static partial class Program
         throw new DirectoryNotFoundException("no Mods folder; give one with --mods");
     }
 
-    private static void Start(string modsFolder)
+    private static void Start(string modsFolder, string save)
     {
+        // Each run is a new world: its save folder starts empty.
+        if (Directory.Exists(save)) Directory.Delete(save, true);
+        GameIO.SaveDir = save;
         GameManager.Instance = new GameObject("GameManager").AddComponent<GameManager>();
         GameManager.Instance.World = world = new World();
         ConnectionManager.Instance = new GameObject("ConnectionManager").AddComponent<ConnectionManager>();

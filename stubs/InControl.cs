@@ -37,7 +37,6 @@ namespace InControl
 
     public class PlayerAction : OneAxisInputControl
     {
-        public PlayerAction() { }
         public PlayerAction(string name) { Name = name; }
         public string Name { get; }
     }

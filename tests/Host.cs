@@ -21,6 +21,9 @@ internal static class Host
     // A host and a client (the example's --mp): each command starts with "host", "client" or "both".
     internal static string RunMultiplayer(params string[] commands) { return Run(true, Path.Combine(Root, "Mods"), commands); }
 
+    // The same, saving under the given folder (the example's --save).
+    internal static string RunMultiplayerSaved(string save, params string[] commands) { return Run(true, Path.Combine(Root, "Mods"), commands, save); }
+
     // Runs the host on a copy of the Mods folder with files edited as a modder would: each edit names a file under
     // Mods/ and replaces a text in it; with no text it writes a new file, with no replacement it deletes the file.
     internal static string RunEdited((string File, string Text, string Replacement)[] edits, params string[] commands)
@@ -51,13 +54,14 @@ internal static class Host
 
     private static string RunOn(string mods, string[] commands) { return Run(false, mods, commands); }
 
-    private static string Run(bool multiplayer, string mods, string[] commands)
+    private static string Run(bool multiplayer, string mods, string[] commands, string save = null)
     {
         string work = Directory.CreateTempSubdirectory("smartfifth").FullName;
         File.WriteAllLines(Path.Combine(work, "commands.txt"), commands);
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "--mods", mods, "commands.txt" }) start.ArgumentList.Add(arg);
         if (multiplayer) start.ArgumentList.Add("--mp");
+        if (save != null) foreach (string arg in new[] { "--save", save }) start.ArgumentList.Add(arg);
         using Process process = Process.Start(start);
         Task<string> error = process.StandardError.ReadToEndAsync();
         string output = process.StandardOutput.ReadToEnd();

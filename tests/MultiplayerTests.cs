@@ -113,4 +113,19 @@ public class MultiplayerTests
         Assert.Contains("[client] air at 9, 60, -2", Host.After(log, "client look 9 60 -2", 3));
         Assert.DoesNotContain("[host] LOG TOOLTIP", log);
     }
+
+    [Fact]
+    public void EachRunIsANewWorldAndEachSideSavesUnderTheSaveFolder()
+    {
+        string save = Directory.CreateTempSubdirectory("smartfifthsave").FullName;
+        string[] tanker = { "host spawn vehicleSmartFifthWaterTanker 0 60 0", "host player 3 60 -8", "host frames 2" };
+        try
+        {
+            Host.RunMultiplayerSaved(save, tanker.Concat(new[] { "host water 0 60 -9 19500", "host activate 2 selrefen_tank_pump_in", "host save" }).ToArray());
+            Assert.True(File.Exists(Path.Combine(save, "host", "SELREFENRoadmasterTanks.txt")));
+            string log = Host.RunMultiplayerSaved(save, tanker.Append("host state 2").ToArray());
+            Assert.DoesNotContain("tank level", Host.State(log, 2, 1, "host "));
+        }
+        finally { Directory.Delete(save, true); }
+    }
 }

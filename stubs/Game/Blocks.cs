@@ -9,7 +9,7 @@ using UnityEngine;
 
 public enum EnumLandClaimOwner { None, Self, Ally, Other }
 
-public enum EnumDropEvent { Destroy, Fall }
+public enum EnumDropEvent { Fall }
 
 public struct Vector3i : IEquatable<Vector3i>
 {
@@ -677,16 +677,6 @@ public class LockManager
         open[_te] = _entityId;
         _te.UserAccessing = true;
         return true;
-    }
-
-    public void Close(TileEntity _te, int _entityId)
-    {
-        int by;
-        if (open.TryGetValue(_te, out by) && by == _entityId)
-        {
-            open.Remove(_te);
-            _te.UserAccessing = false;
-        }
     }
 
     public bool IsLockedServer(TileEntity _te, int _entityIdThatOpenedIt)

@@ -8,7 +8,7 @@ using UnityEngine;
 
 public enum StreamModeWrite { Persistency }
 public enum StreamModeRead { Persistency }
-public enum EnumRemoveEntityReason { Unloaded, Killed, Despawned }
+public enum EnumRemoveEntityReason { Unloaded, Despawned }
 
 public partial class Entity : MonoBehaviour
 {

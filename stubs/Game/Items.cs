@@ -74,8 +74,6 @@ public class ItemValue
     // Installed modifications; their item properties override the item's own.
     public ItemValue[] Modifications = new ItemValue[0];
 
-    public ItemValue() { }
-
     public ItemValue(int type) { this.type = type; }
 
     public ItemClass ItemClass { get { return ItemClass.GetForId(type); } }
@@ -203,8 +201,6 @@ public class ItemStack
     public static ItemStack Empty = new ItemStack(ItemValue.None, 0);
     public ItemValue itemValue;
     public int count;
-
-    public ItemStack() : this(ItemValue.None.Clone(), 0) { }
 
     public ItemStack(ItemValue _itemValue, int _count)
     {

@@ -162,19 +162,13 @@ public partial class PooledBinaryReader : BinaryReader
 
     public void SetBaseStream(Stream _stream) { inner = new BinaryReader(_stream, System.Text.Encoding.UTF8, true); }
     public override Stream BaseStream { get { return inner.BaseStream; } }
-    public override int Read() { return inner.Read(); }
     public override byte ReadByte() { return inner.ReadByte(); }
     public override sbyte ReadSByte() { return inner.ReadSByte(); }
     public override bool ReadBoolean() { return inner.ReadBoolean(); }
-    public override char ReadChar() { return inner.ReadChar(); }
-    public override short ReadInt16() { return inner.ReadInt16(); }
     public override ushort ReadUInt16() { return inner.ReadUInt16(); }
     public override int ReadInt32() { return inner.ReadInt32(); }
-    public override uint ReadUInt32() { return inner.ReadUInt32(); }
     public override long ReadInt64() { return inner.ReadInt64(); }
-    public override ulong ReadUInt64() { return inner.ReadUInt64(); }
     public override float ReadSingle() { return inner.ReadSingle(); }
-    public override double ReadDouble() { return inner.ReadDouble(); }
     public override string ReadString() { return inner.ReadString(); }
     public override byte[] ReadBytes(int count) { return inner.ReadBytes(count); }
 }

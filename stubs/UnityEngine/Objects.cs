@@ -27,7 +27,6 @@ namespace UnityEngine
             return xNull || yNull ? xNull && yNull : ReferenceEquals(x, y);
         }
         public static bool operator !=(Object x, Object y) => !(x == y);
-        public static implicit operator bool(Object o) => o != null;
 
         // Inside a frame the object goes at the end of the frame; outside a frame at once.
         public static void Destroy(Object obj)
@@ -146,7 +145,6 @@ namespace UnityEngine
         internal readonly bool asset;
         private readonly Transform tr;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
         // An asset is not in the scene (no Find, no frame calls) until it is instantiated.
         internal GameObject(string name, bool asset)
@@ -267,7 +265,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == this || (parent != null && parent.IsChildOf(this))) return;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
     public enum ForceMode { Force, Acceleration }
     public enum RigidbodyInterpolation { None, Interpolate }
     public enum ConfigurableJointMotion { Locked, Limited, Free }

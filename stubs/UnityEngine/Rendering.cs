@@ -75,7 +75,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         public void SetColor(string name, Color value) { colors[name] = value; }
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
         public void Clear() { colors.Clear(); }
     }
 
