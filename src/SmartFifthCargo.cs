@@ -328,7 +328,7 @@ namespace SelriTo.SmartFifth
 
         internal static void Winch(EntitySmartFifthTrailer trailer, EntityPlayerLocal player)
         {
-            if (CanWinch(trailer, player)) Ask(NetPackageSelrefenRoadmasterCargo.OpWinch, trailer, -1, player);
+            if (CanWinch(trailer, player)) Ask(NetPackageSelrefenRoadmasterCargo.OpWinch, trailer, Nearest(trailer, player).entityId, player);
         }
 
         internal static void Unload(EntitySmartFifthTrailer trailer, EntityPlayerLocal player)
@@ -374,6 +374,8 @@ namespace SelriTo.SmartFifth
                 Vector3 ahead = deck.forward;
                 ahead.y = 0f;
                 Vector3 end = deck.TransformPoint(new Vector3(0f, 0f, DeckOf(trailer).x - UnloadGap));
+                // Further back while another vehicle stands there or is on its way down there.
+                while (Taken(end + Origin.position)) end -= deck.forward * (UnloadGap * 2f);
                 end.y = deck.position.y + c.Rise;
                 c.From = deck.TransformPoint(c.Slot) + Origin.position;
                 c.FromRot = deck.rotation * c.SlotRot;
@@ -404,6 +406,16 @@ namespace SelriTo.SmartFifth
             Debug.Log("[SELREFEN Roadmaster] Trailer " + trailer.entityId + " winching vehicle " + c.CargoId
                 + (c.Phase == 0 ? " up onto bay " : " down off bay ") + c.Bay + ".");
             Broadcast(NetPackageSelrefenRoadmasterCargo.OpStart, c, -1);
+        }
+
+        // Whether a vehicle stands within UnloadGap of the place (game's world frame) or is on its way down near it.
+        private static bool Taken(Vector3 at)
+        {
+            nearby.Clear();
+            GameManager.Instance.World.GetEntitiesInBounds(typeof(EntityVehicle), new Bounds(at, Vector3.one * (UnloadGap * 2f)), nearby);
+            foreach (Carry c in carries.Values)
+                if (c.Phase == 1 && (c.To - at).magnitude < UnloadGap) return true;
+            return nearby.Count > 0;
         }
 
         private static void TellNoRoom(int askerId, int trailerId)

@@ -64,4 +64,23 @@ public class CargoTests
         Assert.Contains("Gas tanker 4 filled up vehicle 3 with 100 gas cans.", log);
         Assert.Contains("TOOLTIP Filled up with 100 gas cans; 0 cans left in the tanker.", log);
     }
+
+    [Fact]
+    public void TheTrailersWinchTakesNoVehicleLockedAgainstThePlayer()
+    {
+        string log = Run("spawn vehiclePlainTruck 3 60 -8", "spawn playerRemote 20 60 20", "activate 4 lock", "owner 4 5",
+            "activate 2 selrefen_winch_vehicle");
+        Assert.Contains("Trailer 2 winching vehicle 3 up onto bay 0.", log);
+    }
+
+    [Fact]
+    public void UnloadedVehiclesAreSetDownClearOfWhatStandsBehind()
+    {
+        string log = Run(
+            "spawn vehiclePlainTruck 3 60 -11", "activate 2 selrefen_winch_vehicle", "frames 210",
+            "activate 2 selrefen_winch_vehicle", "frames 210", "spawn vehiclePlainTruck 0 60 -10.5",
+            "activate 2 selrefen_unload_vehicle", "activate 2 selrefen_unload_vehicle", "frames 210", "state 4", "state 3");
+        Assert.Contains("at (0.00, 60.00, -18.50)", Host.State(log, 4));
+        Assert.Contains("at (0.00, 60.00, -26.50)", Host.State(log, 3));
+    }
 }
