@@ -915,12 +915,13 @@ namespace SelriTo.SmartFifth
                 UnpackAll(c, player);
                 return;
             }
-            if (command != LoadCommand)
+            if (command != LoadCommand
+                || NearestFlatbed(c, TheWorld, player) == null)
             {
                 return;
             }
             // A client sends op 5 with the box id; the host's own player goes straight to
-            // LoadOnHost. The host finds the flatbed, or tells the player there is none.
+            // LoadOnHost.
             if (!IsServer)
             {
                 NetPackageSelrefenRoadmasterConex p = NetPackageManager

@@ -56,15 +56,24 @@ public class ConexTests
     }
 
     [Fact]
-    public void LoadBackOntoAnEmptyFlatbedNearbyOrTellsThereIsNone()
+    public void LoadBackOntoAnEmptyFlatbedNearbyGreyedAndIdleWithNone()
     {
         string log = Run(SetDown.Concat(new[] { "look 9 60 -2", "move 2 40 60 0", "frames 30", "pick selrefenConexLoad",
             "look 9 60 -2", "move 2 0 60 0", "frames 30", "look 9 60 -2", "pick selrefenConexLoad", "look 9 61 0", "commands 2" }).ToArray());
-        Assert.Contains("TOOLTIP No empty, parked 20' flatbed within 25 m. (sound ui_denied)", log);
+        Assert.Equal("> pick selrefenConexLoad\n", Cut(log, "pick selrefenConexLoad"));
         Assert.Contains("  selrefenConexLoad (disabled)", Cut(log, "look 9 60 -2", 2));
         Assert.Matches(@"Conex \w{12} \(20', 0 crates\) loaded onto trailer 2\.", log);
         Assert.Contains("air at 9, 61, 0", log);
         Assert.Contains("  selrefen_conex_down\n", Cut(log, "commands 2"));
+    }
+
+    [Fact]
+    public void SetDownIsRefusedOnATruckOrAnotherPlayerAndGoesDownOnClearGround()
+    {
+        string log = Run(new[] { "spawn vehiclePlainTruck 9 60 -2" }.Concat(SetDown).Concat(new[] { "move 3 9 60 -10",
+            "spawn playerRemote 9 60 -2", "press activate", "frames 30", "remove 4", "press activate", "frames 30" }).ToArray());
+        Assert.Equal(2, Regex.Matches(log, @"TOOLTIP It can't go there: someone or something in the way \(sound ui_denied\)").Count);
+        Assert.Contains("set down off trailer 2 at 9, 60, -2", Cut(log, "frames 30", 4));
     }
 
     [Fact]

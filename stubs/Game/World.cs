@@ -45,14 +45,22 @@ public partial class World : WorldBase
         UnityEngine.Object.Destroy(entity.gameObject);
     }
 
+    // Each entity's extent against the bounds: a vehicle's box colliders with its position, anyone else's body, a
+    // box 0.6 m across and 1.8 m tall over its feet.
     public void GetEntitiesInBounds(Type _type, Bounds _bb, List<Entity> _list)
     {
-        Vector3 min = _bb.min, max = _bb.max;
         foreach (Entity entity in Entities.Values)
         {
-            Vector3 p = entity.position;
-            if (entity != null && _type.IsInstanceOfType(entity) && p.x >= min.x && p.x <= max.x
-                && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z)
+            var body = new Bounds(entity.position + new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 1.8f, 0.6f));
+            if (entity is EntityVehicle vehicle)
+            {
+                body = new Bounds(entity.position, Vector3.zero);
+                foreach (BoxCollider box in vehicle.PhysicsTransform.GetComponentsInChildren<BoxCollider>(false))
+                    for (int i = 0; i < 8; i++)
+                        body.Encapsulate(box.transform.TransformPoint(box.center + Vector3.Scale(box.size,
+                            new Vector3((i & 1) - 0.5f, (i >> 1 & 1) - 0.5f, (i >> 2) - 0.5f))) + Origin.position);
+            }
+            if (entity != null && _type.IsInstanceOfType(entity) && body.Intersects(_bb))
             {
                 _list.Add(entity);
             }

@@ -232,6 +232,8 @@ namespace UnityEngine
         public Vector3 max => c + e;
         public void SetMinMax(Vector3 min, Vector3 max) { e = (max - min) * 0.5f; c = min + e; }
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+        public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y
+            && min.z <= b.max.z && max.z >= b.min.z;
         public override string ToString() => "Center: " + c + ", Extents: " + e;
     }
 
