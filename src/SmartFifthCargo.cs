@@ -408,11 +408,11 @@ namespace SelriTo.SmartFifth
             Broadcast(NetPackageSelrefenRoadmasterCargo.OpStart, c, -1);
         }
 
-        // Whether a vehicle stands within UnloadGap of the place (game's world frame) or is on its way down near it.
+        // Whether a vehicle stands in the box UnloadGap across at the place (game's world frame) or is on its way down near it.
         private static bool Taken(Vector3 at)
         {
             nearby.Clear();
-            GameManager.Instance.World.GetEntitiesInBounds(typeof(EntityVehicle), new Bounds(at, Vector3.one * (UnloadGap * 2f)), nearby);
+            GameManager.Instance.World.GetEntitiesInBounds(typeof(EntityVehicle), new Bounds(at, Vector3.one * UnloadGap), nearby);
             foreach (Carry c in carries.Values)
                 if (c.Phase == 1 && (c.To - at).magnitude < UnloadGap) return true;
             return nearby.Count > 0;
