@@ -448,6 +448,8 @@ namespace SelriTo.SmartFifth
                     slot.PendingRed = 0f;
                     slot.PendingAmber = 0f;
                     slot.PendingWhite = 0f;
+                    slot.PendingBraking = false;
+                    slot.PendingReversing = false;
                 }
                 foreach (CoupledRig rig in rigs.Values)
                 {

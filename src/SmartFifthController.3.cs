@@ -136,8 +136,8 @@ namespace SelriTo.SmartFifth
         {
             if (tractor == null) { return null; }
             TrailerLampSet hit;
-            if (tractorLamps.TryGetValue(tractor.entityId, out hit)) { return hit; }
-            var set = new TrailerLampSet();
+            if (tractorLamps.TryGetValue(tractor.entityId, out hit) && hit.Tractor == tractor) { return hit; }
+            var set = new TrailerLampSet { Tractor = tractor };
             var renderers = tractor.GetComponentsInChildren<Renderer>(true);
             for (int i = 0; i < renderers.Length; i++)
             {

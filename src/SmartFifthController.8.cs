@@ -14,6 +14,7 @@ namespace SelriTo.SmartFifth
         private sealed class TrailerLampSet
         {
             internal EntitySmartFifthTrailer Trailer;
+            internal EntitySmartFifthTractor Tractor;
             internal Material Red, Amber, White, Reverse;
             internal float PendingRed, PendingAmber, PendingWhite, PendingReverse;
             internal float LastRed = -1f, LastAmber = -1f, LastWhite = -1f, LastReverse = -1f;

@@ -60,6 +60,40 @@ public class VisualTests
     }
 
     [Fact]
+    public void ReleasedTrailersReverseFloodGoesOut()
+    {
+        string log = RunCoupled("drive -0.3 0", "frames 20", "key H", "frames 205", "state 3 SmartFifthReverseFlood");
+        Assert.Contains("Pair released: timed_operator_release.", log);
+        Assert.Contains("light Spot off", Host.State(log, 3));
+    }
+
+    [Fact]
+    public void TractorLampsGaugesAndExhaustWorkAfterReload()
+    {
+        string log = Host.Run("spawn vehicleSmartFifthTractor 0 60 20", "frames 2", "save", "reload", "activate 2 drive", "radial", "radial 0", "drive 1 0", "frames 50",
+            "state 2 rm_headlamps ri_needle_speedo SmartFifthExhaustL");
+        string cab = Host.State(log, 2);
+        Assert.Contains("material BW_Road_LampWhite: BW_Road_LampWhite_tex, emission RGBA(0.950, 0.960, 1.000, 1.000)", cab);
+        Assert.DoesNotContain("rot (0.00, 0.00, 135.00)", cab);
+        Assert.Contains("particles playing, rate 37.0", cab);
+    }
+
+    [Fact]
+    public void DryVanAndLogTrailerHaveThePartsTheModFinds()
+    {
+        const string Parts = " LandingGearUp LandingGearDown LandingGearSupportCollider van_lamplens_L_0 van_lamplens_R_2 van_markers van_gladhand_0 van_gladhand_1 van_socket_body p_damaged p_broken";
+        string log = Host.Run("spawn vehicleSmartFifthTractor 0 60 6.7", "spawn vehicleSmartFifthDryVan 0 60 0", "spawn vehicleSmartFifthLogTrailer 10 60 0", "frames 2", "activate 2 drive", "frames 205",
+            "install 3 modSelrefenLiveryRed", "install 4 modSelrefenLiveryRed", "frames 1", "state 3" + Parts, "state 4" + Parts);
+        Assert.Contains("Trailer lamps bound for entity 3: red=True amber=True white=True", log);
+        Assert.Contains("Landing gear posts on vehicleSmartFifthLogTrailer: SelrefenLandingGearPostL", log);
+        foreach (int id in new[] { 3, 4 })
+        {
+            Assert.Contains("Livery 'red' applied on entity " + id + " (EntitySmartFifthTrailer): 2 material slots", log);
+            Assert.DoesNotContain("missing", Host.State(log, id));
+        }
+    }
+
+    [Fact]
     public void TrailerDamagePartsShowByHealth()
     {
         string log = Host.Run("spawn vehicleSmartFifthCarHauler 0 60 0", "frames 1", "damage 2 750", "frames 1", "state 2 p_damaged p_broken", "damage 2 250", "frames 1", "state 2 p_damaged p_broken");
