@@ -51,6 +51,7 @@ public partial class World : WorldBase
     {
         foreach (Entity entity in Entities.Values)
         {
+            if (entity == null || !_type.IsInstanceOfType(entity)) continue;
             var body = new Bounds(entity.position + new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 1.8f, 0.6f));
             if (entity is EntityVehicle vehicle)
             {
@@ -60,7 +61,7 @@ public partial class World : WorldBase
                         body.Encapsulate(box.transform.TransformPoint(box.center + Vector3.Scale(box.size,
                             new Vector3((i & 1) - 0.5f, (i >> 1 & 1) - 0.5f, (i >> 2) - 0.5f))) + Origin.position);
             }
-            if (entity != null && _type.IsInstanceOfType(entity) && body.Intersects(_bb))
+            if (body.Intersects(_bb))
             {
                 _list.Add(entity);
             }
