@@ -35,7 +35,7 @@ namespace SelriTo.SmartFifth
         internal const string GlossProperty = "BwLiveryGloss";
         internal const string BaseProperty = "BwLiveryBase";
         /// <summary>
-        /// Real-time seconds between renderer rescans while livery and gloss stay the same, so
+        /// Real-time seconds between renderer rescans while livery, base and gloss stay the same, so
         /// renderers that appear later get painted when the count changes.
         /// </summary>
         private const float MountCheckSeconds = 5f;
@@ -92,6 +92,7 @@ namespace SelriTo.SmartFifth
             public float NextFullCheck;
             public string Livery = "";
             public string Gloss = "";
+            public string Base = "";
             /// <summary>
             /// -1 never equals a real renderer count, so the first due pass always walks the
             /// renderers.
@@ -124,9 +125,9 @@ namespace SelriTo.SmartFifth
                     states[vehicle.entityId] = state;
                 }
                 var now = Time.realtimeSinceStartup;
-                // Unchanged livery and gloss: only walk the renderers
+                // Unchanged livery, base and gloss: only walk the renderers
                 // again once the periodic check is due.
-                if (livery == state.Livery && gloss == state.Gloss
+                if (livery == state.Livery && gloss == state.Gloss && baseId == state.Base
                     && now < state.NextFullCheck) return;
                 // The next check time moves forward before the walk, so even an exception-free
                 // early return below waits another five seconds.
@@ -137,7 +138,7 @@ namespace SelriTo.SmartFifth
                     .GetComponentsInChildren<Renderer>(true);
                 // Unchanged color info and renderer count: this unit is
                 // already painted.
-                if (livery == state.Livery && gloss == state.Gloss
+                if (livery == state.Livery && gloss == state.Gloss && baseId == state.Base
                     && state.Renderers == renderers.Length) return;
 
                 var painted = 0;
@@ -192,6 +193,7 @@ namespace SelriTo.SmartFifth
                 var first = state.Livery != livery || state.Gloss != gloss;
                 state.Livery = livery;
                 state.Gloss = gloss;
+                state.Base = baseId;
                 state.Renderers = renderers.Length;
                 if (first)
                 {

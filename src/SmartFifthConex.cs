@@ -738,14 +738,14 @@ namespace SelriTo.SmartFifth
 
         // ---- a conex down by hand -----------------------------------------
 
-        // may the local player set the deck's conex down: the trailer parked, not
-        // locked against him, and the conex his to use
+        // may the local player set the deck's conex down: no preview up, the trailer
+        // parked, not locked against him, and the conex his to use
         internal static bool CanSetDown(EntitySmartFifthTrailer trailer,
             EntityPlayerLocal player)
         {
             // OnDeck runs twice; the first result being non-null keeps MayUse from getting a null
             // box.
-            return !disabled && player != null && player.AttachedToEntity == null
+            return !disabled && player != null && player.AttachedToEntity == null && !IsPlacing
                 && trailer != null && OnDeck(trailer.entityId) != null
                 && Parked(trailer) && !trailer.IsLockedForLocalPlayer(player)
                 && MayUse(OnDeck(trailer.entityId), Local);

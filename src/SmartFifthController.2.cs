@@ -565,6 +565,7 @@ namespace SelriTo.SmartFifth
         private const float HoseStartBehindHand = 0.035f;
         private const float HoseEndAheadOfHand = 0.065f;
         private const float HoseCheckTolerance = 0.04f;
+        private const float LandingGearPostMinHeight = 0.30f;
         private bool hoseRigsDisabled;
         private static bool landingGearPostsDisabled;
         private bool trailerDamageDisabled;

@@ -222,7 +222,6 @@ namespace SelriTo.SmartFifth
             // MP: every machine converges on the same coupling intentions here.
             ReconcileOwnership();
             UpdateHitchTransition();
-            HandleLocalCouplingInput();
             RestorePersistedPairs();
             ClearStalePairs();
             UpdateRigs();
@@ -244,6 +243,9 @@ namespace SelriTo.SmartFifth
         // un-synced solve (V16 hitch DW-6).
         private void LateUpdate()
         {
+            // The hitch key is read on every rendered frame: a frame may run no fixed step, and
+            // its key-down would be missed there.
+            HandleLocalCouplingInput();
             // The coupled trailer seats itself by transform (the crafted
             // hardpoint rule). Its RENDER is still eased at rigidbody rate by a
             // game Update interpolator, so on an owned rig the model root is

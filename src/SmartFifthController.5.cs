@@ -296,7 +296,7 @@ namespace SelriTo.SmartFifth
             joint.connectedBody = trailerBody;
             joint.autoConfigureConnectedAnchor = false;
             joint.anchor = tractorBody.transform.InverseTransformPoint(fifthWheel.position);
-            joint.connectedAnchor = trailerBody.transform.InverseTransformPoint(fifthWheel.position);
+            joint.connectedAnchor = trailerBody.transform.InverseTransformPoint(kingpin.position);
             joint.axis = Vector3.up;
             joint.secondaryAxis = Vector3.right;
             joint.xMotion = ConfigurableJointMotion.Locked;

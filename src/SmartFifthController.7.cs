@@ -512,7 +512,7 @@ namespace SelriTo.SmartFifth
                             bottom = Mathf.Min(bottom, at.y - floor.size.y * 0.5f);
                         }
                     }
-                    if (bottom == float.MaxValue || bottom - 0.02f - top < HitchVelocityCorrectionBlend)
+                    if (bottom == float.MaxValue || bottom - 0.02f - top < LandingGearPostMinHeight)
                     {
                         continue;
                     }

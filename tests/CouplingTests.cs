@@ -140,6 +140,7 @@ public class CouplingTests
     {
         string log = RunCoupled(
             "save", "remove 3", "frames 760", "state 2", "reload", "frames 2", "state 2", "state 3",
+            "move 3 0 60 -2", "save", "reload", "frames 100", "state 3 SmartFifthKingpin",
             "move 3 0 60 -5", "save", "reload", "frames 2", "state 3");
         string guid = PairGuid(log);
         Assert.Contains("Pair released: trailer_destroyed (the pairing kept for its return).", log);
@@ -148,8 +149,12 @@ public class CouplingTests
         Assert.Contains("Restored pair " + guid + " (tractor 2, trailer 3).", log);
         Assert.Contains("SmartFifthPairedEntityId = 3", Host.State(log, 2, 2));
         Assert.Contains("SmartFifthPairGuid = " + guid, Host.State(log, 3, 1));
+        // Back 2 m off the fifth wheel: restored with the kingpin drawn onto it, so no breakaway follows.
+        Assert.Equal(2, Count(log, "Restored pair " + guid));
+        Assert.Contains("SmartFifthKingpin shown at (0.00, 61.20, 4.90)", Host.State(log, 3, 2));
+        Assert.DoesNotContain("breakaway", log);
         Assert.Contains("Saved pair not restored: tractor 2 and trailer 3 came back 4.9 m apart; the pairing is cleared.", log);
-        Unpaired(Host.State(log, 3, 2));
+        Unpaired(Host.State(log, 3, 3));
     }
 
     // Refused by the physical envelope: 0.7 m away, 20 degrees skewed, and passing the kingpin above 1 m/s.

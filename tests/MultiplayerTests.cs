@@ -59,7 +59,7 @@ public class MultiplayerTests
     {
         string log = Host.RunMultiplayer(
             "host spawn vehicleSmartFifthTractor 0 60 6.7", "host spawn vehicleSmartFifthCarHauler 0 60 0", "host frames 2",
-            "client join", "both frames 3", "client activate 2 drive", "both frames 205", "client drive 0.5 0.5", "both frames 100",
+            "client join", "both frames 3", "client activate 2 drive", "both frames 206", "client drive 0.5 0.5", "both frames 100",
             "client state 3", "host state 3 Headboard", "host move 3 0 60 -20", "both frames 1", "client state 3",
             "client drive 0 0 brake", "both frames 60", "client exit", "both frames 3", "client activate 2 drive", "both frames 3",
             "client key H", "both frames 205", "client state 2", "client state 3", "host state 2", "host state 3");

@@ -142,15 +142,19 @@ public class VisualTests
 
         commands[3] = "install 2 modOtherLiveryBlue";
         commands[4] = "install 3 modOtherLiveryBlue";
+        // Then a kit that sets only the base: the frame, which the blue livery has no texture for, takes the base's.
         string other = Host.RunEdited(new (string, string, string)[]
         {
             ("SmartFifth/Resources/SELREFENRoadmasterLiveries.unity3d", "", null),
             ("OtherLiveries/ModInfo.xml", null, "<xml><Name value=\"OtherLiveries\" /></xml>"),
-            ("OtherLiveries/Config/items.xml", null, "<items><item name=\"modOtherLiveryBlue\"><property name=\"BwLivery\" value=\"blue\" /></item></items>"),
-            ("OtherLiveries/Resources/SELREFENRoadmasterLiveriesBlue.unity3d", null, "texture livery_blue__BW_Road_Paint_tex\n"),
-        }, commands);
+            ("OtherLiveries/Config/items.xml", null, "<items><item name=\"modOtherLiveryBlue\"><property name=\"BwLivery\" value=\"blue\" /></item>"
+                + "<item name=\"modOtherLiveryBase\"><property name=\"BwLiveryBase\" value=\"green\" /></item></items>"),
+            ("OtherLiveries/Resources/SELREFENRoadmasterLiveriesBlue.unity3d", null, "texture livery_blue__BW_Road_Paint_tex\ntexture livery_green__BW_Road_Frame_tex\n"),
+        }, commands.Concat(new[] { "install 2 modOtherLiveryBlue", "frames 1", "install 2 modOtherLiveryBase", "frames 1", "state 2 Chassis" }).ToArray());
         Assert.Single(Regex.Matches(other, "WARN \\[SELREFEN Roadmaster\\] Liveries bundle missing at "));
-        Assert.Contains("Liveries bundle loaded: OtherLiveries/SELREFENRoadmasterLiveriesBlue.unity3d, 1 textures.", other);
+        Assert.Contains("Liveries bundle loaded: OtherLiveries/SELREFENRoadmasterLiveriesBlue.unity3d, 2 textures.", other);
         Assert.Contains("material BW_Road_Paint (livery blue): livery_blue__BW_Road_Paint_tex", Host.State(other, 2));
+        Assert.Contains("material BW_Road_Frame: BW_Road_Frame_tex", Host.State(other, 2));
+        Assert.Contains("material BW_Road_Frame (livery blue): livery_green__BW_Road_Frame_tex", Host.State(other, 2, 3));
     }
 }
