@@ -20,7 +20,7 @@ namespace SelriTo.SmartFifth
             Physics.SyncTransforms();
 
             Vector3 offset = fifthWheel.position - kingpin.position;
-            if (offset.magnitude > 0.75f)
+            if (offset.magnitude > MaximumFinalSeatCorrection)
             {
                 Debug.LogWarning("[SELREFEN Roadmaster] Final seat denied at " + offset.magnitude.ToString("0.000") + " m residual error.");
                 return false;
@@ -35,7 +35,7 @@ namespace SelriTo.SmartFifth
 
             float residual = Vector3.Distance(fifthWheel.position, kingpin.position);
             Debug.Log("[SELREFEN Roadmaster] Final seat residual: " + residual.ToString("0.0000") + " m.");
-            return residual <= 0.05f;
+            return residual <= MaximumAcceptedFinalSeatResidual;
         }
 
         private static Transform AlignmentRoot(EntitySmartFifthTrailer trailer, Transform kingpin)
@@ -84,8 +84,8 @@ namespace SelriTo.SmartFifth
             Transform fifthWheel = FindMarker(tractor, "SmartFifthFifthWheel");
             if (fifthWheel == null) return null;
 
-            float maxDistance = quickCouple ? 3f : StrictCaptureDistance;
-            float maxYaw = quickCouple ? QuickYawDegrees : 15f;
+            float maxDistance = quickCouple ? QuickCaptureDistance : StrictCaptureDistance;
+            float maxYaw = quickCouple ? QuickYawDegrees : StrictYawDegrees;
             EntitySmartFifthTrailer best = null;
             float bestDistance = float.MaxValue;
 
@@ -107,7 +107,7 @@ namespace SelriTo.SmartFifth
 
                 float yaw = Mathf.Abs(SignedPlanarYaw(tractor.transform.forward, trailer.transform.forward));
                 float relativeSpeed = RelativeSpeed(tractor.vehicleRB, trailer.vehicleRB);
-                if (distance <= maxDistance && yaw <= maxYaw && relativeSpeed <= 1f && distance < bestDistance)
+                if (distance <= maxDistance && yaw <= maxYaw && relativeSpeed <= CaptureRelativeSpeed && distance < bestDistance)
                 {
                     best = trailer;
                     bestDistance = distance;
@@ -186,11 +186,11 @@ namespace SelriTo.SmartFifth
                     {
                         unpartneredSince[vehicle.entityId] = Time.time;
                     }
-                    else if (Time.time - since > 15f)
+                    else if (Time.time - since > StalePairSeconds)
                     {
                         vehicle.ClearSmartFifthPair();
                         unpartneredSince.Remove(vehicle.entityId);
-                        Debug.Log("[SELREFEN Roadmaster] Pairing cleared on " + vehicle.entityId.ToString() + ": its partner has not come back in " + 15f.ToString("0") + " s.");
+                        Debug.Log("[SELREFEN Roadmaster] Pairing cleared on " + vehicle.entityId.ToString() + ": its partner has not come back in " + StalePairSeconds.ToString("0") + " s.");
                     }
                 }
             }
@@ -221,7 +221,7 @@ namespace SelriTo.SmartFifth
                     Transform fifthWheel = FindMarker(tractor, "SmartFifthFifthWheel");
                     Transform kingpin = FindMarker(trailer, "SmartFifthKingpin");
                     float gap = fifthWheel != null && kingpin != null ? Vector3.Distance(fifthWheel.position, kingpin.position) : 0f;
-                    if (gap > 3f)
+                    if (gap > RestoreMaximumGap)
                     {
                         ConnectionManager connection = SingletonMonoBehaviour<ConnectionManager>.Instance;
                         if (connection == null || !connection.IsServer) break;
@@ -270,9 +270,9 @@ namespace SelriTo.SmartFifth
                 AuthorityOwned = authorityOwned,
                 FifthWheel = fifthWheel,
                 Kingpin = kingpin,
-                BreakawayArmedAt = Time.realtimeSinceStartup + 1.5f,
+                BreakawayArmedAt = Time.realtimeSinceStartup + JointBreakawayGraceSeconds,
                 LoadFactor = CalculateLoadFactor(tractor.vehicleRB, trailer.vehicleRB),
-                NextTelemetryAt = Time.realtimeSinceStartup + 1f
+                NextTelemetryAt = Time.realtimeSinceStartup + RigTelemetryIntervalSeconds
             };
             rigs[tractor.entityId] = rig;
 
@@ -285,7 +285,7 @@ namespace SelriTo.SmartFifth
             SilencePassiveTrailerPowertrain(trailer);
             LogCoupledRollingState(trailer);
 
-            Debug.Log("[SELREFEN Roadmaster] Loaded Roadmaster controller armed: combined mass " + (tractor.vehicleRB.mass + trailer.vehicleRB.mass).ToString("0") + " kg, load factor " + rig.LoadFactor.ToString("0.00") + ", " + rig.DrivenWheelCount.ToString() + " driven wheels at traction stiffness " + CoupledDriveForwardStiffness.ToString("0.00") + ", " + rig.TrailerWheelCount.ToString() + " passive trailer wheels at damping " + 0.05f.ToString("0.00") + "; turbo torque remains strictly above normal.");
+            Debug.Log("[SELREFEN Roadmaster] Loaded Roadmaster controller armed: combined mass " + (tractor.vehicleRB.mass + trailer.vehicleRB.mass).ToString("0") + " kg, load factor " + rig.LoadFactor.ToString("0.00") + ", " + rig.DrivenWheelCount.ToString() + " driven wheels at traction stiffness " + CoupledDriveForwardStiffness.ToString("0.00") + ", " + rig.TrailerWheelCount.ToString() + " passive trailer wheels at damping " + CoupledTrailerWheelDampingRate.ToString("0.00") + "; turbo torque remains strictly above normal.");
             Debug.Log("[SELREFEN Roadmaster] Coupled solver stability armed: joint projection disabled, tractor/trailer solver minimum 12/8, Rigidbody interpolation enabled, and pre-vanilla trailer angular stability restored.");
             Debug.Log("[SELREFEN Roadmaster] " + (restored ? "Restored" : "Captured") + " pair " + tractor.SmartFifthPairGuid + " (tractor " + tractor.entityId.ToString() + ", trailer " + trailer.entityId.ToString() + ").");
         }
@@ -381,7 +381,7 @@ namespace SelriTo.SmartFifth
                         detaching.Add(rig);
                         reasons.Add("joint_breakaway");
                     }
-                    else if (breakawayArmed && rig.AuthorityOwned && Vector3.Distance(rig.FifthWheel.position, rig.Kingpin.position) > 1.5f)
+                    else if (breakawayArmed && rig.AuthorityOwned && Vector3.Distance(rig.FifthWheel.position, rig.Kingpin.position) > BreakawayDistance)
                     {
                         detaching.Add(rig);
                         reasons.Add("breakaway_distance");
@@ -536,10 +536,10 @@ namespace SelriTo.SmartFifth
                 state.PropulsionIntentStartedAt = Time.realtimeSinceStartup;
             }
 
-            float accelerationCeiling = reversing ? (turbo ? 3f : LoadedNormalReverseAcceleration) : (turbo ? LoadedTurboForwardAcceleration : LoadedNormalForwardAcceleration);
-            float speedCeiling = reversing ? (turbo ? 8f : 6f) : (turbo ? LoadedTurboForwardSpeed : LoadedNormalForwardSpeed);
+            float accelerationCeiling = reversing ? (turbo ? LoadedTurboReverseAcceleration : LoadedNormalReverseAcceleration) : (turbo ? LoadedTurboForwardAcceleration : LoadedNormalForwardAcceleration);
+            float speedCeiling = reversing ? (turbo ? LoadedTurboReverseSpeed : LoadedNormalReverseSpeed) : (turbo ? LoadedTurboForwardSpeed : LoadedNormalForwardSpeed);
             float directionalSpeed = reversing ? -forwardSpeed : forwardSpeed;
-            float headroom = Mathf.Clamp01((speedCeiling - directionalSpeed) / 3f);
+            float headroom = Mathf.Clamp01((speedCeiling - directionalSpeed) / PropulsionSpeedTaperRange);
             float requested = Mathf.Abs(throttle) * accelerationCeiling * headroom;
 
             float traction;
@@ -561,7 +561,7 @@ namespace SelriTo.SmartFifth
             if (directionalSpeed < 2f)
             {
                 float intentAge = Mathf.Max(Time.realtimeSinceStartup - state.PropulsionIntentStartedAt, 0f);
-                launchCorrection = Mathf.Clamp((reversing ? 1f : 1.5f) * Mathf.Clamp01(intentAge / LaunchEngagementSeconds) - directionalSpeed, 0f, MaximumLaunchVelocityCorrectionPerTick);
+                launchCorrection = Mathf.Clamp((reversing ? ReverseLaunchEngagementSpeed : ForwardLaunchEngagementSpeed) * Mathf.Clamp01(intentAge / LaunchEngagementSeconds) - directionalSpeed, 0f, MaximumLaunchVelocityCorrectionPerTick);
             }
 
             float correction = Mathf.Max(velocityDelta, launchCorrection);
@@ -594,7 +594,7 @@ namespace SelriTo.SmartFifth
             if (body == null) return;
 
             float groundedShare = state.DrivenWheelCount <= 0 ? 0f : Mathf.Clamp01((float)CountGroundedStandaloneDrivenWheels(tractor) / state.DrivenWheelCount);
-            ApplyBodyRollCentering(body, TractorRollSpring, TractorRollDamper, 8f, groundedShare, out state.LastRollDegrees, out state.LastRollRate);
+            ApplyBodyRollCentering(body, TractorRollSpring, TractorRollDamper, TractorMaximumRollAcceleration, groundedShare, out state.LastRollDegrees, out state.LastRollRate);
         }
     }
 }

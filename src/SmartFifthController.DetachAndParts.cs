@@ -15,8 +15,8 @@ namespace SelriTo.SmartFifth
             out float rollDegrees,
             out float rollRate)
         {
-            Vector3 trailerForward = Vector3.ProjectOnPlane(body.transform.forward, Vector3.up).normalized;
-            if (trailerForward.sqrMagnitude < 0.99f)
+            Vector3 bodyForward = Vector3.ProjectOnPlane(body.transform.forward, Vector3.up).normalized;
+            if (bodyForward.sqrMagnitude < 0.99f)
             {
                 rollDegrees = 0f;
                 rollRate = 0f;
@@ -24,27 +24,27 @@ namespace SelriTo.SmartFifth
             }
 
             float sinRoll = Mathf.Clamp(
-                Vector3.Dot(Vector3.Cross(Vector3.up, body.transform.up), trailerForward),
+                Vector3.Dot(Vector3.Cross(Vector3.up, body.transform.up), bodyForward),
                 -1f,
                 1f);
             rollDegrees = Mathf.Asin(sinRoll) * Mathf.Rad2Deg;
-            rollRate = Vector3.Dot(body.angularVelocity, trailerForward);
+            rollRate = Vector3.Dot(body.angularVelocity, bodyForward);
             if (groundedFactor <= 0f)
             {
                 return;
             }
 
-            if (Mathf.Abs(rollDegrees) <= 0.5f && Mathf.Abs(rollRate) <= 0.03f)
+            if (Mathf.Abs(rollDegrees) <= RollCenteringAngleDeadband && Mathf.Abs(rollRate) <= RollCenteringRateDeadband)
             {
                 return;
             }
 
             float torque = Mathf.Clamp(
-                Vector3.Dot(Vector3.Cross(body.transform.up, Vector3.up), trailerForward) * spring
+                Vector3.Dot(Vector3.Cross(body.transform.up, Vector3.up), bodyForward) * spring
                     - rollRate * damper,
                 -maximumAcceleration,
                 maximumAcceleration) * groundedFactor;
-            body.AddTorque(trailerForward * torque, ForceMode.Acceleration);
+            body.AddTorque(bodyForward * torque, ForceMode.Acceleration);
             body.WakeUp();
         }
 
@@ -106,7 +106,7 @@ namespace SelriTo.SmartFifth
                 || Mathf.Abs(rig.LastThrottle) > 0.05f
                 || rig.LastServiceBrake
                 || rig.LastHitchError > 0.02f;
-            rig.NextTelemetryAt = Time.realtimeSinceStartup + (rigActive ? 1f : RigIdleTelemetryIntervalSeconds);
+            rig.NextTelemetryAt = Time.realtimeSinceStartup + (rigActive ? RigTelemetryIntervalSeconds : RigIdleTelemetryIntervalSeconds);
             Debug.Log(
                 "[SELREFEN Roadmaster Telemetry] tractor=" + tractorSpeed.ToString("0.00")
                 + " m/s, trailer=" + trailerSpeed.ToString("0.00")
@@ -222,9 +222,9 @@ namespace SelriTo.SmartFifth
             if (clearPair && rig.AuthorityOwned && rig.Tractor != null && rig.Trailer != null)
             {
                 string guid = rig.Tractor.SmartFifthPairGuid;
-                SendToHost(3, rig.TractorEntityId, rig.TrailerEntityId, guid);
+                SendToHost(DetachOp, rig.TractorEntityId, rig.TrailerEntityId, guid);
                 BroadcastFromHost(
-                    3,
+                    DetachOp,
                     rig.TractorEntityId,
                     rig.TrailerEntityId,
                     guid,
@@ -367,19 +367,19 @@ namespace SelriTo.SmartFifth
 
                 // The hose runs the full span of its mesh.
                 Bounds b = mesh.sharedMesh.bounds;
-                Vector3 first = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
-                Vector3 second = -first;
+                Vector3 min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
+                Vector3 max = -min;
                 for (int corner = 0; corner < 8; corner++)
                 {
                     Vector3 signed = new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f);
                     Vector3 point = frame.InverseTransformPoint(hose.TransformPoint(b.center + Vector3.Scale(b.extents, signed)));
-                    first = Vector3.Min(first, point);
-                    second = Vector3.Max(second, point);
+                    min = Vector3.Min(min, point);
+                    max = Vector3.Max(max, point);
                 }
                 Vector3 handPoint = frame.InverseTransformPoint(hand.position) - new Vector3(0f, 0f, HoseStartBehindHand);
-                bool firstEnd = Mathf.Abs(first.x - handPoint.x) > Mathf.Abs(second.x - handPoint.x);
-                float fixedX = firstEnd ? second.x - HoseRadius : first.x + HoseRadius;
-                float fixedZ = second.z - HoseRadius;
+                bool endAtMin = Mathf.Abs(min.x - handPoint.x) > Mathf.Abs(max.x - handPoint.x);
+                float fixedX = endAtMin ? max.x - HoseRadius : min.x + HoseRadius;
+                float fixedZ = max.z - HoseRadius;
                 if (Mathf.Abs(fixedZ - handPoint.z) > HoseCheckTolerance || Mathf.Abs(fixedX - handPoint.x) > HoseCheckTolerance)
                 {
                     why = HoseNames[h] + " does not start at " + TractorHands[h]
@@ -387,7 +387,7 @@ namespace SelriTo.SmartFifth
                         + Mathf.Abs(fixedX - handPoint.x).ToString("0.000") + " m across)";
                     return null;
                 }
-                Vector3 straightEnd = new Vector3(firstEnd ? first.x + HoseRadius : second.x - HoseRadius, second.y - HoseRadius, first.z + HoseRadius);
+                Vector3 straightEnd = new Vector3(endAtMin ? min.x + HoseRadius : max.x - HoseRadius, max.y - HoseRadius, min.z + HoseRadius);
                 Vector3 start = axis.InverseTransformPoint(frame.TransformPoint(handPoint));
                 Vector3 authoredEnd = axis.InverseTransformPoint(frame.TransformPoint(straightEnd));
                 Vector3 chord = authoredEnd - start;

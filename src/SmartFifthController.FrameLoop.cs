@@ -10,7 +10,7 @@ namespace SelriTo.SmartFifth
     {
         // MP: reconcile isEntityRemote and the tractor owner's rigid body with the
         // stated authority, from live state every frame rather than at a transition,
-        // a join or a map entry (A29 / A38). A host with no players releases nothing.
+        // a join or a map entry. A host with no players releases nothing.
         private void ReconcileOwnership()
         {
             if (Net == null) return;
@@ -66,8 +66,8 @@ namespace SelriTo.SmartFifth
                             // The host's pair table still counts this trailer as
                             // ours. Clear it BEFORE the power-down, or the host's
                             // teardown echo would despawn the trailer on its own
-                            // machine (A34).
-                            SendToHost(4,
+                            // machine.
+                            SendToHost(ReclaimOp,
                                 kv.Value, kv.Key, trailer.SmartFifthPairGuid);
                             Debug.Log("[SELREFEN Roadmaster] MP: trailer " + kv.Key
                                 + " handed back to the host"
@@ -126,7 +126,7 @@ namespace SelriTo.SmartFifth
         {
             if (IsHost || localClaims.Count == 0) return;
             if (Time.realtimeSinceStartup < nextPoseSendAt) return;
-            nextPoseSendAt = Time.realtimeSinceStartup + 0.05f; // 20 Hz
+            nextPoseSendAt = Time.realtimeSinceStartup + PoseSendInterval; // 20 Hz
             foreach (KeyValuePair<int, int> kv in localClaims)
             {
                 EntitySmartFifthTrailer trailer =
@@ -232,15 +232,15 @@ namespace SelriTo.SmartFifth
             // MP: owner-only, before vehicleRB goes remote this frame so the
             // body placed here is what gets sent.
             StreamClaimedPoses();
-            // V17: the trailer's own contents simulate on a fixed tick and a
-            // falling crate collides with the real walls (A26).
+            // The trailer's own contents simulate on a fixed tick and a
+            // falling crate collides with the real walls.
             SmartFifthCargo.Tick();
             SmartFifthTanks.Tick();
         }
 
         // Runs once after all FixedUpdates and after the game's Update: followers
         // here sample the SETTLED physics pose, so they cannot flicker against an
-        // un-synced solve (V16 hitch DW-6).
+        // un-synced solve.
         private void LateUpdate()
         {
             // The hitch key is read on every rendered frame: a frame may run no fixed step, and
@@ -264,7 +264,7 @@ namespace SelriTo.SmartFifth
             SmartFifthDoors.Update();
         }
 
-        // CLV 2.1, one diagnostic: where the driver's mesh and the named bones
+        // One diagnostic: where the driver's mesh and the named bones
         // sit in the tractor frame. Logs once per vehicle, one and a half seconds
         // after the driver gets in, and never again.
         private void UpdateDriverPoseProbe()
@@ -366,7 +366,7 @@ namespace SelriTo.SmartFifth
                 + "," + p.z.ToString("F3", CultureInfo.InvariantCulture) + ")";
         }
 
-        // Livery enforcement (V19 A25-4). A one-second sweep, not a frame tick.
+        // Livery enforcement. A one-second sweep, not a frame tick.
         // A staged request (a paint just arriving) triggers the sweep at once.
         private void UpdateLiveries()
         {
@@ -418,7 +418,7 @@ namespace SelriTo.SmartFifth
         private void UpdateRemoteTrailerFollowers()
         {
             if (rigs.Count == 0) return;
-            float t = 1f - Mathf.Exp(-8f * Time.deltaTime);
+            float t = 1f - Mathf.Exp(-RemoteFollowerEase * Time.deltaTime);
             foreach (CoupledRig rig in rigs.Values)
             {
                 var tractor = rig.Tractor;
@@ -465,7 +465,7 @@ namespace SelriTo.SmartFifth
                 // Both ModelTransforms are in the same floating-origin view: do
                 // not add or subtract Origin.position here.
                 float residual = Vector3.Distance(trailerModelPosition, trailerModel.position);
-                if (residual > 3f)
+                if (residual > RemoteFollowerMaxJump)
                 {
                     if (!rig.RemoteFollowerSkipLogged)
                     {
@@ -503,7 +503,7 @@ namespace SelriTo.SmartFifth
             if (rigs.TryGetValue(localTractor.entityId, out coupledRig))
             {
                 if (!Input.GetKeyDown(KeyCode.H) && !gamepadDetach) return;
-                if (HorizontalSpeed(localTractor.vehicleRB) > 1f)
+                if (HorizontalSpeed(localTractor.vehicleRB) > DetachMaximumSpeed)
                 {
                     Debug.LogWarning("[SELREFEN Roadmaster] Detach denied above 1 m/s.");
                     return;
@@ -546,7 +546,7 @@ namespace SelriTo.SmartFifth
             transition = next;
             transitionTractor = tractor;
             transitionTrailer = trailer;
-            transitionCompletesAt = Time.realtimeSinceStartup + 4f;
+            transitionCompletesAt = Time.realtimeSinceStartup + HitchTransitionSeconds;
             // MP: a capture claims the trailer for this screen now, so it can be
             // driven during a host's tick-lag window and owns its rigid body at
             // the handoff.
@@ -564,14 +564,14 @@ namespace SelriTo.SmartFifth
                 }
                 // The 4 s approach reads like the tractor reversing into an
                 // unmoved trailer, so hold the trailer body still until the
-                // final waypoint seats it at the fifth wheel (A26-16).
+                // final waypoint seats it at the fifth wheel.
                 trailer.vehicleRB.isKinematic = true;
             }
             transitionPlayerUi = LocalPlayerUI.GetUIForPrimaryPlayer();
             if (transitionPlayerUi != null)
             {
                 XUiC_ProgressWindow.Open(transitionPlayerUi,
-                    TransitionText(4f),
+                    TransitionText(HitchTransitionSeconds),
                     null, true, true, true, false);
             }
             ApplyTransitionBrake(tractor);
@@ -631,9 +631,9 @@ namespace SelriTo.SmartFifth
                 Attach(tractor, trailer, false);
                 // MP: tell the server to own + raise the rig here and clients to
                 // mirror it.
-                SendToHost(2,
+                SendToHost(CoupleOp,
                     tractor.entityId, trailer.entityId, pairGuid);
-                BroadcastFromHost(2,
+                BroadcastFromHost(CoupleOp,
                     tractor.entityId, trailer.entityId, pairGuid, -1);
                 return;
             }

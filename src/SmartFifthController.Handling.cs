@@ -359,8 +359,8 @@ namespace SelriTo.SmartFifth
             if (tractor == null || player == null)
                 return false;
 
-            Entity attachedTenant = tractor.AttachedMainEntity;
-            return (attachedTenant == null || attachedTenant == player) && CanReleaseFromMenu(tractor);
+            Entity attachedDriver = tractor.AttachedMainEntity;
+            return (attachedDriver == null || attachedDriver == player) && CanReleaseFromMenu(tractor);
         }
         internal static bool CanReleaseFromMenu(EntitySmartFifthTractor tractor)
         {
@@ -428,7 +428,7 @@ namespace SelriTo.SmartFifth
                     slot.LastState = state;
                     slot.Damaged.SetActive(state >= 1);
                     slot.Broken.SetActive(state == 2);
-                    Debug.Log("[SELREFEN Roadmaster] Trailer " + candidate.entityId + " damage state " + (state == 2 ? "BROKEN" : state == 1 ? "DAMAGED" : "intact") + " at " + (health * SpeedoMaxMph).ToString("F0") + "% health");
+                    Debug.Log("[SELREFEN Roadmaster] Trailer " + candidate.entityId + " damage state " + (state == 2 ? "BROKEN" : state == 1 ? "DAMAGED" : "intact") + " at " + (health * 100f).ToString("F0") + "% health");
                 }
             }
             catch (Exception ex)
@@ -463,7 +463,7 @@ namespace SelriTo.SmartFifth
                     bool braking;
                     bool reversing;
                     EvaluateLampIntent(rig.Tractor, out braking, out reversing);
-                    set.PendingRed = braking ? 1f : (running ? LampRunningLevel : 0f);
+                    set.PendingRed = braking ? LampBrakeLevel : (running ? LampRunningLevel : 0f);
                     set.PendingAmber = running ? AmberRunningLevel : 0f;
                     set.PendingWhite = reversing ? ReverseLampLevel : 0f;
                     set.PendingBraking = braking;

@@ -94,7 +94,7 @@ namespace SelriTo.SmartFifth
                 " needles, face material " + (set.Gauge != null ? "instanced" : "MISSING") + "; " + tipDiag);
         }
 
-        /// <summary>Slews the needles toward this tick's readings: speedo, tach, fuel, air pressure, traction, coolant, oil and payload. Each needle turns about the cab's forward axis in its parent's space.</summary>
+        /// <summary>Slews the needles toward this tick's readings: speedo, tach, fuel, air pressure, oil, coolant, volts and turbo. Each needle turns about the cab's forward axis in its parent's space.</summary>
         static void UpdateNeedles(EntitySmartFifthTractor tractor, TrailerLampSet set, bool braking)
         {
             if (set.Needles == null || tractor.vehicle == null) { return; }
@@ -111,14 +111,14 @@ namespace SelriTo.SmartFifth
             // Coolant climbs slowly to its normal point while running and cools when off.
             set.TempShown = Mathf.MoveTowards(set.TempShown, running ? 0.72f : 0.18f, (running ? 0.006f : 0.002f) * dt);
             float[] target = new float[] {
-                Mathf.Clamp01(mph / 100f),                      // speedo, 100 mph full sweep
-                Mathf.Clamp01(rpm / 2500f),                     // tach, 2,500 rpm redline
+                Mathf.Clamp01(mph / SpeedoMaxMph),              // speedo, 100 mph full sweep
+                Mathf.Clamp01(rpm / TachMaxRpm),                // tach, 2,500 rpm redline
                 Mathf.Clamp01(v.GetFuelPercent()),              // fuel
                 set.AirShown,                                   // air pressure
-                running ? 0.48f + 0.15f * throttle : 0f,        // traction
+                running ? 0.48f + 0.15f * throttle : 0f,        // oil
                 set.TempShown,                                  // coolant
-                running ? 0.86f : 0.74f,                        // oil
-                running ? Mathf.Clamp01(throttle * 0.75f * Mathf.Clamp01(speed / 6f)) : 0f, // payload
+                running ? 0.86f : 0.74f,                        // volts
+                running ? Mathf.Clamp01(throttle * 0.75f * Mathf.Clamp01(speed / 6f)) : 0f, // turbo
             };
             for (int n = 0; n < set.Needles.Length; n++)
             {

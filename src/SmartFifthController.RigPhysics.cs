@@ -14,7 +14,7 @@ namespace SelriTo.SmartFifth
             EntitySmartFifthTractor tractor = state.Tractor;
             float speed = HorizontalSpeed(tractor.vehicleRB);
             bool moving = speed > 0.25f || Mathf.Abs(state.LastThrottle) > 0.05f || state.LastServiceBrake;
-            state.NextTelemetryAt = Time.realtimeSinceStartup + (moving ? 1f : RigIdleTelemetryIntervalSeconds);
+            state.NextTelemetryAt = Time.realtimeSinceStartup + (moving ? RigTelemetryIntervalSeconds : RigIdleTelemetryIntervalSeconds);
 
             float steeringInput = tractor.movementInput == null ? 0f : tractor.movementInput.moveStrafe;
             Debug.Log("[SELREFEN Roadmaster Bobtail Telemetry] profile=standalone, tractor=" + speed.ToString("0.00") +
@@ -93,7 +93,7 @@ namespace SelriTo.SmartFifth
 
             float factor = Mathf.Max(rig.LoadFactor, 1f);
             float speed = HorizontalSpeed(tractor.vehicleRB);
-            float launchWeight = Mathf.InverseLerp(0.5f, 4.5f, speed);
+            float launchWeight = Mathf.InverseLerp(0.5f, LoadedPowerFullBlendSpeed, speed);
             float throttle = tractor.movementInput == null ? 0f : tractor.movementInput.moveForward;
             int directionSign = throttle > 0.05f ? 1 : (throttle < -0.05f ? -1 : 0);
             if (directionSign == 0)
@@ -109,7 +109,7 @@ namespace SelriTo.SmartFifth
 
             float intentAge = directionSign == 0
                 ? 0f
-                : Mathf.InverseLerp(0f, 0.75f, Time.realtimeSinceStartup - rig.DriveIntentStartedAt);
+                : Mathf.InverseLerp(0f, LoadedTorqueRampSeconds, Time.realtimeSinceStartup - rig.DriveIntentStartedAt);
 
             // Engage the loaded-rig torque gain from a committed launch-intent timer as well as
             // from speed.
@@ -249,7 +249,7 @@ namespace SelriTo.SmartFifth
 
             float steeringInput = tractor.movementInput == null ? 0f : tractor.movementInput.moveStrafe;
             bool intentionalSteering = Mathf.Abs(steeringInput) > SteeringIntentDeadband;
-            bool divergentYaw = absoluteAngle > 2f && angle * relativeYawRate > 0f;
+            bool divergentYaw = absoluteAngle > YawDampingMinimumArticulation && angle * relativeYawRate > 0f;
             rig.LastSteeringInput = steeringInput;
             rig.LastIntentionalSteering = intentionalSteering;
             rig.LastYawDiverging = divergentYaw;
@@ -257,9 +257,9 @@ namespace SelriTo.SmartFifth
             // Keep dampening deliberately modest.
             float dampingTorque = Mathf.Lerp(YawDampingLowSpeed, YawDampingHighSpeed, speedNormal) *
                 (reverseRequested ? 0.45f : 1f);
-            if (!intentionalSteering && divergentYaw && Mathf.Abs(relativeYawRate) > 0.12f)
+            if (!intentionalSteering && divergentYaw && Mathf.Abs(relativeYawRate) > YawDampingDeadband)
             {
-                float yawOverSoftLimit = Mathf.Sign(relativeYawRate) * (Mathf.Abs(relativeYawRate) - 0.12f);
+                float yawOverSoftLimit = Mathf.Sign(relativeYawRate) * (Mathf.Abs(relativeYawRate) - YawDampingDeadband);
                 Vector3 correction = -Vector3.up * yawOverSoftLimit * dampingTorque;
                 trailerBody.AddTorque(correction, ForceMode.Force);
                 tractorBody.AddTorque(-correction, ForceMode.Force);
@@ -387,7 +387,7 @@ namespace SelriTo.SmartFifth
                     SaveWheelTuning(rig, collider);
 
                     // Cap trailer wheel damping at a small rate so the trailer rolls freely.
-                    collider.wheelDampingRate = Mathf.Min(collider.wheelDampingRate, 0.05f);
+                    collider.wheelDampingRate = Mathf.Min(collider.wheelDampingRate, CoupledTrailerWheelDampingRate);
                     rig.TrailerWheelCount++;
                 }
             }
@@ -445,16 +445,14 @@ namespace SelriTo.SmartFifth
 
             // Add a capped velocity term for any planar hitch separation.
             Vector3 separationError = Vector3.ProjectOnPlane(hitchOffset, Vector3.up);
-            const float separationDeadband = 0.02f;
             const float separationCorrectionFullScale = 2f;
-            const float separationCorrectionLimit = 0.75f;
             float separationLength = separationError.magnitude;
-            if (separationLength > separationDeadband)
+            if (separationLength > HitchPositionDeadband)
             {
                 float correctedSeparation = Mathf.Min(
-                    (separationLength - separationDeadband) *
+                    (separationLength - HitchPositionDeadband) *
                     separationCorrectionFullScale,
-                    separationCorrectionLimit);
+                    MaximumHitchRecoveryVelocity);
                 hitchVelocityError += separationError.normalized * correctedSeparation;
             }
 
@@ -464,22 +462,17 @@ namespace SelriTo.SmartFifth
 
             float combinedSpeed = Mathf.Max(
                 HorizontalSpeed(tractorBody), HorizontalSpeed(trailerBody));
-            const float transferFullSpeed = 2f;
-            const float transferNeutralSpeed = 4f;
-            const float springNeutralSpeed = 3f;
-            const float transferNeutralDeadband = 0.02f;
-            const float transferSlowDeadband = 0.12f;
             float throttleRestoration =
                 Mathf.Abs(throttle) > 0.05f
-                    ? Mathf.InverseLerp(transferFullSpeed, transferNeutralSpeed,
+                    ? Mathf.InverseLerp(HitchLaunchFullStrengthUntilSpeed, HitchSteadyStrengthBySpeed,
                         combinedSpeed)
                     : 1f;
             float transferBlend = Mathf.Lerp(
-                0.75f, HitchVelocityCorrectionBlend, throttleRestoration);
+                HitchLaunchCorrectionBlend, HitchVelocityCorrectionBlend, throttleRestoration);
             float transferDeadband = Mathf.Lerp(
-                transferNeutralDeadband, transferSlowDeadband, throttleRestoration);
-            bool springNeutral = combinedSpeed >= springNeutralSpeed &&
-                separationLength <= 0.03f;
+                HitchLaunchVelocityDeadband, HitchVelocityDeadband, throttleRestoration);
+            bool springNeutral = combinedSpeed >= HitchManualCorrectionCutoffSpeed &&
+                separationLength <= HitchManualRecoveryError;
             rig.LastTransferBlend = springNeutral ? 0f : transferBlend;
             rig.LastTransferDeadband = transferDeadband;
             rig.LastHitchCorrectionApplied = false;
@@ -568,23 +561,15 @@ namespace SelriTo.SmartFifth
                 rig.PropulsionIntentStartedAt = Time.realtimeSinceStartup;
             }
 
-            float normalForwardAcceleration = LoadedNormalForwardAcceleration;
-            float turboForwardAcceleration = LoadedTurboForwardAcceleration;
-            float normalReverseAcceleration = LoadedNormalReverseAcceleration;
-            const float turboReverseAcceleration = 3f;
-            float normalForwardTarget = LoadedNormalForwardSpeed;
-            float turboForwardTarget = LoadedTurboForwardSpeed;
-            const float reverseNormalTarget = 6f;
-            const float reverseTurboTarget = 8f;
             float available = reverse
-                ? rig.LastTurbo ? turboReverseAcceleration : normalReverseAcceleration
-                : rig.LastTurbo ? turboForwardAcceleration : normalForwardAcceleration;
+                ? rig.LastTurbo ? LoadedTurboReverseAcceleration : LoadedNormalReverseAcceleration
+                : rig.LastTurbo ? LoadedTurboForwardAcceleration : LoadedNormalForwardAcceleration;
             float target = reverse
-                ? rig.LastTurbo ? reverseTurboTarget : reverseNormalTarget
-                : rig.LastTurbo ? turboForwardTarget : normalForwardTarget;
+                ? rig.LastTurbo ? LoadedTurboReverseSpeed : LoadedNormalReverseSpeed
+                : rig.LastTurbo ? LoadedTurboForwardSpeed : LoadedNormalForwardSpeed;
             float directionalSpeed = reverse ? -coupledLongitudinalSpeed : coupledLongitudinalSpeed;
-            float targetNearness = Mathf.Clamp01((target - directionalSpeed) / 3f);
-            float baseAcceleration = Mathf.Abs(throttle) * available * targetNearness;
+            float headroom = Mathf.Clamp01((target - directionalSpeed) / PropulsionSpeedTaperRange);
+            float baseAcceleration = Mathf.Abs(throttle) * available * headroom;
             float tractionFactor;
             if (rig.DrivenWheelCount <= 0)
             {
@@ -610,7 +595,7 @@ namespace SelriTo.SmartFifth
             {
                 intentAge = Mathf.Max(
                     Time.realtimeSinceStartup - rig.PropulsionIntentStartedAt, 0f);
-                float launchTarget = reverse ? 1f : 1.5f;
+                float launchTarget = reverse ? ReverseLaunchEngagementSpeed : ForwardLaunchEngagementSpeed;
                 launchCorrection = Mathf.Clamp(
                     launchTarget *
                         Mathf.Clamp01(intentAge / LaunchEngagementSeconds) - directionalSpeed,
@@ -668,10 +653,10 @@ namespace SelriTo.SmartFifth
                 : Mathf.Clamp01((float)trailerGroundedWheels / rig.TrailerWheelCount);
 
             ApplyBodyRollCentering(tractorBody, TractorRollSpring, TractorRollDamper,
-                8f,
+                TractorMaximumRollAcceleration,
                 tractorTraction,
                 out rig.LastTractorRollDegrees, out rig.LastTractorRollRate);
-            ApplyBodyRollCentering(trailerBody, 8f, 4.5f, 5f, trailerTraction,
+            ApplyBodyRollCentering(trailerBody, TrailerRollSpring, TrailerRollDamper, TrailerMaximumRollAcceleration, trailerTraction,
                 out rig.LastTrailerRollDegrees, out rig.LastTrailerRollRate);
         }
     }

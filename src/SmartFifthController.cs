@@ -50,17 +50,16 @@ namespace SelriTo.SmartFifth
                 __state.TrailerAngularVelocity = physicsTrailer.vehicleRB.angularVelocity;
             }
 
-            EntitySmartFifthTractor physicsPowertrain = __instance as EntitySmartFifthTractor;
-            if (physicsPowertrain != null && physicsPowertrain.HasSmartFifthPair && SmartFifthController.InRig(physicsPowertrain)
-                && physicsPowertrain.vehicle != null)
+            if (physicsTractor != null && physicsTractor.HasSmartFifthPair && SmartFifthController.InRig(physicsTractor)
+                && physicsTractor.vehicle != null)
             {
                 __state.TractorPowerCaptured = true;
-                __state.TractorVehicle = physicsPowertrain.vehicle;
-                __state.MotorTorqueForward = physicsPowertrain.vehicle.MotorTorqueForward;
-                __state.MotorTorqueBackward = physicsPowertrain.vehicle.MotorTorqueBackward;
-                __state.MotorTorqueTurboForward = physicsPowertrain.vehicle.MotorTorqueTurboForward;
-                __state.MotorTorqueTurboBackward = physicsPowertrain.vehicle.MotorTorqueTurboBackward;
-                SmartFifthController.PrepareCoupledTractorForVanillaPhysics(physicsPowertrain);
+                __state.TractorVehicle = physicsTractor.vehicle;
+                __state.MotorTorqueForward = physicsTractor.vehicle.MotorTorqueForward;
+                __state.MotorTorqueBackward = physicsTractor.vehicle.MotorTorqueBackward;
+                __state.MotorTorqueTurboForward = physicsTractor.vehicle.MotorTorqueTurboForward;
+                __state.MotorTorqueTurboBackward = physicsTractor.vehicle.MotorTorqueTurboBackward;
+                SmartFifthController.PrepareCoupledTractorForVanillaPhysics(physicsTractor);
             }
             SmartFifthController.PrepareCoupledTrailerForVanillaPhysics(__instance);
         }
