@@ -287,32 +287,32 @@ namespace SelriTo.SmartFifth
             {
                 // Each tank verb passes its own integer to Ask: fuel 1, pump in 2, pump out 3,
                 // fill jars 4, plant 6, cut 7; no verb here sends 5.
-                SmartFifthTanks.Ask(this, _playerFocusing, 1);
+                SmartFifthTanks.Ask(this, _playerFocusing, NetPackageSelrefenRoadmasterTank.OpFuel);
                 return;
             }
             if (CommandIs(_command.commandId, "selrefen_tank_pump_in"))
             {
-                SmartFifthTanks.Ask(this, _playerFocusing, 2);
+                SmartFifthTanks.Ask(this, _playerFocusing, NetPackageSelrefenRoadmasterTank.OpPumpIn);
                 return;
             }
             if (CommandIs(_command.commandId, "selrefen_tank_pump_out"))
             {
-                SmartFifthTanks.Ask(this, _playerFocusing, 3);
+                SmartFifthTanks.Ask(this, _playerFocusing, NetPackageSelrefenRoadmasterTank.OpPumpOut);
                 return;
             }
             if (CommandIs(_command.commandId, "selrefen_tank_fill_jars"))
             {
-                SmartFifthTanks.Ask(this, _playerFocusing, 4);
+                SmartFifthTanks.Ask(this, _playerFocusing, NetPackageSelrefenRoadmasterTank.OpFillJars);
                 return;
             }
             if (CommandIs(_command.commandId, "selrefen_tank_plant"))
             {
-                SmartFifthTanks.Ask(this, _playerFocusing, 6);
+                SmartFifthTanks.Ask(this, _playerFocusing, NetPackageSelrefenRoadmasterTank.OpPlant);
                 return;
             }
             if (CommandIs(_command.commandId, "selrefen_log_cut"))
             {
-                SmartFifthTanks.Ask(this, _playerFocusing, 7);
+                SmartFifthTanks.Ask(this, _playerFocusing, NetPackageSelrefenRoadmasterTank.OpCut);
                 return;
             }
             // Commands not matched above go to the base handler.

@@ -329,9 +329,9 @@ namespace SelriTo.SmartFifth
                 int layer = rig.Root.gameObject.layer;
                 // The first slice is only the first row's first cell.
                 bool firstSlice = rig.First && stage == 0;
-                int prev = rig.First ? stage - 1 : stage;
-                int from = firstSlice || prev == 0 ? 0 : rig.RowsAt[prev - 1];
-                int to = firstSlice ? 1 : rig.RowsAt[prev];
+                int rowStage = rig.First ? stage - 1 : stage;
+                int from = firstSlice || rowStage == 0 ? 0 : rig.RowsAt[rowStage - 1];
+                int to = firstSlice ? 1 : rig.RowsAt[rowStage];
                 int nPieces = 0;
                 for (int r = from; r < to; r++)
                 {
@@ -342,10 +342,10 @@ namespace SelriTo.SmartFifth
                         if (rig.First && firstPiece != firstSlice) continue;                // the first cell belongs to the first slice alone
                         uint h = Hash(rig.Van.entityId, r, side);
                         float cx = side * rig.StackX + ((int)((h >> 8) % 5) - 2) * 0.01f;
-                        float cy = cz + ((int)((h >> 12) % 5) - 2) * 0.01f;
+                        float cellZ = cz + ((int)((h >> 12) % 5) - 2) * 0.01f;
                         float yaw = (h % 4) * 90f + ((int)((h >> 16) % 5) - 2) * 0.75f;
                         int top = (int)((h >> 20) % 20);                                    // 0-2 crates, else a pallet
-                        Vector3 at = new Vector3(cx, rig.FloorY, cy);
+                        Vector3 at = new Vector3(cx, rig.FloorY, cellZ);
                         if (top < 3)
                         {
                             Place(slice.transform, CratePath, at, yaw, layer);

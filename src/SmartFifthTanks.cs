@@ -191,8 +191,8 @@ namespace SelriTo.SmartFifth
             for (int x = -range; x <= range; x++)
                 for (int z = -range; z <= range; z++)
                 {
-                    float level = x * x + z * z;
-                    if (level > PlantReach * PlantReach) continue;
+                    float distanceSq = x * x + z * z;
+                    if (distanceSq > PlantReach * PlantReach) continue;
                     for (int dy = -4; dy <= 3; dy++)
                     {
                         Vector3i at = new Vector3i(centre.x + x, centre.y + dy, centre.z + z);
@@ -202,7 +202,7 @@ namespace SelriTo.SmartFifth
                             || earth.Block.blockMaterial.FertileLevel <= 0) continue;
                         if (respectClaims && world.IsWithinTraderArea(at)) continue;
                         if (world.GetLandClaimOwner(at, owner) == EnumLandClaimOwner.Other) continue;
-                        plots.Add(new KeyValuePair<float, Vector3i>(level + dy * dy, at));
+                        plots.Add(new KeyValuePair<float, Vector3i>(distanceSq + dy * dy, at));
                     }
                 }
             plots.Sort((a, b) => a.Key.CompareTo(b.Key));
@@ -300,15 +300,15 @@ namespace SelriTo.SmartFifth
             for (int x = -range; x <= range; x++)
                 for (int z = -range; z <= range; z++)
                 {
-                    float level = x * x + z * z;
-                    if (level > CutReach * CutReach) continue;
+                    float distanceSq = x * x + z * z;
+                    if (distanceSq > CutReach * CutReach) continue;
                     for (int dy = -8; dy <= 10; dy++)
                     {
                         Vector3i at = new Vector3i(centre.x + x, centre.y + dy, centre.z + z);
                         if (!IsTree(world.GetBlock(at))) continue;
                         if (respectClaims && world.IsWithinTraderArea(at)) continue;
                         if (world.GetLandClaimOwner(at, owner) == EnumLandClaimOwner.Other) continue;
-                        plots.Add(new KeyValuePair<float, Vector3i>(level, at));
+                        plots.Add(new KeyValuePair<float, Vector3i>(distanceSq, at));
                     }
                 }
             if (plots.Count == 0)
@@ -484,7 +484,7 @@ namespace SelriTo.SmartFifth
                 if (tanker == null) return;
                 if (IsServer()) Show(FillUp(tanker, vehicle.entityId), player);
                 else Net.SendToServer(NetPackageManager.GetPackage<NetPackageSelrefenRoadmasterTank>()
-                    .Setup(5, tanker.entityId, vehicle.entityId));
+                    .Setup(NetPackageSelrefenRoadmasterTank.OpFillUp, tanker.entityId, vehicle.entityId));
             }
             catch (Exception exception) { Disable(exception); }
         }
@@ -494,26 +494,26 @@ namespace SelriTo.SmartFifth
         private static NetPackageSelrefenRoadmasterTank FillUp(EntitySmartFifthTrailer tanker, int vehicleId)
         {
             World world = GameManager.Instance.World;
-            ItemValue one = ItemClass.GetItem(GasCan, false);
-            EntityVehicle home = world.GetEntity(vehicleId) as EntityVehicle;
+            ItemValue gasCan = ItemClass.GetItem(GasCan, false);
+            EntityVehicle vehicle = world.GetEntity(vehicleId) as EntityVehicle;
             if (!HasGas(tanker)) return Answer(tanker.entityId, "selrefenTankNoGasDenied", 0, 0, 0, 0);
-            if (home == null || (home.position - tanker.position).magnitude > FuelReach + 1f)
+            if (vehicle == null || (vehicle.position - tanker.position).magnitude > FuelReach + 1f)
                 return Answer(tanker.entityId, "selrefenTankTooFarDenied", 0, 0, 0, 0);
-            if (!NeedsGas(home))
+            if (!NeedsGas(vehicle))
                 return Answer(tanker.entityId, "selrefenTankAlreadyFullDenied", 0, 0, 0, 0);
 
-            Vehicle machine = home.GetVehicle();
+            Vehicle machine = vehicle.GetVehicle();
             int want = Mathf.CeilToInt((machine.GetMaxFuelLevel() - machine.GetFuelLevel()) * 25f);
-            int cans = tanker.bag.DecItem(one, want, false, null);
+            int cans = tanker.bag.DecItem(gasCan, want, false, null);
             if (cans <= 0) return Answer(tanker.entityId, "selrefenTankNoGasDenied", 0, 0, 0, 0);
 
             machine.AddFuel(cans / 25f);
-            home.SendSyncData(4);
+            vehicle.SendSyncData(4);
             tanker.SetBagModified();
             Debug.Log("[SELREFEN Roadmaster] Gas tanker " + tanker.entityId + " filled up vehicle " + vehicleId
                       + " with " + cans + " gas cans.");
             return Answer(tanker.entityId, "selrefenTankFilledUp", cans,
-                tanker.bag.GetItemCount(one, -1, -1, true), 0, 0);
+                tanker.bag.GetItemCount(gasCan, -1, -1, true), 0, 0);
         }
 
         private static XUiM_PlayerInventory InventoryOf(EntityPlayerLocal player)
@@ -534,7 +534,7 @@ namespace SelriTo.SmartFifth
             {
                 if (disabled || trailer == null || player == null || Time.time < nextAsk) return;
                 nextAsk = Time.time + 0.5f;
-                int jars = op == 4 ? EmptyJars(player) : 0;
+                int jars = op == NetPackageSelrefenRoadmasterTank.OpFillJars ? EmptyJars(player) : 0;
                 if (IsServer())
                 {
                     NetPackageSelrefenRoadmasterTank done = HostDo(op, trailer, player.entityId, jars);
@@ -552,14 +552,14 @@ namespace SelriTo.SmartFifth
             {
                 if (disabled) return;
                 World world = GameManager.Instance != null ? GameManager.Instance.World : null;
-                if (server && p.Op != 10)
+                if (server && p.Op != NetPackageSelrefenRoadmasterTank.OpReply)
                 {
                     EntitySmartFifthTrailer trailer = world != null ? world.GetEntity(p.TrailerId) as EntitySmartFifthTrailer : null;
                     NetPackageSelrefenRoadmasterTank done = trailer != null ? HostDo(p.Op, trailer, senderId, p.Count) : null;
                     if (done != null && senderId >= 0)
                         Net.SendPackage(done, false, senderId, -1, -1, null, 192, false);
                 }
-                else if (!server && p.Op == 10) Show(p, world != null ? world.GetPrimaryPlayer() : null);
+                else if (!server && p.Op == NetPackageSelrefenRoadmasterTank.OpReply) Show(p, world != null ? world.GetPrimaryPlayer() : null);
             }
             catch (Exception exception) { Disable(exception); }
         }
@@ -600,14 +600,14 @@ namespace SelriTo.SmartFifth
         {
             EnsureLoaded();
             string job = JobOf(trailer);
-            if (op == 1 && job == JobGas) return Fuel(trailer);
-            if (op == 5 && job == JobGas) return FillUp(trailer, count);
-            if (op == 6 && job == JobDryBulk) return Plant(trailer, playerId);
-            if (op == 7 && job == JobLogger) return StartCut(trailer, playerId);
+            if (op == NetPackageSelrefenRoadmasterTank.OpFuel && job == JobGas) return Fuel(trailer);
+            if (op == NetPackageSelrefenRoadmasterTank.OpFillUp && job == JobGas) return FillUp(trailer, count);
+            if (op == NetPackageSelrefenRoadmasterTank.OpPlant && job == JobDryBulk) return Plant(trailer, playerId);
+            if (op == NetPackageSelrefenRoadmasterTank.OpCut && job == JobLogger) return StartCut(trailer, playerId);
             if (job != JobWater) return null;
-            if (op == 2) return PumpIn(trailer);
-            if (op == 3) return PumpOut(trailer, playerId);
-            if (op == 4)
+            if (op == NetPackageSelrefenRoadmasterTank.OpPumpIn) return PumpIn(trailer);
+            if (op == NetPackageSelrefenRoadmasterTank.OpPumpOut) return PumpOut(trailer, playerId);
+            if (op == NetPackageSelrefenRoadmasterTank.OpFillJars)
             {
                 float level = Level(trailer.entityId);
                 int pour = Mathf.Min(count, Mathf.FloorToInt(level / LitersPerJar));
@@ -624,8 +624,8 @@ namespace SelriTo.SmartFifth
         private static NetPackageSelrefenRoadmasterTank Fuel(EntitySmartFifthTrailer trailer)
         {
             World world = GameManager.Instance.World;
-            ItemValue one = ItemClass.GetItem(GasCan, false);
-            if (trailer.bag == null || trailer.bag.GetItemCount(one, -1, -1, true) <= 0)
+            ItemValue gasCan = ItemClass.GetItem(GasCan, false);
+            if (trailer.bag == null || trailer.bag.GetItemCount(gasCan, -1, -1, true) <= 0)
                 return Answer(trailer.entityId, "selrefenTankNoGasDenied", 0, 0, 0, 0);
 
             nearby.Clear();
@@ -637,7 +637,7 @@ namespace SelriTo.SmartFifth
             {
                 EntityVehicle vehicle = nearby[i] as EntityVehicle;
                 if (vehicle == null || vehicle == trailer || vehicle.IsDead()) continue;
-                if ((vehicle.position - trailer.position).magnitude > 10f) continue;
+                if ((vehicle.position - trailer.position).magnitude > FuelReach) continue;
                 Vehicle machine = vehicle.GetVehicle();
                 if (machine == null || !machine.HasEnginePart()) continue;
                 float need = machine.GetMaxFuelLevel() - machine.GetFuelLevel();
@@ -645,12 +645,12 @@ namespace SelriTo.SmartFifth
                 fuelNeeded = true;
 
                 int wanted = Mathf.CeilToInt(need * 25f);
-                int poured2 = trailer.bag.DecItem(one, wanted, false, null);
-                if (poured2 <= 0) break; // no gas cans left
-                machine.AddFuel(poured2 / 25f);
+                int cans = trailer.bag.DecItem(gasCan, wanted, false, null);
+                if (cans <= 0) break; // no gas cans left
+                machine.AddFuel(cans / 25f);
                 vehicle.SendSyncData(4);
                 fueled++;
-                poured += poured2;
+                poured += cans;
             }
             if (poured > 0) trailer.SetBagModified();
             if (fueled == 0)
@@ -659,7 +659,7 @@ namespace SelriTo.SmartFifth
             Debug.Log("[SELREFEN Roadmaster] Gas tanker " + trailer.entityId + " fueled " + fueled + " vehicle(s) with "
                       + poured + " gas cans.");
             return Answer(trailer.entityId, "selrefenTankFueled", fueled, poured,
-                trailer.bag.GetItemCount(one, -1, -1, true), 0);
+                trailer.bag.GetItemCount(gasCan, -1, -1, true), 0);
         }
 
         private static NetPackageSelrefenRoadmasterTank PumpIn(EntitySmartFifthTrailer trailer)
@@ -675,17 +675,17 @@ namespace SelriTo.SmartFifth
             Vector3 centre = trailer.position;
             float searchRange = TailOf(trailer) + HoseReach;
             List<KeyValuePair<float, Vector3i>> water = new List<KeyValuePair<float, Vector3i>>();
-            Vector3i shelf = World.worldToBlockPos(centre);
+            Vector3i centreBlock = World.worldToBlockPos(centre);
             int range = Mathf.CeilToInt(searchRange);
             for (int x = -range; x <= range; x++)
                 for (int z = -range; z <= range; z++)
                 {
-                    float level2D = x * x + z * z;
-                    if (level2D > searchRange * searchRange) continue;
+                    float distanceSq = x * x + z * z;
+                    if (distanceSq > searchRange * searchRange) continue;
                     for (int dy = -4; dy <= 1; dy++)
                     {
-                        Vector3i at = new Vector3i(shelf.x + x, shelf.y + dy, shelf.z + z);
-                        if (world.GetWater(at).HasMass()) water.Add(new KeyValuePair<float, Vector3i>(level2D + dy * dy, at));
+                        Vector3i at = new Vector3i(centreBlock.x + x, centreBlock.y + dy, centreBlock.z + z);
+                        if (world.GetWater(at).HasMass()) water.Add(new KeyValuePair<float, Vector3i>(distanceSq + dy * dy, at));
                     }
                 }
             if (water.Count == 0) return Answer(trailer.entityId, "selrefenTankNoWaterDenied", 0, 0, 0, 0);
@@ -755,7 +755,7 @@ namespace SelriTo.SmartFifth
             // a full tank instead of one overflowing.
             int load = Mathf.FloorToInt(Mathf.Min(level, Mathf.Max(LitersPerJar, CapacityOf(trailer) * PourShare)) * MassPerLiter);
             int remaining = load;
-            NetPackageWaterSet out_ = NetPackageManager.GetPackage<NetPackageWaterSet>();
+            NetPackageWaterSet package = NetPackageManager.GetPackage<NetPackageWaterSet>();
             // Lowest cells first: each is topped up to a full voxel; a full one
             // takes no more.
             for (int i = 0; i < grounds.Count && remaining > 0; i++)
@@ -765,12 +765,12 @@ namespace SelriTo.SmartFifth
                 int cellCapacity = FullVoxel - currentMass;
                 if (cellCapacity <= 0) continue;
                 int allowed = Mathf.Min(cellCapacity, remaining);
-                out_.AddChange(low, new WaterValue(currentMass + allowed));
+                package.AddChange(low, new WaterValue(currentMass + allowed));
                 remaining -= allowed;
             }
             int poured = load - remaining;
             if (poured <= MinMass) return Answer(trailer.entityId, "selrefenTankNoPourDenied", 0, 0, 0, 0);
-            GameManager.Instance.SetWaterRPC(out_);
+            GameManager.Instance.SetWaterRPC(package);
             float given = poured / MassPerLiter;
             SetLevel(trailer.entityId, Mathf.Max(0f, level - given));
             Debug.Log("[SELREFEN Roadmaster] Water tanker " + trailer.entityId + " pumped out " + Mathf.RoundToInt(given) + " L.");
