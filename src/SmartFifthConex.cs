@@ -771,12 +771,12 @@ namespace SelriTo.SmartFifth
             {
                 return true;
             }
-            Conex am = OnDeck(trailer.entityId);
+            Conex aboard = OnDeck(trailer.entityId);
             Conex home = HomeOf(trailer.entityId);
             // With no box aboard the flatbed may go only if no box calls it home; with one aboard
             // it must be its own and empty, so one carrying another's box is kept.
-            return am == null ? home == null
-                : am == home && am.Crates.Count == 0;
+            return aboard == null ? home == null
+                : aboard == home && aboard.Crates.Count == 0;
         }
 
         // the local player starts placing the deck's conex, turned the way it
@@ -789,12 +789,12 @@ namespace SelriTo.SmartFifth
             {
                 return;
             }
-            Conex am = OnDeck(trailer.entityId);
-            Block block = Block.GetBlockByName(BlockName(am.Size), false);
+            Conex aboard = OnDeck(trailer.entityId);
+            Block block = Block.GetBlockByName(BlockName(aboard.Size), false);
             Seat seat = SeatOf(trailer);
             if (block == null || !block.isMultiBlock || seat == null)
             {
-                Debug.LogWarning("[SELREFEN Roadmaster] Conex: no " + BlockName(am.Size)
+                Debug.LogWarning("[SELREFEN Roadmaster] Conex: no " + BlockName(aboard.Size)
                     + " block (SELREFEN Quartermaster Flatbeds) or no deck on trailer "
                     + trailer.entityId + ".");
                 ShowTip("selrefenConexCantPlace", 0, 0, "no conex block in this game");
@@ -804,7 +804,7 @@ namespace SelriTo.SmartFifth
             // whose front best matches the seat's forward.
             BeginPlacing(new Placing
             {
-                IsConex = true, ConexId = am.Id, TrailerId = trailer.entityId,
+                IsConex = true, ConexId = aboard.Id, TrailerId = trailer.entityId,
                 Block = block,
                 Rotation = RotationFacing(block,
                     trailer.PhysicsTransform.rotation * seat.Rot * Vector3.forward)
@@ -925,7 +925,7 @@ namespace SelriTo.SmartFifth
             if (!IsServer)
             {
                 NetPackageSelrefenRoadmasterConex p = NetPackageManager
-                    .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(5);
+                    .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpLoad);
                 p.Id = c.Id;
                 Net.SendToServer(p);
             }
@@ -1032,7 +1032,7 @@ namespace SelriTo.SmartFifth
             if (!IsServer)
             {
                 NetPackageSelrefenRoadmasterConex p = NetPackageManager
-                    .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(6);
+                    .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpPack);
                 p.Pos = pos;
                 Net.SendToServer(p);
             }
@@ -1055,7 +1055,7 @@ namespace SelriTo.SmartFifth
             if (!IsServer)
             {
                 NetPackageSelrefenRoadmasterConex p = NetPackageManager
-                    .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(7);
+                    .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpUnpack);
                 p.Id = c.Id;
                 Net.SendToServer(p);
             }
@@ -1270,10 +1270,10 @@ namespace SelriTo.SmartFifth
                 {
                     continue; // another player's box does not take your crates
                 }
-                EntitySmartFifthTrailer on = c.Trailer >= 0
+                EntitySmartFifthTrailer trailer = c.Trailer >= 0
                     ? world.GetEntity(c.Trailer) as EntitySmartFifthTrailer : null;
                 // A box on a moving or missing trailer takes no crates.
-                if (c.Trailer >= 0 && !Parked(on))
+                if (c.Trailer >= 0 && !Parked(trailer))
                 {
                     continue;
                 }
@@ -1296,9 +1296,9 @@ namespace SelriTo.SmartFifth
         {
             // The box's middle is the reference point, whether it is on the ground or, for the
             // menu, wherever Pose puts it.
-            Vector3 ground;
-            Quaternion place;
-            if (world == null || !Pose(c, world, out ground, out place))
+            Vector3 middle;
+            Quaternion rotation;
+            if (world == null || !Pose(c, world, out middle, out rotation))
             {
                 return null;
             }
@@ -1324,7 +1324,7 @@ namespace SelriTo.SmartFifth
                 }
                 // Compares to the trailer entity's position, not its deck, and keeps the closest
                 // within LoadRange.
-                float d = (candidate.GetPosition() - ground).magnitude;
+                float d = (candidate.GetPosition() - middle).magnitude;
                 if (d <= range)
                 {
                     range = d;
@@ -1413,18 +1413,18 @@ namespace SelriTo.SmartFifth
         }
 
         // the block rotation whose front looks most along the given direction
-        private static byte RotationFacing(Block block, Vector3 doors)
+        private static byte RotationFacing(Block block, Vector3 direction)
         {
             // Only the horizontal heading counts; the four turns are compared by how well their
             // front matches it.
-            doors.y = 0f;
+            direction.y = 0f;
             byte best = 0;
             float bestDot = float.MinValue;
             for (int turn = 0; turn < 4; turn++)
             {
                 float dot = Vector3.Dot(block.shape.GetRotation(
                     new BlockValue { type = block.blockID, rotation = (byte)turn })
-                    * Vector3.forward, doors.normalized);
+                    * Vector3.forward, direction.normalized);
                 if (dot > bestDot)
                 {
                     bestDot = dot;
