@@ -190,12 +190,12 @@ namespace SelriTo.SmartFifth
 
                 // Logs only when livery or gloss changed, not on rescans caused by the renderer
                 // count; a first pass with no livery on a fresh state logs nothing.
-                var first = state.Livery != livery || state.Gloss != gloss;
+                var changed = state.Livery != livery || state.Gloss != gloss;
                 state.Livery = livery;
                 state.Gloss = gloss;
                 state.Base = baseId;
                 state.Renderers = renderers.Length;
-                if (first)
+                if (changed)
                 {
                     Debug.Log("[SELREFEN Roadmaster] Livery " + (livery.Length == 0
                         ? "removed, the unit's own look restored"

@@ -150,10 +150,10 @@ namespace SelriTo.SmartFifth
                     // stops short of the face.
                     foreach (float offset in new float[] { -bounds.extents.z, bounds.extents.z })
                     {
-                        Vector3 top = body.InverseTransformPoint(
+                        Vector3 end = body.InverseTransformPoint(
                             child.TransformPoint(bounds.center
                                 + new Vector3(0f, 0f, offset)));
-                        max = Mathf.Max(max, top.z);
+                        max = Mathf.Max(max, end.z);
                     }
                 }
             }

@@ -174,18 +174,18 @@ namespace SelriTo.SmartFifth
 
             Type[] packages = { typeof(NetPackageSelrefenRoadmasterRig),
                                 typeof(NetPackageSelrefenRoadmasterPose) };
-            const BindingFlags All = BindingFlags.Public
+            const BindingFlags PublicMembers = BindingFlags.Public
                 | BindingFlags.Instance | BindingFlags.Static;
             foreach (var package in packages)
             {
                 // Every public abstract member of NetPackage must be overridden; non-public
                 // abstract members are not checked because the flags omit NonPublic.
-                foreach (var required in typeof(NetPackage).GetMethods(All))
+                foreach (var required in typeof(NetPackage).GetMethods(PublicMembers))
                 {
                     if (!required.IsAbstract) continue;
                     // Looks the method up on the package type by name and exact parameter types,
                     // so either an override or the inherited abstract declaration is found.
-                    var candidate = package.GetMethod(required.Name, All,
+                    var candidate = package.GetMethod(required.Name, PublicMembers,
                         null, Array.ConvertAll(required.GetParameters(), p => p.ParameterType),
                         null);
                     // An abstract result means only the base declaration was found, so there is no
