@@ -2219,7 +2219,7 @@ namespace SelriTo.SmartFifth
                 return;
             }
             NetPackageSelrefenRoadmasterConex p = NetPackageManager
-                .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(8);
+                .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpCarry);
             p.Id = ticket;
             p.Text = block;
             p.Extra = conexId ?? string.Empty;
@@ -2309,7 +2309,7 @@ namespace SelriTo.SmartFifth
             if (!IsServer)
             {
                 NetPackageSelrefenRoadmasterConex p = NetPackageManager
-                    .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(10);
+                    .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpReturn);
                 p.Id = ticket;
                 Net.SendToServer(p);
                 return;
@@ -2773,7 +2773,7 @@ namespace SelriTo.SmartFifth
             {
                 if (!IsServer)
                 {
-                    package = NetPackageManager.GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(4);
+                    package = NetPackageManager.GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpSetDown);
                     package.A = p.TrailerId;
                     package.Pos = p.Spot;
                     package.Rotation = p.Rotation;
@@ -2787,7 +2787,7 @@ namespace SelriTo.SmartFifth
             {
                 if (!IsServer)
                 {
-                    package = NetPackageManager.GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(12);
+                    package = NetPackageManager.GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpUnpackAll);
                     package.Id = p.ConexId;
                     package.Pos = p.Spot;
                     package.Rotation = p.Rotation;
@@ -2799,7 +2799,7 @@ namespace SelriTo.SmartFifth
             }
             if (!IsServer)
             {
-                package = NetPackageManager.GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(9);
+                package = NetPackageManager.GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpPlaceCrate);
                 package.Id = p.Ticket;
                 package.Pos = p.Spot;
                 package.Rotation = p.Rotation;
@@ -3054,7 +3054,7 @@ namespace SelriTo.SmartFifth
         {
             // Op 2 carries everything a client needs to draw a box, its crates by block name only.
             NetPackageSelrefenRoadmasterConex p = NetPackageManager
-                .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(2);
+                .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpState);
             p.Id = c.Id;
             p.Size = c.Size;
             p.Home = c.Home;
@@ -3089,7 +3089,7 @@ namespace SelriTo.SmartFifth
                 return;
             }
             NetPackageSelrefenRoadmasterConex p = NetPackageManager
-                .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(3);
+                .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpGone);
             p.Id = id;
             Net.SendPackage(p);
         }
@@ -3116,7 +3116,7 @@ namespace SelriTo.SmartFifth
                 return;
             }
             NetPackageSelrefenRoadmasterConex p = NetPackageManager
-                .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(11);
+                .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpTip);
             p.Text = key;
             p.A = a;
             p.B = b;
@@ -3163,11 +3163,11 @@ namespace SelriTo.SmartFifth
                 text += ": " + extra;
             }
             // good news goes without the denied sound
-            bool told = key == "selrefenConexPacked" || key == "selrefenConexPlaceHelp"
+            bool goodNews = key == "selrefenConexPacked" || key == "selrefenConexPlaceHelp"
                 || key == "selrefenConexPutBack" || key == "selrefenConexUnpackedAll"
                 || key == "selrefenConexPackedAll";
             GameManager.ShowTooltip(me, text, string.Empty,
-                told ? null : "ui_denied", null, false, false, 0f);
+                goodNews ? null : "ui_denied", null, false, false, 0f);
         }
 
         // ---- receiving -------------------------------------------------------
@@ -3190,35 +3190,35 @@ namespace SelriTo.SmartFifth
                     switch (p.Op)
                     {
                         // A joiner gets one state package per box, all with doors shut.
-                        case 1: // sync, for a joiner
+                        case NetPackageSelrefenRoadmasterConex.OpQueryAll: // sync, for a joiner
                             foreach (Conex c in all.Values)
                             {
                                 SendTo(senderId, State(c, false));
                             }
                             break;
-                        case 4: // set down a conex off its trailer
+                        case NetPackageSelrefenRoadmasterConex.OpSetDown: // set down a conex off its trailer
                             SetDownOnHost(world.GetEntity(p.A) as EntitySmartFifthTrailer,
                                 senderId, p.Pos, p.Rotation);
                             break;
-                        case 5: // load it back onto a flatbed
+                        case NetPackageSelrefenRoadmasterConex.OpLoad: // load it back onto a flatbed
                             LoadOnHost(p.Id, senderId);
                             break;
-                        case 6: // pack a crate into one
+                        case NetPackageSelrefenRoadmasterConex.OpPack: // pack a crate into one
                             PackOnHost(p.Pos, senderId);
                             break;
                         case 13: // pack every crate in range into a conex
                             PackAllOnHost(p.Pos, senderId);
                             break;
-                        case 7: // pack one out
+                        case NetPackageSelrefenRoadmasterConex.OpUnpack: // pack one out
                             UnpackOnHost(p.Id, senderId);
                             break;
-                        case 9: // the client set it down
+                        case NetPackageSelrefenRoadmasterConex.OpPlaceCrate: // the client set it down
                             PlaceCrateOnHost(p.Id, senderId, p.Pos, p.Rotation);
                             break;
-                        case 12: // the client set them all down
+                        case NetPackageSelrefenRoadmasterConex.OpUnpackAll: // the client set them all down
                             UnpackAllOnHost(p.Id, senderId, p.Pos, p.Rotation);
                             break;
-                        case 10: // put it back
+                        case NetPackageSelrefenRoadmasterConex.OpReturn: // put it back
                             // A ticket is returned only by its own asker, or by anyone when it has
                             // none.
                             Ticket lost;
@@ -3234,7 +3234,7 @@ namespace SelriTo.SmartFifth
                 // Client side: state, gone, carry and tip; other ops are ignored.
                 switch (p.Op)
                 {
-                    case 2: // state
+                    case NetPackageSelrefenRoadmasterConex.OpState: // state
                         Conex c;
                         // An unknown id creates a new record; every field is then overwritten by
                         // the package.
@@ -3264,13 +3264,13 @@ namespace SelriTo.SmartFifth
                             OpenDoors(c);
                         }
                         break;
-                    case 3: // gone
+                    case NetPackageSelrefenRoadmasterConex.OpGone: // gone
                         all.Remove(p.Id);
                         break;
-                    case 8: // carry this one
+                    case NetPackageSelrefenRoadmasterConex.OpCarry: // carry this one
                         BeginCarry(p.Id, p.Text, p.Extra);
                         break;
-                    case 11: // a refusal to say
+                    case NetPackageSelrefenRoadmasterConex.OpTip: // a refusal to say
                         ShowTip(p.Text, p.A, p.B, p.Extra);
                         break;
                 }
@@ -3533,7 +3533,7 @@ namespace SelriTo.SmartFifth
                     // state.
                     queried = true;
                     Net.SendToServer(NetPackageManager
-                        .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(1));
+                        .GetPackage<NetPackageSelrefenRoadmasterConex>().Setup(NetPackageSelrefenRoadmasterConex.OpQueryAll));
                 }
 
                 Decks();
